@@ -14,9 +14,9 @@ namespace ActuallyWorkingEmployees.Networking
         internal static bool IsClientOnly => InstanceFinder.IsClient && !InstanceFinder.IsServer;
 
         /// <summary>True while more than one player shares the game.</summary>
-        internal static bool IsCoop => IsClientOnly || RemoteClients() > 0 || LobbyPlayers() > 1;
+        internal static bool IsCoop() => IsClientOnly || RemoteClients() > 0 || LobbyPlayers() > 1;
 
-        internal static string RoleText() => IsClientOnly ? "client" : !IsServer ? "offline" : IsCoop ? "host" : "single player";
+        internal static string RoleText() => IsClientOnly ? "client" : !IsServer ? "offline" : IsCoop() ? "host" : "single player";
 
         /// <summary>Connections on the host other than its own client; 0 off the host.</summary>
         internal static int RemoteClients()

@@ -88,9 +88,11 @@ internal sealed class Whip : IFeature
         if (WhipItem.Available)
             WhipEquippable.EnsureInstalled(WhipItem.EnsureModelSource());
         WhipEquippable.TickLeftArm(WhipItem.IsEquipped());
+        WhipLash.Tick(dt);
         TickClick();
         TickSnap();
         WhipEquippable.TickEffects();
+        WhipFx.Tick();
 
         if (Time.time >= _nextExpire)
         {
