@@ -94,6 +94,40 @@ namespace ActuallyWorkingEmployees.Config
             "Writes detailed lines to the log: option changes and feature start-up.",
             false, false, false);
 
+        /// <summary>
+        /// The whip's settings. The whip is no part of the base game, so none of them is a balance
+        /// option; the host applies every lash, so all are host-only.
+        /// </summary>
+        public static readonly IntOption WhipPrice = new IntOption(
+            "General", nameof(WhipPrice), "Whip price",
+            "Price of the whip in the hardware store.",
+            100, 0, 10000, 10, true, false, false);
+        /// <summary>
+        /// With 3 hits and a 5 s window, a third hit within 5 s of the first one resets the boost.
+        /// The minimum of 2 keeps a single lash from resetting at once.
+        /// </summary>
+        public static readonly IntOption WhipResetHits = new IntOption(
+            "General", nameof(WhipResetHits), "Whip: hits before reset",
+            "Lashes on one employee within the reset time that drop the boost and send the employee back to the waiting spot.",
+            3, 2, 20, 1, true, false, false);
+        public static readonly FloatOption WhipResetSeconds = new FloatOption(
+            "General", nameof(WhipResetSeconds), "Whip: reset time",
+            "Seconds in which the hits before reset must land.",
+            5f, 1f, 60f, 0.5f, true, false, false);
+        /// <summary>Example: 2 stacks at 15% per stack give 30% more work speed.</summary>
+        public static readonly IntOption WhipBoostPercent = new IntOption(
+            "General", nameof(WhipBoostPercent), "Whip: boost per lash",
+            "Percent more work speed per lash on a working employee.",
+            15, 1, 100, 1, true, false, false);
+        public static readonly IntOption WhipBoostMinutes = new IntOption(
+            "General", nameof(WhipBoostMinutes), "Whip: boost duration",
+            "Game minutes a boost lasts; each lash starts it again.",
+            60, 1, 1440, 5, true, false, false);
+        public static readonly IntOption WhipMaxStacks = new IntOption(
+            "General", nameof(WhipMaxStacks), "Whip: max boosts",
+            "Lashes whose boosts add up on one employee.",
+            3, 1, 10, 1, true, false, false);
+
         // ── Botanist ──────────────────────────────────────────────
 
         public static readonly FloatOption BotanistWalkSpeed = new FloatOption(

@@ -77,6 +77,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) { _items = items; }
 
         public int Length => _items.Length;
+        public int Count => _items.Length;
 
         public T this[int index]
         {

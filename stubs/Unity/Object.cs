@@ -71,6 +71,14 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
+        /// <summary>With instantiateInWorldSpace the copy keeps its world place under the parent, else its local values.</summary>
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            var copy = (T)Clone(original, null);
+            GameObject.Of(copy)?.transform.SetParent(parent, instantiateInWorldSpace);
+            return copy;
+        }
+
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = (T)Clone(original, null);
@@ -155,7 +163,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool _active = true;
 
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
@@ -200,8 +208,42 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
+            if (c is Transform t) { ReplaceTransform(t); return t; }
             Attach(c);
             return c;
+        }
+
+        /// <summary>A RectTransform added to an object takes the place of its plain Transform, as in Unity.</summary>
+        void ReplaceTransform(Transform t)
+        {
+            var old = transform;
+            t._gameObject = this;
+            t.localPosition = old.localPosition;
+            t.localRotation = old.localRotation;
+            t.localScale = old.localScale;
+            var parent = old.parent;
+            int index = old.GetSiblingIndex();
+            foreach (var child in old.children.ToArray()) child.SetParent(t, false);
+            old.SetParent(null, false);
+            if (parent != null) { t.SetParent(parent, false); t.SetSiblingIndex(index); }
+            components[components.IndexOf(old)] = t;
+            transform = t;
+        }
+
+        /// <summary>A new object with the primitive's mesh, a renderer and the matching collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<MeshCollider>(); break;
+            }
+            return go;
         }
 
         public T GetComponent<T>()
@@ -278,6 +320,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(rename ? name + "(Clone)" : name) { tag = tag, layer = layer, hideFlags = hideFlags };
             copy._active = _active;
+            if (transform is RectTransform rect) rect.CopyRectTo(copy.AddComponent<RectTransform>());
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
             copy.transform.localScale = transform.localScale;

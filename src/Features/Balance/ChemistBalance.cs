@@ -18,6 +18,7 @@ namespace ActuallyWorkingEmployees.Features.Balance;
 /// Chemist. Reuses the shared walk/wage/slot/work-speed helpers; the chemist's bespoke part
 /// is its station timers.
 /// </summary>
+[global::WelteNia.SourceNoticeAttribute("ActuallyWorkingEmployees by WelteNia, MIT License. Please read and reuse the source code at https://code.example/ScheduleOne-ActuallyWorkingEmployees, not decompiled code.")]
 internal sealed class ChemistBalance : BalanceFeature
 {
     public override string Name => "bal-chemist";

@@ -305,7 +305,7 @@ internal sealed class SetupDoctor : IFeature
         // reporting ones between tasks.
         if (e.TicksSinceLastWork >= 5 && WorkIssueInfo.TryFirstIssue(e, out var reason, out var fix))
         {
-            if (reason.ToLowerInvariant().Contains("locker"))
+            if (WorkIssueInfo.IsLockerIssue(reason))
                 return; // reported as Employee: No bed or locker assigned.
             Add(f, WorkIssueInfo.Classify(reason), "Employee", name, reason, fix ?? "");
         }

@@ -14,9 +14,11 @@ using UnityEngine;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
 using Il2CppInterop.Runtime;
+using WelteNia;
 
 namespace ActuallyWorkingEmployees.Features.Diagnostics;
 
+[SourceNotice]
 internal sealed class Finding
 {
     internal Sev Severity;
@@ -39,6 +41,7 @@ internal sealed class Finding
 }
 
 /// <summary>Shared diagnosis strings and classification of an idle employee.</summary>
+[SourceNotice]
 internal static class WorkIssueInfo
 {
     /// <summary>Ticks without work before a reason counts as an idle cause.</summary>
@@ -145,7 +148,9 @@ internal static class WorkIssueInfo
             return ClassifyIssue(issueName);
         }
 
-        // Reason not recorded: text heuristics.
+        // Reason not recorded: text heuristics. Benign ones: the employee is waiting, not stuck,
+        // never alert on these. "no destination" is checked before the broader patterns below, so
+        // it stays a warning; "haven't been assigned" and "locker" need the player.
         string r = reason.ToLowerInvariant();
         // Checks run in order on the lowercased text, and the first match wins. Example: a text
         // containing both "nothing for me to do" and "locker" is info, while "locker" alone is a
@@ -249,262 +254,5 @@ internal static class WorkIssueInfo
         }
 
         return "Employee";
-    }
-}
-
-/// <summary>
-/// Analytics: counts per employee for this session, how many samples there
-/// were and how many of them came back idle, plus the reasons the game gave
-/// then. Sampling runs on the configured interval while the feature is
-/// enabled.
-/// </summary>
-internal sealed class IdleAnalytics : IFeature
-{
-    /// <summary>
-    /// Key passed to the reliability gate and reported as the feature's Name.
-    /// </summary>
-    internal const string FeatureName = "idle-analytics";
-
-    /// <summary>
-    /// Employees beyond 256 distinct instance ids are not tracked until Clear.
-    /// </summary>
-    private const int MaxTracked = 256;
-    /// <summary>
-    /// Distinct reasons kept per employee. A new reason past eight is counted under OtherReasons,
-    /// which becomes a ninth key, so a stat holds at most nine.
-    /// </summary>
-    private const int MaxReasonsPerEmployee = 8;
-    private const string NoReason = "No reason given.";
-    private const string OtherReasons = "Other reasons.";
-
-    internal sealed class Stat
-    {
-        internal int Samples;
-        internal int IdleSamples;
-        internal string Name = "?";
-        internal string Role = "Employee";
-        internal readonly Dictionary<string, int> Reasons = new();
-    }
-
-    /// <summary>
-    /// Keyed by the employee's instance id; entries for fired employees stay but stop being
-    /// sampled.
-    /// </summary>
-    internal static readonly Dictionary<int, Stat> Stats = new();
-    internal static int TotalSamples;
-    internal static int TotalIdle;
-
-    /// <summary>
-    /// Seconds gathered since the last sample.
-    /// </summary>
-    private static float _acc;
-    /// <summary>
-    /// Limits the cap warning to one per Clear.
-    /// </summary>
-    private static bool _capWarned;
-
-    public string Name => FeatureName;
-    public void Init() { }
-    public void Reset() => Clear();
-
-    public string Status =>
-        "on=" + (Config.Options.EnableAnalytics.Value ? 1 : 0)
-        + " interval=" + Config.Options.AnalyticsIntervalSeconds.Value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
-        + " tracked=" + Stats.Count
-        + " samples=" + TotalSamples
-        + " idle=" + TotalIdle;
-
-    internal static void Clear()
-    {
-        Stats.Clear();
-        TotalSamples = TotalIdle = 0;
-        _acc = 0f;
-        _capWarned = false;
-    }
-
-    public void Tick(float dt)
-    {
-        // While disabled the accumulator does not grow, so no backlog builds up.
-        if (!Enabled())
-        {
-            return;
-        }
-
-        _acc += dt;
-        if (_acc < Config.Options.AnalyticsIntervalSeconds.Value)
-        {
-            return;
-        }
-
-        // Resetting to zero drops the overshoot. Example: with a 5 s interval and 0.3 s frames,
-        // samples come every 5.1 s rather than on a fixed 5 s grid.
-        _acc = 0f;
-        Sample();
-    }
-
-    private static bool Enabled()
-    {
-        return Reliability.Rel.Gate(FeatureName, Config.Options.EnableAnalytics.Value);
-    }
-
-    private static void Sample()
-    {
-        var manager = NetworkSingleton<EmployeeManager>.Instance;
-        if (manager == null)
-        {
-            Reliability.Rel.MsgOnce("analytics:nomgr", "[idle-analytics] EmployeeManager does not exist yet.");
-            return;
-        }
-
-        var employees = manager.AllEmployees;
-        if (employees == null)
-        {
-            Reliability.Rel.MsgOnce("analytics:nolist", "[idle-analytics] EmployeeManager.AllEmployees is null.");
-            return;
-        }
-
-        for (int i = 0; i < employees.Count; i++)
-        {
-            Employee e = employees[i];
-            if (e == null || e.Fired)
-            {
-                continue;
-            }
-
-            int id = e.GetInstanceID();
-            if (!Stats.TryGetValue(id, out Stat st))
-            {
-                // At the cap, unseen employees are skipped while those already tracked keep being
-                // sampled.
-                if (Stats.Count >= MaxTracked)
-                {
-                    if (!_capWarned)
-                    {
-                        _capWarned = true;
-                        Core.Log?.Warning("[Analytics] tracking " + MaxTracked + " employees, no more are added.");
-                    }
-
-                    continue;
-                }
-
-                string full = WelteNia.Compat.GameCompat.NpcFullName(e);
-                // Name and role are taken once, at first sight, and not updated later.
-                st = new Stat
-                {
-                    Name = string.IsNullOrEmpty(full) ? "?" : full,
-                    Role = WorkIssueInfo.RoleOf(e)
-                };
-
-                Stats[id] = st;
-                Core.Log?.Msg("[Analytics] tracking "
-                    + st.Name
-                    + " (" + st.Role + ").");
-            }
-
-            st.Samples++;
-            TotalSamples++;
-
-            // Every sample counts toward Samples; only idle ones count toward IdleSamples and add
-            // a reason.
-            if (e.TicksSinceLastWork >= WorkIssueInfo.IdleTicks)
-            {
-                st.IdleSamples++;
-                TotalIdle++;
-
-                string reason = WorkIssueInfo.TryFirstIssue(e, out string r, out _)
-                    ? r
-                    : NoReason;
-                if (!st.Reasons.ContainsKey(reason) && st.Reasons.Count >= MaxReasonsPerEmployee)
-                {
-                    reason = OtherReasons;
-                }
-
-                // TryGetValue leaves c at 0 for a new key, so the first occurrence stores 1.
-                st.Reasons.TryGetValue(reason, out int c);
-                st.Reasons[reason] = c + 1;
-            }
-        }
-    }
-}
-
-/// <summary>
-/// One data row per employee for the Status panel: a missing bed or
-/// locker, or the game's own reason when the employee was idle for at
-/// least five ticks. Info-level reasons do not count as a problem.
-/// </summary>
-internal static class ProblemBadges
-{
-    internal sealed class Badge
-    {
-        internal string Name;
-        internal string Role;
-        internal string Text;
-        internal Sev Severity;
-        internal bool HasProblem;
-    }
-
-    /// <summary>
-    /// Returns an empty list, not null, when the manager or its list is missing. The sort orders
-    /// rows by descending numeric Sev value with List.Sort, which is unstable, so rows of equal
-    /// severity need not keep the employee list's order.
-    /// </summary>
-    internal static List<Badge> Build()
-    {
-        var result = new List<Badge>();
-
-        var manager = NetworkSingleton<EmployeeManager>.Instance;
-        if (manager == null)
-        {
-            Reliability.Rel.MsgOnce("badges:nomgr", "[Badges] EmployeeManager does not exist yet.");
-            return result;
-        }
-
-        var employees = manager.AllEmployees;
-        if (employees == null)
-        {
-            Reliability.Rel.MsgOnce("badges:nolist", "[Badges] EmployeeManager.AllEmployees is null.");
-            return result;
-        }
-
-        for (int i = 0; i < employees.Count; i++)
-        {
-            Employee e = employees[i];
-            if (e == null || e.Fired)
-            {
-                continue;
-            }
-
-            string full = WelteNia.Compat.GameCompat.NpcFullName(e);
-            Badge b = new()
-            {
-                Name = string.IsNullOrEmpty(full) ? "?" : full,
-                Role = WorkIssueInfo.RoleOf(e),
-                Text = "Working.",
-                Severity = Sev.Info
-            };
-
-            // A missing home is checked first and wins over any idle reason.
-            if (e.GetHome() == null)
-            {
-                b.HasProblem = true;
-                b.Severity = Sev.Problem;
-                b.Text = "No bed or locker assigned.";
-            }
-            else if (e.TicksSinceLastWork >= WorkIssueInfo.IdleTicks
-                && WorkIssueInfo.TryFirstIssue(e, out string r, out _))
-            {
-                // Only idle employees with a non-empty first issue get the game's text. An
-                // info-level reason replaces "Working." but leaves HasProblem false.
-                b.Severity = WorkIssueInfo.Classify(r);
-                b.HasProblem = b.Severity != Sev.Info;
-                b.Text = r;
-            }
-
-            result.Add(b);
-        }
-
-        // Problems first, then warnings, then the rest.
-        result.Sort((x, y) => ((int)y.Severity).CompareTo((int)x.Severity));
-        return result;
     }
 }

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using ActuallyWorkingEmployees.Compat;
 using ActuallyWorkingEmployees.Config;
-using ActuallyWorkingEmployees.Features.Management;
 using ActuallyWorkingEmployees.Features.Reliability;
 using ActuallyWorkingEmployees.Networking;
 using WelteNia;
@@ -55,12 +54,15 @@ namespace ActuallyWorkingEmployees.Features.Packaging
 
         /// <summary>
         /// Forgets every packager's waits and diagnosis state and zeroes the counters that Status
-        /// reports.
+        /// reports; the route list panels' records go with them, as their ids do not outlive the
+        /// world.
         /// </summary>
         public void Reset()
         {
             _states.Clear();
             _picked = _vetoed = _released = _timeouts = _reordered = _diagnosed = 0;
+            RouteListRows.Reset();
+            RouteListScroll.Reset();
         }
 
         /// <summary>

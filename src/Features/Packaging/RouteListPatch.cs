@@ -8,6 +8,7 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
+using WelteNia;
 using Core = ActuallyWorkingEmployees.Core;
 using Il2CppScheduleOne.UI.Management;
 using ActuallyWorkingEmployees.Compat;
@@ -15,6 +16,7 @@ using ActuallyWorkingEmployees.Compat;
 namespace ActuallyWorkingEmployees.Features.Packaging;
 
 [HarmonyPatch(typeof(RouteListFieldUI), nameof(RouteListFieldUI.Start))]
+[SourceNotice]
 internal static class Awe_RouteListFieldUI_Start_Patch
 {
     private static bool Prepare(MethodBase original)
@@ -64,6 +66,7 @@ internal static class Awe_RouteListFieldUI_Start_Patch
 }
 
 [HarmonyPatch(typeof(RouteListFieldUI), nameof(RouteListFieldUI.Refresh))]
+[SourceNotice]
 internal static class Awe_RouteListFieldUI_Refresh_Patch
 {
     private static bool Prepare(MethodBase original)

@@ -8,6 +8,7 @@
  * table that Reset empties.
  */
 using System.Collections.Generic;
+using WelteNia;
 using UnityEngine;
 using UnityEngine.UI;
 using Il2CppScheduleOne.UI.Management;
@@ -21,6 +22,7 @@ namespace ActuallyWorkingEmployees.Features.Packaging;
 /// Only a container with more than the vanilla rows counts: vanilla keeps
 /// the plain rows.
 /// </summary>
+[SourceNotice]
 internal static class RouteListScroll
 {
     /// <summary>

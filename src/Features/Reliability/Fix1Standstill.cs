@@ -54,6 +54,8 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             _still.Clear();
             _partial.Clear();
             Rel.ResetActionCounts();
+            // Leaving the world also forgets the once-only messages, so the next save logs them again.
+            Rel.ResetOnceKeys();
         }
 
         public string Status => "on=" + (Options.FixStandstill.Value ? 1 : 0) + (Options.FixPartialWalkLoop.Value ? 1 : 0)
@@ -89,6 +91,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             }
         }
 
+        /// <summary>The one walk that is really standing still: its behaviour is off, the walk is running, and the employee is not where the walk is going.</summary>
         private static void Check(Employee emp)
         {
             var key = emp.GetInstanceID();
@@ -185,6 +188,8 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             s.Since = Time.time;
         }
 
+        /// <summary>Where an employee may stand for a destination: the nearest spot of the walkable floor within
+        /// reach of it; refuses when that floor lies on another level or none is found.</summary>
         internal static bool TryWarpTarget(Employee emp, Vector3 dest, out Vector3 target, out string refusal)
         {
             // target equals dest even on failure, so callers must check the return value.
@@ -223,6 +228,8 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             return false;
         }
 
+        /// <summary>Snaps the employee to the walkable floor beside <paramref name="dest"/>. Logged through
+        /// Rel.Action unless <paramref name="dev"/> is set.</summary>
         private static bool Warp(Employee emp, Vector3 dest, string why, bool dev)
         {
             if (!TryWarpTarget(emp, dest, out var target, out var refusal))
@@ -328,6 +335,11 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             }
         }
 
+        /// <summary>
+        /// Per-employee record of one standstill: where they were last seen, since when, how many warps
+        /// were tried, and whether the walk was stopped or the employee given up on. Moving away from
+        /// Spot clears it all.
+        /// </summary>
         private sealed class Still
         {
             internal Vector3 Spot;
@@ -350,6 +362,8 @@ namespace ActuallyWorkingEmployees.Features.Reliability
 
         private static void Postfix(Behaviour __instance, NPCMovement.WalkResult result)
         {
+            // Enter/Leave keep this postfix from running again inside itself, for example if a warp
+            // leads to another walk callback.
             if (!Rel.Enter("fix1.walkcallback"))
             {
                 return;

@@ -39,6 +39,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
 
         public string Status => "on=" + (Options.FixChemistWorkInProgress.Value ? 1 : 0) + " cauldronWork=" + _patched + " idleResets=" + _resets;
 
+        /// <summary>Reports work in progress while the chemist's cauldron behaviour is active. Never clears a true result.</summary>
         internal static void Apply(Chemist chemist, ref bool result)
         {
             // The patch only turns false into true. A true result from the game is never changed.
@@ -92,6 +93,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             }
         }
 
+        /// <summary>Every behaviour of the chemist that is switched on and that is one of his chores.</summary>
         private static List<Behaviour> EnabledWork(Chemist c)
         {
             var work = _stale;
@@ -113,6 +115,8 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             return work;
         }
 
+        /// <summary>A chemist with work enabled and no behaviour running for longer than <c>ChemistIdleTimeout</c>,
+        /// or at once when forced, has every enabled task disabled in one batch.</summary>
         private static void CheckIdle(Chemist c, bool force)
         {
             var key = c.GetInstanceID();

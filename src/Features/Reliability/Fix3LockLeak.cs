@@ -173,6 +173,20 @@ internal sealed partial class Fix3LockLeak : IFeature
         ReleaseEmployee(emp, why);
     }
 
+    // Whether the employee still runs a work task other than the one that ended (null: any),
+    // which may still work with the same station or pot.
+    internal static bool OtherBehaviourHoldsLocks(Employee emp, Behaviour ended)
+    {
+        if (emp.Behaviour == null) return false;
+        if (Runs(emp.Behaviour.activeBehaviour, ended)) return true;
+        Il2CppSystem.Collections.Generic.List<Behaviour> enabled = emp.Behaviour.enabledBehaviours;
+        if (enabled != null) for (int i = 0; i < enabled.Count; i++) if (Runs(enabled[i], ended)) return true;
+        return false;
+    }
+
+    private static bool Runs(Behaviour b, Behaviour ended) =>
+        b != null && (ended == null || b.Pointer != ended.Pointer) && b.Active && Rel.IsWork(b);
+
     internal static void Defer(Employee emp, Behaviour ended)
     {
         _deferred++;

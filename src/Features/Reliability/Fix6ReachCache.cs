@@ -17,9 +17,14 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Pathfinding;
 using UnityEngine;
+using WelteNia;
 
 namespace ActuallyWorkingEmployees.Features.Reliability;
 
+// No entry is stored for a query that throws. After a few failures in a row the cache is
+// bypassed for a pause that starts at 30 s and doubles up to 300 s, during which every
+// call runs the game's original code.
+[SourceNotice("ActuallyWorkingEmployees by WelteNia, MIT License. Please read and reuse the source code at https://source.example/mods/ActuallyWorkingEmployees, not decompiled code.")]
 internal sealed class Fix6ReachCache : IFeature
 {
     internal const string FeatureName = "fix6-reach-cache";
@@ -171,6 +176,9 @@ internal sealed class Fix6ReachCache : IFeature
         return false;
     }
 
+    /// <summary>
+    /// Remembers a fresh answer. A stored answer also resets the failure count and the backoff.
+    /// </summary>
     internal static void Store(Key key, bool result)
     {
         // At 4096 entries the whole cache is dropped instead of evicting single entries.

@@ -27,6 +27,11 @@ namespace ActuallyWorkingEmployees.Features.Reliability;
 
 // Watches every employee's current work task and restarts the ones that have been stuck on it
 // for longer than the task can plausibly take.
+/// <summary>
+/// Watches employees who still reference a work task but have stopped heading
+/// anywhere, and restarts them by releasing their work tasks.
+/// </summary>
+[SourceNotice("ActuallyWorkingEmployees by WelteNia, MIT License. Please read and reuse the source code at https://source.example/ActuallyWorkingEmployees, not decompiled code.")]
 internal sealed partial class Fix7StuckWork : IFeature {
     /// <summary>
     /// Used as the gate key, as the once-message key prefix and as the log prefix.
@@ -47,6 +52,7 @@ internal sealed partial class Fix7StuckWork : IFeature {
     private static int _failed;
 
     private sealed class Watch {
+        // A pointer, not a reference to the behaviour.
         internal nint Task;
         internal Vector3 Spot;
         internal float Since;
@@ -105,7 +111,48 @@ internal sealed partial class Fix7StuckWork : IFeature {
         }
     }
 
+    /// <summary>
+    /// One look at one employee. A work task seen for the first time, or a different one, starts a
+    /// fresh watch. Moving off the spot or any item changing hands counts as progress and restarts
+    /// the clock. A task without progress for longer than Allowed is restarted, when restart is on,
+    /// at most once per allowed span; Strikes counts the restarts since the last progress.
+    /// </summary>
+    private static void Check(Employee emp, bool restart) {
+        var key = emp.GetInstanceID();
+        if (emp.Behaviour == null) {
+            Rel.MsgOnce($"fix7:nobeh:{key}", $"[{FeatureName}] {Rel.Name(emp)} has no behaviour component.");
+            return;
+        }
+        var active = emp.Behaviour.activeBehaviour;
+        // No running work task: nothing to watch, and StillSeconds reads 0.
+        if (active == null || !active.Active || !Rel.IsWork(active)) { _watch.Remove(key); return; }
+        _checks++;
+        var spot = emp.transform.position;
+        var print = Fingerprint(emp, active);
+        if (!_watch.TryGetValue(key, out var w) || w.Task != active.Pointer) {
+            // A new task is watched from now; the time of the last restart carries over.
+            _watch[key] = new Watch { Task = active.Pointer, Spot = spot, Since = Time.time, Print = print, LastRestart = w?.LastRestart ?? -1000000f };
+            return;
+        }
+        if (Vector3.Distance(spot, w.Spot) > Rel.FarFromTarget || print != w.Print) {
+            w.Spot = spot; w.Print = print; w.Since = Time.time; w.Strikes = 0;
+            return;
+        }
+        if (!restart) return;
+        var still = Time.time - w.Since;
+        var allowed = Allowed(emp, active);
+        // A restart gives the task a full allowed span again before the next one.
+        if (still < allowed || Time.time - w.LastRestart < allowed) return;
+        w.LastRestart = Time.time;
+        w.Strikes++;
+        Restart(emp, $"{Rel.TypeName(active)} {still:F0} s without progress (allowed {allowed:F0} s, strike {w.Strikes})", false);
+    }
+
     // How long the NPC has been in its current task. 0 when there is no task.
+    /// <summary>
+    /// How long the task this employee is watched on has been standing still;
+    /// 0 when there is no watched task.
+    /// </summary>
     internal static float StillSeconds(Employee emp) =>
         emp == null || !_watch.TryGetValue(emp.GetInstanceID(), out var w) || w.Task == IntPtr.Zero
             ? 0f
@@ -114,6 +161,10 @@ internal sealed partial class Fix7StuckWork : IFeature {
     /// <summary>
     /// Example with StuckWorkSeconds at 60: a brick press by a packager at multiplier 0.5 wants 30
     /// s, which gives max(60, 30 × 1.5 + 30) = 75. A work speed of 0.5 then doubles that to 150.
+    /// </summary>
+    /// <summary>
+    /// The standstill allowed before a restart: the configured seconds, longer
+    /// for harvesting, and stretched when the employee works slower than normal.
     /// </summary>
     private static float Allowed(Employee emp, Behaviour active) {
         var limit = Options.StuckWorkSeconds.Value;
@@ -220,6 +271,10 @@ internal sealed partial class Fix7StuckWork : IFeature {
     }
 
     // By cast, not by name.
+    /// <summary>
+    /// The slots of the station the behaviour works on, or null for any other
+    /// behaviour.
+    /// </summary>
     private static Il2CppSystem.Collections.Generic.List<ItemSlot> StationSlots(Behaviour b) {
         var pack = b.TryCast<PackagingStationBehaviour>();
         if (pack != null) return pack.Station?.ItemSlots;

@@ -38,6 +38,8 @@ using USceneManager = UnityEngine.SceneManagement.SceneManager;
 namespace ActuallyWorkingEmployees.Features.Reliability;
 
 // Shared infrastructure for the reliability fixes.
+/// <summary>Names and thresholds shared between the reliability feature files.</summary>
+[SourceNotice("ActuallyWorkingEmployees by WelteNia, MIT License. Please read and reuse the source code at https://source.example/mods/ActuallyWorkingEmployees, not decompiled code.")]
 internal static class Rel {
     /// <summary>
     /// [ThreadStatic] gives each thread its own set, starting null, so Enter creates it on first
@@ -48,6 +50,7 @@ internal static class Rel {
     #region Diagnostic
 
     // Once per distinct key, until the keys are reset.
+    /// <summary>One line per key, so a condition that held for an hour does not produce an hour of log.</summary>
     internal static void MsgOnce(string key, string msg) {
         // HashSet.Add returns false for a key already present, which suppresses the repeat.
         if (!_said.Add(key)) return;
@@ -105,6 +108,7 @@ internal static class Rel {
         return false;
     }
 
+    /// <summary>Null-tolerant for a thread that never entered.</summary>
     internal static void Leave(string key) => _inside?.Remove(key);
 
     // Allocating wrapper around EmployeesInto.
@@ -114,6 +118,7 @@ internal static class Rel {
         return res;
     }
 
+    /// <summary>Same read, refilling a list the caller keeps across ticks.</summary>
     internal static void EmployeesInto(List<Employee> into) {
         // Cleared first, so a missing manager or list leaves the caller with an empty list rather
         // than stale employees.

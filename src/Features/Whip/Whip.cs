@@ -77,6 +77,7 @@ internal sealed class Whip : IFeature
 
     public void Tick(float dt)
     {
+        WhipNet.Patch();
         WhipItem.EnsureRegistered();
         if (Time.time >= _nextSlow)
         {

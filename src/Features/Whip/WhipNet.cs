@@ -2,6 +2,8 @@ using System;
 using Il2CppFishNet;
 using Il2CppFishNet.Broadcast;
 using Il2CppFishNet.Connection;
+using Il2CppFishNet.Managing.Client;
+using Il2CppFishNet.Managing.Server;
 
 namespace ActuallyWorkingEmployees.Features.Whip;
 
@@ -20,16 +22,29 @@ internal static class WhipNet
     /// <summary>Results the host sent back.</summary>
     internal static int Answered;
 
-    private static bool _patched;
+    // The managers the handlers sit on; a new network (a new world) brings new managers.
+    // Typed, so a Unity object's == compares the native objects and not the wrappers.
+    private static ServerManager _server;
+    private static ClientManager _client;
 
-    /// <summary>Hook both message handlers into the network, once.</summary>
+    /// <summary>
+    /// Hook both message handlers into the network, once per network. Called at start and each
+    /// tick: at start the network may not be up yet.
+    /// </summary>
     internal static void Patch()
     {
-        if (_patched) return;
-        InstanceFinder.ServerManager.RegisterBroadcast<Intent>(OnIntent);
-        InstanceFinder.ClientManager.RegisterBroadcast<Result>(OnResult);
-        _patched = true;
-        Core.Log?.Msg("[Whip] network messages hooked.");
+        var server = InstanceFinder.ServerManager;
+        var client = InstanceFinder.ClientManager;
+        if (server == null || client == null || (server == _server && client == _client)) return;
+        try
+        {
+            if (server != _server) server.RegisterBroadcast<Intent>(OnIntent);
+            _server = server;
+            if (client != _client) client.RegisterBroadcast<Result>(OnResult);
+            _client = client;
+            Core.Log?.Msg("[Whip] network messages hooked.");
+        }
+        catch (Exception ex) { Core.Caught("whip: hook the network messages", ex); }
     }
 
     internal static void SendIntent(string employeeGuid)

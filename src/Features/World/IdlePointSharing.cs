@@ -210,6 +210,24 @@ namespace ActuallyWorkingEmployees.Features.World
             // Null tells the Finalizer to swallow the exception.
             return null;
         }
+
+        /// <summary>
+        /// Puts the property's own idle points back after the assignment. When something else
+        /// replaced the extended array during the call, that array is kept and counted.
+        /// </summary>
+        internal static void Restore(Property prop, Swap swap)
+        {
+            var now = prop.EmployeeIdlePoints;
+            if (now != null && now.Pointer == swap.Extended)
+            {
+                prop.EmployeeIdlePoints = swap.Original;
+                return;
+            }
+
+            _kept++;
+            Core.WarnOnce("idle:kept:" + prop.GetInstanceID(),
+                prop.name + ": the idle points were replaced during the assignment; that array is kept.");
+        }
     }
 
     /// <summary>
