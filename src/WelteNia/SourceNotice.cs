@@ -6,7 +6,7 @@ namespace WelteNia
     [AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = false)]
     internal sealed class SourceNoticeAttribute : Attribute
     {
-        public SourceNoticeAttribute(string notice) { Notice = notice; }
+        public SourceNoticeAttribute(string notice = null) { Notice = notice; }
         public string Notice { get; }
     }
 }
