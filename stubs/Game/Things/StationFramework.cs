@@ -1,0 +1,5 @@
+// Stand-in for the game's station recipes (Il2CppScheduleOne.StationFramework).
+namespace Il2CppScheduleOne.StationFramework
+{
+    public class StationRecipe : UnityEngine.Object { }
+}
