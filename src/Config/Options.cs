@@ -413,6 +413,14 @@ namespace ActuallyWorkingEmployees.Config
             "Reliability", nameof(FixStuckInventoryItem), "Return stuck carried items",
             "Puts an item an employee still carries back to its source slot when the task ends.",
             true, true, false);
+        public static readonly BoolOption FixStuckWork = new BoolOption(
+            "Reliability", nameof(FixStuckWork), "Restart stuck work",
+            "Restarts an employee that stays on a work task without progress for too long.",
+            true, true, false);
+        public static readonly FloatOption StuckWorkSeconds = new FloatOption(
+            "Reliability", nameof(StuckWorkSeconds), "Stuck work time before restart",
+            "Seconds a work task may go without progress before it is restarted. Longer for slow steps.",
+            60f, 15f, 600f, 5f, true, false, false);
         public static readonly BoolOption ClearReasons = new BoolOption(
             "Reliability", nameof(ClearReasons), "Say why an employee is idle",
             "Idle employees say the real reason instead of \"nothing to do\".",
@@ -490,6 +498,9 @@ namespace ActuallyWorkingEmployees.Config
             1f, 0.25f, 10f, 0.05f, true, true, false);
         public static readonly FloatOption LabOvenSpeed = new FloatOption(
             "Stations", nameof(LabOvenSpeed), "Lab oven speed", "Speed multiplier for lab ovens. Vanilla: 1.",
+            1f, 0.25f, 10f, 0.05f, true, true, false);
+        public static readonly FloatOption ChemistryStationSpeed = new FloatOption(
+            "Stations", nameof(ChemistryStationSpeed), "Chemistry station speed", "Speed multiplier for chemistry stations. Vanilla: 1.",
             1f, 0.25f, 10f, 0.05f, true, true, false);
         public static readonly FloatOption MixingStationSpeed = new FloatOption(
             "Stations", nameof(MixingStationSpeed), "Mixing station speed", "Speed multiplier for mixing stations. Vanilla: 1.",

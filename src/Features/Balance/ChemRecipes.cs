@@ -173,6 +173,20 @@ internal static partial class ChemRecipes
         }
     }
 
+    // The recipe list of the chemistry station interface, which Apply and Restore work on, and the
+    // interface itself for the entry refresh; null (with a throttled warning) while either is missing.
+    private static Il2CppSystem.Collections.Generic.List<StationRecipe> Recipes(out ChemistryStationInterface ui)
+    {
+        ui = Singleton<ChemistryStationInterface>.Instance;
+        var recipes = ui != null ? ui.Recipes : null;
+        if (recipes == null)
+        {
+            Throttle.Warn("bal-stations: chem recipes", "no ChemistryStationInterface recipe list yet; chemistry cook times are left unchanged.", 30);
+        }
+
+        return recipes;
+    }
+
     // A status line for the preview: the first recipe and how many there are.
     internal static string Describe()
     {

@@ -376,4 +376,17 @@ internal static class Awe_GrowAction_Duration_Patch
 
         Reliability.Rel.MsgOnce("duration:other:" + runtime, "[bal-botanist] " + runtime + " has no action time option, its value is left unchanged.");
     }
+
+    /// <summary>Seconds the behaviour's action takes with its option applied, as Scale sets it; the game's time without one.</summary>
+    internal static float WantedSeconds(GrowContainerBehaviour b)
+    {
+        var want = b.GetActionDuration();
+        foreach (var t in _targets)
+        {
+            if (t.Type.Name != Reliability.Rel.TypeName(b)) continue;
+            if (t.PerUnit) DurationPatches.PerUnit(ref want, t.Option()); else DurationPatches.Fixed(ref want, t.Option());
+            break;
+        }
+        return want;
+    }
 }

@@ -1,47 +1,132 @@
-// Stand-in for the game's employees (Il2CppScheduleOne.Employees).
+// Stand-in for the game's employees (Il2CppScheduleOne.Employees): the four roles, their property, pay, work state
+// and idle reasons, and the manager that lists them.
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.NPCs.Behaviour;
+using Il2CppScheduleOne.Tools;
+using Il2CppSystem.Collections.Generic;
 
 namespace Il2CppScheduleOne.Employees
 {
     public class Employee : NPC
     {
+        /// <summary>One reason the employee gives for not working, with its fix and priority.</summary>
+        public class NoWorkReason : Il2CppSystem.Object
+        {
+            public string Reason;
+            public string Fix;
+            public int Priority;
+
+            public NoWorkReason(string reason, string fix, int priority)
+            {
+                Reason = reason;
+                Fix = fix;
+                Priority = priority;
+            }
+        }
+
         public Il2CppScheduleOne.Property.Property AssignedProperty;
+        public int EmployeeIndex;
+        public float DailyWage;
+        public float SigningFee;
+        public bool Fired;
+        public int TicksSinceLastWork;
+        public Transform cachedNPCSpawnPoint;
+        public IdleBehaviour WaitOutside;
+        public MoveItemBehaviour MoveItemBehaviour;
+        public FloatStack WorkSpeedController = new FloatStack(1f);
+        public List<NoWorkReason> WorkIssues = new List<NoWorkReason>();
+        public EmployeeHome home;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AssignProperty(Il2CppScheduleOne.Property.Property prop) { AssignedProperty = prop; }
+        public EmployeeHome GetHome() => home;
 
+        /// <summary>Joins the property's employee list and takes the idle point at its index there.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Fire() { AssignedProperty = null; }
+        public void AssignProperty(Il2CppScheduleOne.Property.Property prop)
+        {
+            AssignedProperty = prop;
+            if (!prop.Employees.Contains(this)) prop.Employees.Add(this);
+            EmployeeIndex = prop.Employees.IndexOf(this);
+            if (WaitOutside != null) WaitOutside.IdlePoint = prop.EmployeeIdlePoints[EmployeeIndex];
+            cachedNPCSpawnPoint = prop.NPCSpawnPoint;
+        }
 
+        /// <summary>Leaves the property and stops working.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void UpdateBehaviour() { }
+        public void Fire()
+        {
+            Fired = true;
+            if (AssignedProperty != null) AssignedProperty.Employees.Remove(this);
+            AssignedProperty = null;
+        }
 
+        /// <summary>One work update: counts the ticks since the employee last had a task running.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SubmitNoWorkReason(string reason, string fix, int priority = 0) { }
+        public virtual void UpdateBehaviour()
+        {
+            if (Behaviour != null && Behaviour.activeBehaviour != null) TicksSinceLastWork = 0;
+            else TicksSinceLastWork++;
+        }
+
+        /// <summary>Adds a reason for not working.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SubmitNoWorkReason(string reason, string fix, int priority = 0)
+        {
+            WorkIssues.Add(new NoWorkReason(reason, fix, priority));
+        }
     }
+
+    /// <summary>The bed or locker an employee goes home to.</summary>
+    public class EmployeeHome : MonoBehaviour { }
+
     public class Botanist : Employee
     {
+        public BotanistConfiguration configuration;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
     }
+
     public class Chemist : Employee
     {
+        public ChemistConfiguration configuration;
+        public StartCauldronBehaviour StartCauldronBehaviour;
+
+        /// <summary>True while one of the chemist's station tasks is running.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IsAnyWorkInProgress() => false;
+        public bool IsAnyWorkInProgress() => Behaviour != null && Behaviour.activeBehaviour != null && Behaviour.activeBehaviour.Active;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
     }
-    public class Packager : Employee
+
+    public partial class Packager : Employee
     {
+        public PackagerConfiguration configuration;
+        public float PackagingSpeedMultiplier = 1f;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
     }
+
     public class Cleaner : Employee
     {
+        public CleanerConfiguration configuration;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
     }
-    public class EmployeeManager : DevUtilities.NetworkSingleton<EmployeeManager> { }
+
+    /// <summary>Lists every employee and holds the prefab each role is hired from.</summary>
+    public class EmployeeManager : DevUtilities.NetworkSingleton<EmployeeManager>
+    {
+        public List<Employee> AllEmployees = new List<Employee>();
+        public Botanist BotanistPrefab;
+        public Chemist ChemistPrefab;
+        public Packager PackagerPrefab;
+        public Cleaner CleanerPrefab;
+    }
 }

@@ -1,9 +1,144 @@
 // Stand-in for the game's management side (Il2CppScheduleOne.Management): configurations, fields, routes.
+using UnityEngine;
+using Il2CppSystem.Collections.Generic;
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.StationFramework;
+
 namespace Il2CppScheduleOne.Management
 {
-    public interface ITransitEntity { }
-    public class TransitRoute { }
-    public class AdvancedTransitRoute : TransitRoute { }
-    public class ObjectListField { }
-    public enum EConfigurableType { }
+    /// <summary>Anything items move in and out of; Il2CppInterop makes the game's interface a class.</summary>
+    public class ITransitEntity : Il2CppSystem.Object
+    {
+        public string Name { get; set; } = "";
+        public bool IsDestroyed { get; set; }
+        public bool IsAcceptingItems { get; set; } = true;
+        public List<ItemSlot> InputSlots { get; set; } = new List<ItemSlot>();
+        public List<ItemSlot> OutputSlots { get; set; } = new List<ItemSlot>();
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Transform> AccessPoints { get; set; } = new Transform[0];
+
+        static int Room(List<ItemSlot> slots, ItemInstance item)
+        {
+            int room = 0;
+            foreach (var s in slots)
+                if (s.ActiveLock == null && (s.ItemInstance == null || s.ItemInstance.CanStackWith(item, false)))
+                    room += item.StackLimit - s.Quantity;
+            return room;
+        }
+
+        public int GetOutputCapacityForItem(ItemInstance item, NPC asker) => Room(OutputSlots, item);
+
+        public int GetInputCapacityForItem(ItemInstance item, NPC asker, bool checkPlayerFilters) => Room(InputSlots, item);
+
+        public void InsertItemIntoOutput(ItemInstance item, NPC inserter)
+        {
+            int left = item.Quantity;
+            foreach (var s in OutputSlots)
+            {
+                if (left <= 0) break;
+                if (s.ItemInstance != null && !s.ItemInstance.CanStackWith(item, false)) continue;
+                if (s.ItemInstance == null) s.ItemInstance = item.GetCopy(0);
+                int n = System.Math.Min(left, item.StackLimit - s.Quantity);
+                s.ChangeQuantity(n, false);
+                left -= n;
+            }
+        }
+
+        public void RemoveSlotLocks(NetworkObject owner)
+        {
+            foreach (var s in InputSlots)
+                if (s.ActiveLock != null && s.ActiveLock.LockOwner == owner) s.RemoveLock(false);
+        }
+    }
+
+    public class TransitRoute : Il2CppSystem.Object
+    {
+        public ITransitEntity Source;
+        public ITransitEntity Destination;
+
+        public TransitRoute(ITransitEntity source, ITransitEntity destination)
+        {
+            Source = source;
+            Destination = destination;
+        }
+
+        public bool AreEntitiesNonNull() => Source != null && Destination != null;
+    }
+
+    public class AdvancedTransitRoute : TransitRoute
+    {
+        public AdvancedTransitRoute(ITransitEntity source, ITransitEntity destination) : base(source, destination) { }
+
+        /// <summary>The first item waiting in the source's output that the destination has room for.</summary>
+        public ItemInstance GetItemReadyToMove()
+        {
+            if (!AreEntitiesNonNull()) return null;
+            foreach (var s in Source.OutputSlots)
+                if (s.ItemInstance != null && s.Quantity > 0 && Destination.GetInputCapacityForItem(s.ItemInstance, null, true) > 0)
+                    return s.ItemInstance.GetCopy(s.Quantity);
+            return null;
+        }
+    }
+
+    public class ObjectField : Il2CppSystem.Object
+    {
+        public Il2CppScheduleOne.EntityFramework.BuildableItem SelectedObject;
+    }
+
+    public class ObjectListField : Il2CppSystem.Object
+    {
+        public int MaxItems;
+    }
+
+    public class RouteListField : Il2CppSystem.Object
+    {
+        public int MaxRoutes;
+        public List<AdvancedTransitRoute> Routes = new List<AdvancedTransitRoute>();
+    }
+
+    public class StationRecipeField : Il2CppSystem.Object
+    {
+        public StationRecipe SelectedRecipe;
+    }
+
+    public enum EConfigurableType
+    {
+        Packager,
+        Botanist,
+        Chemist,
+        Cleaner,
+        Pot,
+        PackagingStation,
+        LabOven,
+        ChemistryStation,
+        Cauldron,
+        BrickPress,
+        MixingStation,
+        DryingRack,
+        MushroomSpawnStation,
+        MushroomBed,
+    }
+
+    public class EntityConfiguration : Il2CppSystem.Object { }
+
+    public class PotConfiguration : EntityConfiguration
+    {
+        public ObjectField Destination = new ObjectField();
+    }
+
+    public class ChemistryStationConfiguration : EntityConfiguration
+    {
+        public StationRecipeField Recipe = new StationRecipeField();
+    }
+
+    public class NumberField : Il2CppSystem.Object
+    {
+        public float Value;
+    }
+
+    public class MixingStationConfiguration : EntityConfiguration
+    {
+        public NumberField StartThrehold = new NumberField();
+    }
 }

@@ -1,26 +1,111 @@
-// Stand-in for the game's NPC behaviours (Il2CppScheduleOne.NPCs.Behaviour).
+// Stand-in for the game's NPC behaviours (Il2CppScheduleOne.NPCs.Behaviour): enabling, activating and ending tasks,
+// walk results, and the tasks at pots, stations, racks and routes with the station each one works at.
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using Il2CppFishNet.Connection;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.Growing;
+using Il2CppScheduleOne.ObjectScripts;
 
 namespace Il2CppScheduleOne.NPCs.Behaviour
 {
+    /// <summary>The NPC's behaviours: the one running now and the ones enabled to run.</summary>
+    public class NPCBehaviour : MonoBehaviour
+    {
+        public Behaviour activeBehaviour;
+        public Il2CppSystem.Collections.Generic.List<Behaviour> enabledBehaviours = new Il2CppSystem.Collections.Generic.List<Behaviour>();
+    }
+
+    /// <summary>One task of an NPC: enabled tasks may run, the active one runs now.</summary>
     public class Behaviour : MonoBehaviour
     {
+        NPC _npc;
+        public bool Enabled;
         public bool Active;
+        public int consecutivePathingFailures;
+
+        public NPC Npc { get => _npc != null ? _npc : _npc = GetComponentInParent<NPC>(); set => _npc = value; }
+
+        public virtual void Enable()
+        {
+            Enabled = true;
+            var list = Npc?.Behaviour?.enabledBehaviours;
+            if (list != null && !list.Contains(this)) list.Add(this);
+        }
+
+        public void Enable_Networked() => Enable();
+
+        public virtual void Activate()
+        {
+            Active = true;
+            if (Npc?.Behaviour != null) Npc.Behaviour.activeBehaviour = this;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void Disable() { if (Active) Deactivate(); }
+        public virtual void Disable()
+        {
+            if (Active) Deactivate();
+            Enabled = false;
+            Npc?.Behaviour?.enabledBehaviours.Remove(this);
+        }
+
+        public void Disable_Networked(NetworkConnection conn) => Disable();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void Deactivate() { Active = false; }
+        public virtual void Deactivate()
+        {
+            Active = false;
+            if (Npc?.Behaviour != null && Npc.Behaviour.activeBehaviour == this) Npc.Behaviour.activeBehaviour = null;
+        }
+
+        /// <summary>A walk ended: success clears the pathing failures, a failed or partial walk adds one.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void WalkCallback(NPCMovement.WalkResult result) { }
+        public virtual void WalkCallback(NPCMovement.WalkResult result)
+        {
+            if (result == NPCMovement.WalkResult.Success) consecutivePathingFailures = 0;
+            else if (result == NPCMovement.WalkResult.Failed || result == NPCMovement.WalkResult.Partial) consecutivePathingFailures++;
+        }
     }
-    public class MoveItemBehaviour : Behaviour
+
+    /// <summary>Waits at the idle point.</summary>
+    public class IdleBehaviour : Behaviour
     {
+        public Transform IdlePoint;
+    }
+
+    /// <summary>Carries an item along a route: from the source's output to the destination's input.</summary>
+    public partial class MoveItemBehaviour : Behaviour
+    {
+        public TransitRoute assignedRoute;
+        public ItemInstance itemToRetrieveTemplate;
+        public int maxMoveAmount = -1;
+        public bool skipPickup;
+        public int grabbedAmount;
+
+        public void Initialize(TransitRoute route, ItemInstance _itemToRetrieveTemplate, int _maxMoveAmount = -1, bool _skipPickup = false)
+        {
+            assignedRoute = route;
+            itemToRetrieveTemplate = _itemToRetrieveTemplate;
+            maxMoveAmount = _maxMoveAmount;
+            skipPickup = _skipPickup;
+            grabbedAmount = 0;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Disable() => base.Disable();
+
+        /// <summary>Ends the move: the route and what was carried are forgotten.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void Deactivate() => base.Deactivate();
+        public override void Deactivate()
+        {
+            base.Deactivate();
+            assignedRoute = null;
+            itemToRetrieveTemplate = null;
+            grabbedAmount = 0;
+        }
     }
+
     public class GrowContainerBehaviour : Behaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -72,13 +157,21 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
     }
     public class WaterPotBehaviour : GrowContainerBehaviour
     {
+        /// <summary>Whether the container is one to water at this threshold: there must be a container and a threshold.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool AreTaskConditionsMetForContainer(GrowContainer container, float wateringThreshold) => container != null && wateringThreshold > 0f;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override float GetActionDuration() => 4f;
     }
-    public class HarvestPotBehaviour : GrowContainerBehaviour
+    public partial class HarvestPotBehaviour : GrowContainerBehaviour
     {
+        public Pot _pot;
+        public Il2CppScheduleOne.Employees.Botanist _botanist;
+
+        /// <summary>The harvest is done: the task ends.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnActionSuccess() { }
+        public void OnActionSuccess() { Deactivate(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override float GetActionDuration() => 1f;
     }
@@ -164,4 +257,15 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             }
         }
     }
+
+    public class PackagingStationBehaviour : Behaviour { public PackagingStation Station; }
+    public class BrickPressBehaviour : Behaviour { public BrickPress Press; }
+    public class StartCauldronBehaviour : Behaviour { public Cauldron Station; }
+    public class StartChemistryStationBehaviour : Behaviour { public ChemistryStation targetStation; }
+    public class StartLabOvenBehaviour : Behaviour { public LabOven targetOven; }
+    public class FinishLabOvenBehaviour : Behaviour { public LabOven targetOven; }
+    public class StartMixingStationBehaviour : Behaviour { public MixingStation targetStation; }
+    public class StartDryingRackBehaviour : Behaviour { public DryingRack Rack; }
+    public class StopDryingRackBehaviour : Behaviour { public DryingRack Rack; }
+    public class UseSpawnStationBehaviour : Behaviour { }
 }

@@ -1,12 +1,67 @@
 // Stand-in for the game's items (Il2CppScheduleOne.ItemFramework): definitions, instances, slots and their locks.
+using UnityEngine;
+using Il2CppFishNet.Object;
+
 namespace Il2CppScheduleOne.ItemFramework
 {
     public class ItemDefinition : UnityEngine.Object
     {
-        public enum EEquipMode { }
+        public enum EEquipMode { Right, Left, Both }
+
+        public string ID = "";
+        public string Name = "";
+        public Sprite Icon;
+        public int StackLimit = 10;
+        public EEquipMode EquipMode;
     }
-    public class StorableItemDefinition : ItemDefinition { }
-    public class ItemInstance : Il2CppSystem.Object { }
-    public class ItemSlot : Il2CppSystem.Object { }
-    public class ItemSlotLock : Il2CppSystem.Object { }
+
+    public class StorableItemDefinition : ItemDefinition
+    {
+        public float BasePurchasePrice;
+    }
+
+    public class ItemInstance : Il2CppSystem.Object
+    {
+        public ItemDefinition Definition;
+        public int Quantity;
+
+        public string Name => Definition != null ? Definition.Name : "";
+        public int StackLimit => Definition != null ? Definition.StackLimit : 0;
+
+        public ItemInstance GetCopy(int overrideQuantity = -1)
+        {
+            var copy = (ItemInstance)MemberwiseClone();
+            if (overrideQuantity != -1) copy.Quantity = overrideQuantity;
+            return copy;
+        }
+
+        public bool CanStackWith(ItemInstance other, bool checkQuantities = true)
+        {
+            if (other == null || other.Definition != Definition) return false;
+            return !checkQuantities || Quantity + other.Quantity <= StackLimit;
+        }
+    }
+
+    public class ItemSlotLock : Il2CppSystem.Object
+    {
+        public NetworkObject LockOwner;
+    }
+
+    public class ItemSlot : Il2CppSystem.Object
+    {
+        public ItemInstance ItemInstance;
+        public ItemSlotLock ActiveLock;
+
+        public int Quantity => ItemInstance != null ? ItemInstance.Quantity : 0;
+
+        /// <summary>Adds change to the held amount; a slot brought to zero holds nothing.</summary>
+        public void ChangeQuantity(int change, bool _internal = false)
+        {
+            if (ItemInstance == null) return;
+            ItemInstance.Quantity += change;
+            if (ItemInstance.Quantity <= 0) ItemInstance = null;
+        }
+
+        public void RemoveLock(bool _internal = false) => ActiveLock = null;
+    }
 }
