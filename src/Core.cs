@@ -29,6 +29,7 @@ namespace ActuallyWorkingEmployees
         {
             Log = LoggerInstance;
             Options.Initialize();
+            Host.Loc.Register();
             FeatureHost.Discover();
         }
 

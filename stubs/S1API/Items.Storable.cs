@@ -48,6 +48,8 @@ namespace S1API.Items.Storable
                 Icon = Icon,
                 StackLimit = StackLimit,
                 BasePurchasePrice = BasePurchasePrice,
+                Equippable = Equippable,
+                StoredItem = StoredItem != null ? StoredItem.GetComponent<Il2CppScheduleOne.Storage.StoredItem>() : null,
             };
             ItemManager.Register(definition);
             return definition;

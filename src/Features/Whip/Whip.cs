@@ -11,7 +11,7 @@ using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.Tools.FloatStack;
+using static Il2CppScheduleOne.Tools.FloatStack;
 using Il2CppScheduleOne.UI;
 using S1API.Lifecycle;
 using UnityEngine;

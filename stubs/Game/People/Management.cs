@@ -142,3 +142,12 @@ namespace Il2CppScheduleOne.Management
         public NumberField StartThrehold = new NumberField();
     }
 }
+
+namespace Il2CppScheduleOne.Management
+{
+    /// <summary>Anything with a management configuration; Il2CppInterop makes the game's interface a class.</summary>
+    public class IConfigurable : Il2CppSystem.Object
+    {
+        public EConfigurableType ConfigurableType { get; set; }
+    }
+}

@@ -6,11 +6,15 @@ using Il2CppScheduleOne.ItemFramework;
 
 namespace Il2CppScheduleOne.Growing
 {
-    public class GrowContainer : BuildableItem { }
+    public class GrowContainer : BuildableItem
+    {
+        public float WaterLevel;
+    }
 
     public class Plant : MonoBehaviour
     {
         public ItemDefinition Product;
+        public Il2CppSystem.Collections.Generic.List<int> ActiveHarvestables = new Il2CppSystem.Collections.Generic.List<int>();
 
         /// <summary>The product the plant yields, quantity as given.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -13,11 +13,13 @@ namespace Il2CppScheduleOne.ItemFramework
         public Sprite Icon;
         public int StackLimit = 10;
         public EEquipMode EquipMode;
+        public Il2CppScheduleOne.Core.Items.Framework.Equippable Equippable;
     }
 
     public class StorableItemDefinition : ItemDefinition
     {
         public float BasePurchasePrice;
+        public Il2CppScheduleOne.Storage.StoredItem StoredItem;
     }
 
     public class ItemInstance : Il2CppSystem.Object

@@ -2,6 +2,7 @@
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.StationFramework;
@@ -23,6 +24,16 @@ namespace Il2CppScheduleOne.ObjectScripts
     public class Pot : GrowContainer
     {
         public float GrowSpeedMultiplier = 1f;
+        public Plant Plant;
+        public EntityConfiguration Configuration;
+
+        /// <summary>Turns one bud of the plant on or off.</summary>
+        public void SetHarvestableActive_Server(int index, bool active)
+        {
+            if (Plant == null) return;
+            if (active && !Plant.ActiveHarvestables.Contains(index)) Plant.ActiveHarvestables.Add(index);
+            if (!active) Plant.ActiveHarvestables.Remove(index);
+        }
     }
 
     public class MushroomBed : GrowContainer
@@ -30,7 +41,16 @@ namespace Il2CppScheduleOne.ObjectScripts
         public ShroomColony CurrentColony;
     }
 
-    public class LabOven : BuildableItem { }
+    public class LabOven : BuildableItem
+    {
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public OvenCookOperation CurrentOperation;
+        public int MinutesCooked;
+
+        public bool IsReadyToStart() => CurrentOperation == null && ItemSlots.Count > 0 && ItemSlots[0].Quantity > 0;
+        public bool IsReadyForHarvest() => CurrentOperation != null && MinutesCooked >= CurrentOperation.GetCookDuration();
+        public bool CanOutputSpaceFitCurrentOperation() => ItemSlots.Count < 2 || ItemSlots[ItemSlots.Count - 1].Quantity == 0;
+    }
 
     /// <summary>What an oven cooks and for how long, in minutes.</summary>
     public class CookableModule : Il2CppSystem.Object
@@ -51,12 +71,31 @@ namespace Il2CppScheduleOne.ObjectScripts
         }
     }
 
-    public class ChemistryStation : BuildableItem { }
+    public class ChemistryStation : BuildableItem
+    {
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public OvenCookOperation CurrentCookOperation;
+        public EntityConfiguration Configuration;
+
+        /// <summary>True when the input slots hold something for the recipe.</summary>
+        public bool HasIngredientsForRecipe(StationRecipe recipe)
+        {
+            if (recipe == null) return false;
+            foreach (var slot in ItemSlots) if (slot.Quantity > 0) return true;
+            return false;
+        }
+    }
 
     public class MixingStation : BuildableItem
     {
         public int MaxMixQuantity = 10;
         public int MixTimePerItem = 1;
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public EntityConfiguration Configuration;
+        public bool IsMixing;
+
+        public int GetMixQuantity() => ItemSlots.Count > 0 ? System.Math.Min(ItemSlots[0].Quantity, MaxMixQuantity) : 0;
+        public bool CanStartMix() => !IsMixing && GetMixQuantity() > 0;
     }
 
     public class Cauldron : BuildableItem
@@ -64,10 +103,21 @@ namespace Il2CppScheduleOne.ObjectScripts
         public enum EState { AwaitingIngredients, InProgress, Completed }
 
         public int CookTime = 360;
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public EState State;
+
+        public EState GetState() => State;
     }
 
-    public class PackagingStation : BuildableItem { }
-    public class BrickPress : BuildableItem { }
+    public class PackagingStation : BuildableItem
+    {
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+    }
+
+    public class BrickPress : BuildableItem
+    {
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+    }
 
     /// <summary>One batch drying on a rack; Time is the minutes it has dried.</summary>
     public class DryingOperation : Il2CppSystem.Object
@@ -78,6 +128,7 @@ namespace Il2CppScheduleOne.ObjectScripts
     public partial class DryingRack : BuildableItem
     {
         public List<DryingOperation> DryingOperations = new List<DryingOperation>();
+        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
         public const float DryTime = 720f;
         public float DryMultiplier = 1f;
 
@@ -91,6 +142,38 @@ namespace Il2CppScheduleOne.ObjectScripts
             float m = GetDryMultiplier();
             for (int i = 0; i < DryingOperations.Count; i++)
                 if (DryingOperations[i] != null) DryingOperations[i].Time += minutes * m;
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.ObjectScripts
+{
+    public class MushroomSpawnStation : BuildableItem { }
+
+    /// <summary>A placed trash can and the container that fills.</summary>
+    public class TrashContainerItem : BuildableItem
+    {
+        public TrashContainer Container = new TrashContainer();
+    }
+
+    public class TrashContainer : Il2CppSystem.Object
+    {
+        public int TrashLevel, TrashCapacity = 10;
+        public float NormalizedTrashLevel => TrashCapacity <= 0 ? 0f : (float)TrashLevel / TrashCapacity;
+    }
+}
+
+namespace Il2CppScheduleOne.ObjectScripts
+{
+    /// <summary>A sprinkler that waters the pots it covers.</summary>
+    public class Sprinkler : BuildableItem
+    {
+        public List<GrowContainer> Pots = new List<GrowContainer>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyWater()
+        {
+            foreach (var pot in Pots) if (pot != null) pot.WaterLevel = 1f;
         }
     }
 }

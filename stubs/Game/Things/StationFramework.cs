@@ -4,5 +4,6 @@ namespace Il2CppScheduleOne.StationFramework
     public class StationRecipe : UnityEngine.Object
     {
         public int CookTime_Mins;
+        public string RecipeTitle = "";
     }
 }

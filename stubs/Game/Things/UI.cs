@@ -92,6 +92,8 @@ namespace Il2CppScheduleOne.UI.Stations
     public class StationRecipeEntry : MonoBehaviour
     {
         public StationRecipe Recipe;
+
+        public void AssignRecipe(StationRecipe recipe) => Recipe = recipe;
     }
 }
 
