@@ -1,0 +1,63 @@
+using ActuallyWorkingEmployees.Config;
+using Il2CppFishNet;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.Growing;
+using Il2CppScheduleOne.NPCs.Behaviour;
+using Il2CppScheduleOne.ObjectScripts;
+using UnityEngine;
+using Xunit;
+
+namespace ActuallyWorkingEmployees.Tests
+{
+    public class BalanceTests
+    {
+        [Fact]
+        public void Lab_oven_speed_shortens_the_cook_on_the_host_only()
+        {
+            Host.Start();
+            var op = new OvenCookOperation { Cookable = new CookableModule { CookTime = 60 } };
+            try
+            {
+                Assert.True(Options.EnableStationSpeed.TrySet("on", out _));
+                Assert.True(Options.LabOvenSpeed.TrySet("2", out _));
+                InstanceFinder.IsServer = false;
+                Assert.Equal(60, op.GetCookDuration());
+                InstanceFinder.IsServer = true;
+                Assert.Equal(30, op.GetCookDuration());
+                Assert.True(Options.UseVanillaBalance.TrySet("on", out _));
+                Assert.Equal(60, op.GetCookDuration());
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.UseVanillaBalance.ResetToDefault();
+                Options.LabOvenSpeed.ResetToDefault();
+                Options.EnableStationSpeed.ResetToDefault();
+            }
+        }
+
+        [Fact]
+        public void Botanist_leaves_a_pot_a_sprinkler_sprayed_within_three_hours()
+        {
+            Host.Start();
+            var pot = new GameObject("pot").AddComponent<Pot>();
+            var sprinkler = new GameObject("sprinkler").AddComponent<Sprinkler>();
+            sprinkler.Pots.Add(pot);
+            var water = new GameObject("botanist").AddComponent<WaterPotBehaviour>();
+            TimeManager.Instance = new GameObject("time").AddComponent<TimeManager>();
+            try
+            {
+                Assert.True(Options.BotanistUseSprinklers.TrySet("on", out _));
+                sprinkler.ApplyWater();
+                Assert.False(water.AreTaskConditionsMetForContainer(pot, 0.5f));
+                TimeManager.Instance.ElapsedDays = 1;
+                Assert.True(water.AreTaskConditionsMetForContainer(pot, 0.5f));
+            }
+            finally
+            {
+                Options.BotanistUseSprinklers.ResetToDefault();
+                TimeManager.Instance = null;
+            }
+        }
+    }
+}
