@@ -1,0 +1,48 @@
+using System.Linq;
+using ActuallyWorkingEmployees.Config;
+using ActuallyWorkingEmployees.Features.Diagnostics;
+using Il2CppFishNet;
+using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.ObjectScripts;
+using UnityEngine;
+using Xunit;
+using Property = Il2CppScheduleOne.Property.Property;
+
+namespace ActuallyWorkingEmployees.Tests
+{
+    public class DiagnosticsTests
+    {
+        [Fact]
+        public void Doctor_finds_a_botanist_without_pots_and_not_once_one_is_assigned()
+        {
+            Host.Start();
+            Example.GameHost.EnterWorld();
+            var prop = new GameObject("Shed").AddComponent<Property>();
+            prop.EmployeeIdlePoints = new[] { new GameObject("idle").transform };
+            Property.OwnedProperties.Add(prop);
+            var botanist = new GameObject("Bea").AddComponent<Botanist>();
+            botanist.configuration = new BotanistConfiguration();
+            botanist.AssignProperty(prop);
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(Options.EnableSetupDoctor.TrySet("on", out _));
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.Contains(SetupDoctor.Findings, f => f.Severity == Sev.Problem && f.Message == "No pots, racks or beds assigned.");
+                var pot = new GameObject("pot").AddComponent<Pot>();
+                prop.BuildableItems.Add(pot);
+                botanist.configuration.AssignedPots.Add(pot);
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.DoesNotContain(SetupDoctor.Findings, f => f.Severity == Sev.Problem && f.Message == "No pots, racks or beds assigned.");
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.EnableSetupDoctor.ResetToDefault();
+                Property.OwnedProperties.Remove(prop);
+                Example.GameHost.LeaveWorld();
+            }
+        }
+    }
+}
