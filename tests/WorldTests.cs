@@ -1,6 +1,7 @@
 using ActuallyWorkingEmployees.Config;
 using Il2CppFishNet;
 using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using UnityEngine;
 using Xunit;
@@ -38,6 +39,35 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 InstanceFinder.IsServer = false;
                 Options.ShareIdlePoints.ResetToDefault();
+            }
+        }
+    
+        [Fact]
+        public void Employees_pass_through_each_other_and_turning_it_off_restores_them()
+        {
+            Host.Start();
+            EmployeeManager.Instance ??= new GameObject("EmployeeManager").AddComponent<EmployeeManager>();
+            var emp = new GameObject("Cleo").AddComponent<Cleaner>();
+            emp.Movement = emp.gameObject.AddComponent<NPCMovement>();
+            var cap = emp.Movement._capsuleCollider = emp.gameObject.AddComponent<CapsuleCollider>();
+            EmployeeManager.Instance.AllEmployees.Add(emp);
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(Options.DisableEmployeeCollision.TrySet("on", out _));
+                Example.GameHost.EnterWorld();
+                Example.GameHost.Frames(50, 1f);
+                Assert.True(cap.isTrigger);
+                Assert.True(Options.DisableEmployeeCollision.TrySet("off", out _));
+                Example.GameHost.Frames(50, 1f);
+                Assert.False(cap.isTrigger);
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.DisableEmployeeCollision.ResetToDefault();
+                Example.GameHost.LeaveWorld();
+                EmployeeManager.Instance.AllEmployees.Remove(emp);
             }
         }
     }
