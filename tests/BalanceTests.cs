@@ -1,6 +1,8 @@
 using ActuallyWorkingEmployees.Config;
 using Il2CppFishNet;
+using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.ObjectScripts;
@@ -57,6 +59,35 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 Options.BotanistUseSprinklers.ResetToDefault();
                 TimeManager.Instance = null;
+            }
+        }
+    
+        [Fact]
+        public void Packager_route_limit_follows_the_option_and_the_vanilla_switch()
+        {
+            Host.Start();
+            EmployeeManager.Instance ??= new GameObject("EmployeeManager").AddComponent<EmployeeManager>();
+            var packager = new GameObject("Pia").AddComponent<Packager>();
+            packager.configuration = new PackagerConfiguration { Routes = new RouteListField { MaxRoutes = 5 } };
+            EmployeeManager.Instance.AllEmployees.Add(packager);
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(Options.PackagerMaxRoutes.TrySet("8", out _));
+                Example.GameHost.EnterWorld();
+                Example.GameHost.Frames(50, 1f);
+                Assert.Equal(8, packager.configuration.Routes.MaxRoutes);
+                Assert.True(Options.UseVanillaBalance.TrySet("on", out _));
+                Example.GameHost.Frames(50, 1f);
+                Assert.Equal(5, packager.configuration.Routes.MaxRoutes);
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.UseVanillaBalance.ResetToDefault();
+                Options.PackagerMaxRoutes.ResetToDefault();
+                Example.GameHost.LeaveWorld();
+                EmployeeManager.Instance.AllEmployees.Remove(packager);
             }
         }
     }
