@@ -39,6 +39,29 @@ namespace ActuallyWorkingEmployees.Tests
         }
 
         [Fact]
+        public void Drying_rack_speed_adds_drying_time_per_minute()
+        {
+            Host.Start();
+            var rack = new GameObject("rack").AddComponent<DryingRack>();
+            var op = new DryingOperation();
+            rack.DryingOperations.Add(op);
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(Options.EnableStationSpeed.TrySet("on", out _));
+                Assert.True(Options.DryingRackSpeed.TrySet("3", out _));
+                rack.OnTimePass(10);
+                Assert.Equal(30f, op.Time);
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.DryingRackSpeed.ResetToDefault();
+                Options.EnableStationSpeed.ResetToDefault();
+            }
+        }
+
+        [Fact]
         public void Botanist_leaves_a_pot_a_sprinkler_sprayed_within_three_hours()
         {
             Host.Start();
