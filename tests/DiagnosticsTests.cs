@@ -44,5 +44,36 @@ namespace ActuallyWorkingEmployees.Tests
                 Example.GameHost.LeaveWorld();
             }
         }
+    
+        [Fact]
+        public void Doctor_reports_the_work_issue_of_an_idle_employee_only()
+        {
+            Host.Start();
+            Example.GameHost.EnterWorld();
+            var prop = new GameObject("Loft").AddComponent<Property>();
+            prop.EmployeeIdlePoints = new[] { new GameObject("idle").transform };
+            Property.OwnedProperties.Add(prop);
+            var chemist = new GameObject("Cal").AddComponent<Chemist>();
+            chemist.configuration = new ChemistConfiguration();
+            chemist.AssignProperty(prop);
+            chemist.SubmitNoWorkReason("No lab ovens need attention", "Assign a lab oven");
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(Options.EnableSetupDoctor.TrySet("on", out _));
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.DoesNotContain(SetupDoctor.Findings, f => f.Message == "No lab ovens need attention");
+                chemist.TicksSinceLastWork = 5;
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.Contains(SetupDoctor.Findings, f => f.Message == "No lab ovens need attention" && f.Fix == "Assign a lab oven");
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.EnableSetupDoctor.ResetToDefault();
+                Property.OwnedProperties.Remove(prop);
+                Example.GameHost.LeaveWorld();
+            }
+        }
     }
 }
