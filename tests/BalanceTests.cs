@@ -2,8 +2,8 @@ using ActuallyWorkingEmployees.Config;
 using Il2CppFishNet;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.Growing;
+using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.ObjectScripts;
 using UnityEngine;
@@ -84,15 +84,13 @@ namespace ActuallyWorkingEmployees.Tests
                 TimeManager.Instance = null;
             }
         }
-    
+
         [Fact]
         public void Packager_route_limit_follows_the_option_and_the_vanilla_switch()
         {
             Host.Start();
-            EmployeeManager.Instance ??= new GameObject("EmployeeManager").AddComponent<EmployeeManager>();
-            var packager = new GameObject("Pia").AddComponent<Packager>();
+            var packager = Host.Employ<Packager>("Pia");
             packager.configuration = new PackagerConfiguration { Routes = new RouteListField { MaxRoutes = 5 } };
-            EmployeeManager.Instance.AllEmployees.Add(packager);
             InstanceFinder.IsServer = true;
             try
             {

@@ -1,4 +1,3 @@
-using System.Linq;
 using ActuallyWorkingEmployees.Config;
 using ActuallyWorkingEmployees.Features.Diagnostics;
 using Il2CppFishNet;
@@ -13,14 +12,21 @@ namespace ActuallyWorkingEmployees.Tests
 {
     public class DiagnosticsTests
     {
+        /// <summary>A property the player owns, with one idle point, in a loaded world.</summary>
+        static Property OwnedPropertyInWorld(string name)
+        {
+            Example.GameHost.EnterWorld();
+            var prop = new GameObject(name).AddComponent<Property>();
+            prop.EmployeeIdlePoints = new[] { new GameObject("idle").transform };
+            Property.OwnedProperties.Add(prop);
+            return prop;
+        }
+
         [Fact]
         public void Doctor_finds_a_botanist_without_pots_and_not_once_one_is_assigned()
         {
             Host.Start();
-            Example.GameHost.EnterWorld();
-            var prop = new GameObject("Shed").AddComponent<Property>();
-            prop.EmployeeIdlePoints = new[] { new GameObject("idle").transform };
-            Property.OwnedProperties.Add(prop);
+            var prop = OwnedPropertyInWorld("Shed");
             var botanist = new GameObject("Bea").AddComponent<Botanist>();
             botanist.configuration = new BotanistConfiguration();
             botanist.AssignProperty(prop);
@@ -44,15 +50,12 @@ namespace ActuallyWorkingEmployees.Tests
                 Example.GameHost.LeaveWorld();
             }
         }
-    
+
         [Fact]
         public void Doctor_reports_the_work_issue_of_an_idle_employee_only()
         {
             Host.Start();
-            Example.GameHost.EnterWorld();
-            var prop = new GameObject("Loft").AddComponent<Property>();
-            prop.EmployeeIdlePoints = new[] { new GameObject("idle").transform };
-            Property.OwnedProperties.Add(prop);
+            var prop = OwnedPropertyInWorld("Loft");
             var chemist = new GameObject("Cal").AddComponent<Chemist>();
             chemist.configuration = new ChemistConfiguration();
             chemist.AssignProperty(prop);

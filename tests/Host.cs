@@ -18,5 +18,14 @@ namespace ActuallyWorkingEmployees.Tests
                 return Example.GameHost.Start();
             }
         }
+
+        /// <summary>An employee of type T on the employee manager's roster, the manager created if the game has none yet.</summary>
+        internal static T Employ<T>(string name) where T : Il2CppScheduleOne.Employees.Employee
+        {
+            var manager = Il2CppScheduleOne.Employees.EmployeeManager.Instance ??= new UnityEngine.GameObject("EmployeeManager").AddComponent<Il2CppScheduleOne.Employees.EmployeeManager>();
+            var employee = new UnityEngine.GameObject(name).AddComponent<T>();
+            manager.AllEmployees.Add(employee);
+            return employee;
+        }
     }
 }

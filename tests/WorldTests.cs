@@ -41,16 +41,14 @@ namespace ActuallyWorkingEmployees.Tests
                 Options.ShareIdlePoints.ResetToDefault();
             }
         }
-    
+
         [Fact]
         public void Employees_pass_through_each_other_and_turning_it_off_restores_them()
         {
             Host.Start();
-            EmployeeManager.Instance ??= new GameObject("EmployeeManager").AddComponent<EmployeeManager>();
-            var emp = new GameObject("Cleo").AddComponent<Cleaner>();
+            var emp = Host.Employ<Cleaner>("Cleo");
             emp.Movement = emp.gameObject.AddComponent<NPCMovement>();
             var cap = emp.Movement._capsuleCollider = emp.gameObject.AddComponent<CapsuleCollider>();
-            EmployeeManager.Instance.AllEmployees.Add(emp);
             InstanceFinder.IsServer = true;
             try
             {

@@ -331,8 +331,51 @@ internal static class Awe_GrowAction_Duration_Patch
             return;
         }
 
-        // Compared by type name, since the owner is typed as the base behaviour.
         var runtime = Reliability.Rel.TypeName(owner);
+        var grow = owner.GetActionDuration();
+        if (!TryWanted(owner, grow, out var want))
+        {
+            Reliability.Rel.MsgOnce("duration:other:" + runtime, "[bal-botanist] " + runtime + " has no action time option, its value is left unchanged.");
+            return;
+        }
+
+        // An unchanged time means a client, an option that is off, or an option at the vanilla
+        // value. The wait stays as it is.
+        if (Math.Abs(want - grow) < 0.0001f)
+        {
+            return; // No change at default or while off.
+        }
+
+        // A vanilla time of zero or less cannot serve as the divisor.
+        if (grow <= 0f)
+        {
+            Reliability.Rel.MsgOnce("duration:zero:" + runtime, "[bal-botanist] " + runtime + " has a vanilla action time of " + Eff.F(grow) + " s, its option is left out.");
+            return;
+        }
+
+        // Scales the wait by the ratio of the tuned to the vanilla action time.
+        var wait = (float)_wait!.GetValue(routine)! * Math.Max(0f, want) / grow;
+        // Example: wait 5 s, vanilla action 5 s, tuned 2 s gives a wait of 2 s. A negative
+        // tuned time gives zero.
+        _wait.SetValue(routine, wait);
+    }
+
+    /// <summary>Seconds the behaviour's action takes with its option applied, as Scale sets it; the game's time without one.</summary>
+    internal static float WantedSeconds(GrowContainerBehaviour b)
+    {
+        TryWanted(b, b.GetActionDuration(), out var want);
+        return want;
+    }
+
+    /// <summary>
+    /// The game's action time grow with the option of the behaviour's target applied; false, with grow unchanged,
+    /// when no target has an option for its type.
+    /// </summary>
+    private static bool TryWanted(GrowContainerBehaviour b, float grow, out float want)
+    {
+        want = grow;
+        // Compared by type name, since the owner is typed as the base behaviour.
+        var runtime = Reliability.Rel.TypeName(b);
         foreach (var t in _targets)
         {
             // The first matching target handles the owner and ends the search.
@@ -341,8 +384,6 @@ internal static class Awe_GrowAction_Duration_Patch
                 continue;
             }
 
-            var grow = owner.GetActionDuration();
-            var want = grow;
             if (t.PerUnit)
             {
                 DurationPatches.PerUnit(ref want, t.Option());
@@ -352,41 +393,9 @@ internal static class Awe_GrowAction_Duration_Patch
                 DurationPatches.Fixed(ref want, t.Option());
             }
 
-            // An unchanged time means a client, an option that is off, or an option at the vanilla
-            // value. The wait stays as it is.
-            if (Math.Abs(want - grow) < 0.0001f)
-            {
-                return; // No change at default or while off.
-            }
-
-            // A vanilla time of zero or less cannot serve as the divisor.
-            if (grow <= 0f)
-            {
-                Reliability.Rel.MsgOnce("duration:zero:" + runtime, "[bal-botanist] " + runtime + " has a vanilla action time of " + Eff.F(grow) + " s, its option is left out.");
-                return;
-            }
-
-            // Scales the wait by the ratio of the tuned to the vanilla action time.
-            var wait = (float)_wait!.GetValue(routine)! * Math.Max(0f, want) / grow;
-            // Example: wait 5 s, vanilla action 5 s, tuned 2 s gives a wait of 2 s. A negative
-            // tuned time gives zero.
-            _wait.SetValue(routine, wait);
-            return;
+            return true;
         }
 
-        Reliability.Rel.MsgOnce("duration:other:" + runtime, "[bal-botanist] " + runtime + " has no action time option, its value is left unchanged.");
-    }
-
-    /// <summary>Seconds the behaviour's action takes with its option applied, as Scale sets it; the game's time without one.</summary>
-    internal static float WantedSeconds(GrowContainerBehaviour b)
-    {
-        var want = b.GetActionDuration();
-        foreach (var t in _targets)
-        {
-            if (t.Type.Name != Reliability.Rel.TypeName(b)) continue;
-            if (t.PerUnit) DurationPatches.PerUnit(ref want, t.Option()); else DurationPatches.Fixed(ref want, t.Option());
-            break;
-        }
-        return want;
+        return false;
     }
 }

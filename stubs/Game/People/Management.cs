@@ -22,8 +22,7 @@ namespace Il2CppScheduleOne.Management
         {
             int room = 0;
             foreach (var s in slots)
-                if (s.ActiveLock == null && (s.ItemInstance == null || s.ItemInstance.CanStackWith(item, false)))
-                    room += item.StackLimit - s.Quantity;
+                if (s.ActiveLock == null) room += s.GetCapacityForItem(item);
             return room;
         }
 

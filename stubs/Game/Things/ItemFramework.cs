@@ -56,6 +56,13 @@ namespace Il2CppScheduleOne.ItemFramework
 
         public int Quantity => ItemInstance != null ? ItemInstance.Quantity : 0;
 
+        /// <summary>How many of the item still fit here: a full stack when empty, the rest of a stack of the same item.</summary>
+        public int GetCapacityForItem(ItemInstance item)
+        {
+            if (ItemInstance == null) return item.StackLimit;
+            return ItemInstance.CanStackWith(item, false) ? System.Math.Max(0, item.StackLimit - Quantity) : 0;
+        }
+
         /// <summary>Adds change to the held amount; a slot brought to zero holds nothing.</summary>
         public void ChangeQuantity(int change, bool _internal = false)
         {

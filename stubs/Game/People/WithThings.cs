@@ -1,5 +1,5 @@
-// Stand-in members that read other stand-ins still to come (items, routes, stations): the rest of the people types.
-// Not compiled yet (.pending); renamed to .cs once those types have the members named here.
+// Stand-in for the members of the game's people types (NPCs, employees and their configurations, player, property,
+// registry) that read items, routes and stations.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Il2CppScheduleOne.ItemFramework;
@@ -30,10 +30,7 @@ namespace Il2CppScheduleOne.NPCs
             int n = 0;
             for (int i = 0; i < ItemSlots.Count; i++)
             {
-                var slot = ItemSlots[i];
-                if (slot == null) continue;
-                if (slot.ItemInstance == null) n += item.StackLimit;
-                else if (slot.ItemInstance.CanStackWith(item, false)) n += System.Math.Max(0, item.StackLimit - slot.Quantity);
+                if (ItemSlots[i] != null) n += ItemSlots[i].GetCapacityForItem(item);
             }
             return n;
         }
