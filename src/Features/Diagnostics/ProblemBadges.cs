@@ -7,11 +7,8 @@ using Il2CppScheduleOne.Employees;
 namespace ActuallyWorkingEmployees.Features.Diagnostics;
 
 /// <summary>
-/// One data row per employee for the Status panel: a missing bed or
-/// locker, or the game's own reason when the employee was idle for at
-/// least five ticks. Info-level reasons do not count as a problem.
+/// One badge per employee: does this person need a human or not? Most severe first.
 /// </summary>
-/// <remarks>One badge per employee: does this person need a human or not? Most severe first.</remarks>
 [SourceNotice]
 internal static class ProblemBadges
 {
@@ -24,69 +21,65 @@ internal static class ProblemBadges
         internal bool HasProblem;
     }
 
-    /// <summary>
-    /// Returns an empty list, not null, when the manager or its list is missing. The sort orders
-    /// rows by descending numeric Sev value with List.Sort, which is unstable, so rows of equal
-    /// severity need not keep the employee list's order.
-    /// </summary>
     internal static List<Badge> Build()
     {
         var result = new List<Badge>();
-
-        var manager = NetworkSingleton<EmployeeManager>.Instance;
-        if (manager == null)
+        var mgr = NetworkSingleton<EmployeeManager>.Instance;
+        if (mgr == null)
         {
-            Reliability.Rel.MsgOnce("badges:nomgr", "[Badges] EmployeeManager does not exist yet.");
+            Rel.MsgOnce("badges:nomgr", "[Badges] EmployeeManager does not exist yet.");
             return result;
         }
 
-        var employees = manager.AllEmployees;
-        if (employees == null)
+        var all = mgr.AllEmployees;
+        if (all == null)
         {
-            Reliability.Rel.MsgOnce("badges:nolist", "[Badges] EmployeeManager.AllEmployees is null.");
+            Rel.MsgOnce("badges:nolist", "[Badges] EmployeeManager.AllEmployees is null.");
             return result;
         }
 
-        for (int i = 0; i < employees.Count; i++)
+        for (var i = 0; i < all.Count; i++)
         {
-            Employee e = employees[i];
+            var e = all[i];
             if (e == null || e.Fired)
             {
                 continue;
             }
 
-            string full = WelteNia.Compat.GameCompat.NpcFullName(e);
-            Badge b = new()
+            var b = new Badge
             {
-                Name = string.IsNullOrEmpty(full) ? "?" : full,
+                Name = e.FullName ?? "?",
                 Role = WorkIssueInfo.RoleOf(e),
                 Text = "Working.",
-                Severity = Sev.Info
+                Severity = Sev.Info,
             };
 
-            // A missing home is checked first and wins over any idle reason.
+            // Having no home takes priority over any work issue and is always a problem.
             if (e.GetHome() == null)
             {
                 b.HasProblem = true;
                 b.Severity = Sev.Problem;
                 b.Text = "No bed or locker assigned.";
             }
-            else if (e.TicksSinceLastWork >= WorkIssueInfo.IdleTicks
-                && WorkIssueInfo.TryFirstIssue(e, out string r, out _))
+            else
             {
+                string text;
                 // An employee below the idle threshold is shown as working even when it reports an
                 // issue, which avoids badges flickering during brief pauses.
-                // Only idle employees with a non-empty first issue get the game's text. An
-                // info-level reason replaces "Working." but leaves HasProblem false.
-                b.Severity = WorkIssueInfo.Classify(r);
-                b.HasProblem = b.Severity != Sev.Info;
-                b.Text = r;
+                if (e.TicksSinceLastWork >= WorkIssueInfo.IdleTicks && WorkIssueInfo.TryFirstIssue(e, out text, out _))
+                {
+                    b.Severity = WorkIssueInfo.Classify(text);
+                    // A benign diagnosis ("nothing for me to do") is the same as working: no alarm.
+                    b.HasProblem = b.Severity != Sev.Info;
+                    b.Text = text;
+                }
             }
 
             result.Add(b);
         }
 
-        // Problems first, then warnings, then the rest.
+        // Sorts by severity, highest first. List.Sort is not stable, so the order within one
+        // severity can vary between builds.
         result.Sort((x, y) => ((int)y.Severity).CompareTo((int)x.Severity));
         return result;
     }
