@@ -49,8 +49,8 @@ namespace Example
             var packager = Hire<Il2CppScheduleOne.Employees.Packager>(prop, "Packager");
             Hire<Il2CppScheduleOne.Employees.Cleaner>(prop, "Cleaner");
             var routes = new Il2CppScheduleOne.Management.RouteListField { MaxRoutes = 5 };
-            routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(new Il2CppScheduleOne.Management.ITransitEntity { Name = pot.name }, new Il2CppScheduleOne.Management.ITransitEntity { Name = rack.name }));
-            routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(new Il2CppScheduleOne.Management.ITransitEntity { Name = mixer.name }, new Il2CppScheduleOne.Management.ITransitEntity { Name = oven.name }));
+            routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(pot.Cast<Il2CppScheduleOne.Management.ITransitEntity>(), rack.Cast<Il2CppScheduleOne.Management.ITransitEntity>()));
+            routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(mixer.Cast<Il2CppScheduleOne.Management.ITransitEntity>(), oven.Cast<Il2CppScheduleOne.Management.ITransitEntity>()));
             packager.configuration = new Il2CppScheduleOne.Management.PackagerConfiguration { Routes = routes };
             return prop;
         }
@@ -58,7 +58,11 @@ namespace Example
         static T Place<T>(Il2CppScheduleOne.Property.Property prop, string name) where T : Il2CppScheduleOne.EntityFramework.BuildableItem
         {
             var item = new GameObject(name).AddComponent<T>();
+            var accessPoint = new GameObject(name + " access point").transform;
+            accessPoint.SetParent(item.transform, false);
+            item.Cast<Il2CppScheduleOne.Management.ITransitEntity>().AccessPoints = new[] { accessPoint };
             prop.BuildableItems.Add(item);
+            prop.Configurables.Add(item.Cast<Il2CppScheduleOne.Management.IConfigurable>());
             return item;
         }
 

@@ -11,22 +11,47 @@ namespace Il2CppInterop.Runtime.InteropTypes
     {
         static long _next;
 
-        public Il2CppObjectBase()
+        // Every face of one native object: the object as its own class first, then the game's interfaces it was cast to.
+        List<Il2CppObjectBase> _faces;
+
+        public Il2CppObjectBase() => NewNative();
+
+        /// <summary>Makes this object (a memberwise copy, too) a native object of its own.</summary>
+        internal void NewNative()
         {
             Pointer = (IntPtr)System.Threading.Interlocked.Increment(ref _next);
+            _faces = new List<Il2CppObjectBase> { this };
             IL2CPP.Register(this);
         }
 
+        /// <summary>Another face of the native object behind <paramref name="native"/>: the same pointer, the same faces.</summary>
+        protected Il2CppObjectBase(Il2CppObjectBase native)
+        {
+            Pointer = native.Pointer;
+            _faces = native._faces;
+            _faces.Add(this);
+        }
+
+        /// <summary>The face of an interface type the native object's class implements, made at its first cast; null if none.</summary>
+        protected virtual Il2CppObjectBase MakeFace(Type type) => null;
+
         /// <summary>The object's native address; unique per live object.</summary>
-        public IntPtr Pointer { get; }
+        public IntPtr Pointer { get; private set; }
 
         /// <summary>True once the native object is gone.</summary>
         public bool WasCollected { get; internal set; }
 
-        public T TryCast<T>() where T : class => this as T;
+        /// <summary>The native object as T: one of its faces, the object itself included; null if it is no T.</summary>
+        public T TryCast<T>() where T : class
+        {
+            if (this is T self) return self;
+            foreach (var face in _faces)
+                if (face is T cast) return cast;
+            return _faces[0].MakeFace(typeof(T)) as T;
+        }
 
         public T Cast<T>() where T : class
-            => this as T ?? throw new InvalidCastException("Can't cast object of type " + GetType().Name + " to type " + typeof(T).Name);
+            => TryCast<T>() ?? throw new InvalidCastException("Can't cast object of type " + GetType().Name + " to type " + typeof(T).Name);
     }
 }
 

@@ -5,6 +5,10 @@ namespace Il2CppSystem
 {
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
+        public Object() { }
+
+        /// <summary>Another face of the native object behind <paramref name="native"/>.</summary>
+        protected Object(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase native) : base(native) { }
     }
 
     /// <summary>A native delegate wrapping a managed one; System.Action converts to it as in Il2CppInterop.</summary>

@@ -53,6 +53,7 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             copy._id = ++_nextId;
             copy.destroyed = false;
+            copy.NewNative();
             return copy;
         }
 

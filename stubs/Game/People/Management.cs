@@ -8,15 +8,35 @@ using Il2CppScheduleOne.StationFramework;
 
 namespace Il2CppScheduleOne.Management
 {
-    /// <summary>Anything items move in and out of; Il2CppInterop makes the game's interface a class.</summary>
+    /// <summary>Anything items move in and out of; Il2CppInterop makes the game's interface a class, a face of the station.</summary>
     public class ITransitEntity : Il2CppSystem.Object
     {
-        public string Name { get; set; } = "";
+        readonly UnityEngine.Object _station;
+        readonly List<ItemSlot> _slots;
+        readonly int _outputs;
+
+        /// <summary>A station's transit face over its own slots, the last <paramref name="outputs"/> of them its outputs.</summary>
+        public ITransitEntity(UnityEngine.Object station, List<ItemSlot> slots, int outputs) : base(station)
+        {
+            _station = station;
+            _slots = slots;
+            _outputs = outputs;
+        }
+
+        public string Name => _station.name;
         public bool IsDestroyed { get; set; }
         public bool IsAcceptingItems { get; set; } = true;
-        public List<ItemSlot> InputSlots { get; set; } = new List<ItemSlot>();
-        public List<ItemSlot> OutputSlots { get; set; } = new List<ItemSlot>();
+        public List<ItemSlot> InputSlots => Slots(false);
+        public List<ItemSlot> OutputSlots => Slots(true);
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Transform> AccessPoints { get; set; } = new Transform[0];
+
+        List<ItemSlot> Slots(bool outputs)
+        {
+            var slots = new List<ItemSlot>();
+            for (int i = 0; i < _slots.Count; i++)
+                if (i >= _slots.Count - _outputs == outputs) slots.Add(_slots[i]);
+            return slots;
+        }
 
         static int Room(List<ItemSlot> slots, ItemInstance item)
         {
@@ -147,6 +167,10 @@ namespace Il2CppScheduleOne.Management
     /// <summary>Anything with a management configuration; Il2CppInterop makes the game's interface a class.</summary>
     public class IConfigurable : Il2CppSystem.Object
     {
-        public EConfigurableType ConfigurableType { get; set; }
+        /// <summary>A station's configurable face.</summary>
+        public IConfigurable(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase station, EConfigurableType type) : base(station)
+            => ConfigurableType = type;
+
+        public EConfigurableType ConfigurableType { get; }
     }
 }

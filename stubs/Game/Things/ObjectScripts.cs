@@ -10,9 +10,11 @@ using Il2CppSystem.Collections.Generic;
 
 namespace Il2CppScheduleOne.ObjectScripts
 {
-    /// <summary>A station one user works at; Il2CppInterop makes the game's interface a class.</summary>
+    /// <summary>A station one user works at; Il2CppInterop makes the game's interface a class, a face of the station.</summary>
     public class IUsable : Il2CppSystem.Object
     {
+        public IUsable(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase station) : base(station) { }
+
         public NetworkObject NPCUserObject;
         public NetworkObject PlayerUserObject;
 
@@ -23,6 +25,8 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public class Pot : GrowContainer
     {
+        readonly List<ItemSlot> _outputSlots = Slots(1);
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.Pot, _outputSlots, 1);
         public float GrowSpeedMultiplier = 1f;
         public Plant Plant;
         public EntityConfiguration Configuration;
@@ -38,12 +42,15 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public class MushroomBed : GrowContainer
     {
+        readonly List<ItemSlot> _outputSlots = Slots(1);
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.MushroomBed, _outputSlots, 1);
         public ShroomColony CurrentColony;
     }
 
     public class LabOven : BuildableItem
     {
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.LabOven, ItemSlots, 1);
+        public List<ItemSlot> ItemSlots = Slots(2);
         public OvenCookOperation CurrentOperation;
         public int MinutesCooked;
 
@@ -73,7 +80,8 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public class ChemistryStation : BuildableItem
     {
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.ChemistryStation, ItemSlots, 1);
+        public List<ItemSlot> ItemSlots = Slots(3);
         public OvenCookOperation CurrentCookOperation;
         public EntityConfiguration Configuration;
 
@@ -88,9 +96,10 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public class MixingStation : BuildableItem
     {
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.MixingStation, ItemSlots, 1);
         public int MaxMixQuantity = 10;
         public int MixTimePerItem = 1;
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public List<ItemSlot> ItemSlots = Slots(3);
         public EntityConfiguration Configuration;
         public bool IsMixing;
 
@@ -100,10 +109,11 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public class Cauldron : BuildableItem
     {
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.Cauldron, ItemSlots, 1);
         public enum EState { AwaitingIngredients, InProgress, Completed }
 
         public int CookTime = 360;
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public List<ItemSlot> ItemSlots = Slots(3);
         public EState State;
 
         public EState GetState() => State;
@@ -111,12 +121,14 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public class PackagingStation : BuildableItem
     {
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.PackagingStation, ItemSlots, 1);
+        public List<ItemSlot> ItemSlots = Slots(3);
     }
 
     public class BrickPress : BuildableItem
     {
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.BrickPress, ItemSlots, 1);
+        public List<ItemSlot> ItemSlots = Slots(2);
     }
 
     /// <summary>One batch drying on a rack; Time is the minutes it has dried.</summary>
@@ -127,8 +139,9 @@ namespace Il2CppScheduleOne.ObjectScripts
 
     public partial class DryingRack : BuildableItem
     {
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.DryingRack, ItemSlots, 1);
         public List<DryingOperation> DryingOperations = new List<DryingOperation>();
-        public List<ItemSlot> ItemSlots = new List<ItemSlot>();
+        public List<ItemSlot> ItemSlots = Slots(2);
         public const float DryTime = 720f;
         public float DryMultiplier = 1f;
 
@@ -148,7 +161,11 @@ namespace Il2CppScheduleOne.ObjectScripts
 
 namespace Il2CppScheduleOne.ObjectScripts
 {
-    public class MushroomSpawnStation : BuildableItem { }
+    public class MushroomSpawnStation : BuildableItem
+    {
+        readonly List<ItemSlot> _slots = Slots(2);
+        protected override (EConfigurableType, List<ItemSlot>, int)? Station => (EConfigurableType.MushroomSpawnStation, _slots, 1);
+    }
 
     /// <summary>A placed trash can and the container that fills.</summary>
     public class TrashContainerItem : BuildableItem
