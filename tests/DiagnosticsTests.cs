@@ -52,6 +52,25 @@ namespace ActuallyWorkingEmployees.Tests
         }
 
         [Fact]
+        public void Doctor_names_a_station_no_employee_uses_and_not_one_a_chemist_uses()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                chemist.configuration ??= new ChemistConfiguration();
+                chemist.configuration.LabOvens.Add((LabOven)prop.BuildableItems.Find(b => b is LabOven));
+                try
+                {
+                    Assert.True(Options.EnableSetupDoctor.TrySet("on", out _));
+                    Assert.True(SetupDoctor.Run(out _));
+                    Assert.Contains(SetupDoctor.Findings, f => f.Message == "A drying rack is not assigned to any employee.");
+                    Assert.DoesNotContain(SetupDoctor.Findings, f => f.Message == "A lab oven is not assigned to any employee.");
+                }
+                finally { Options.EnableSetupDoctor.ResetToDefault(); }
+            });
+        }
+
+        [Fact]
         public void Doctor_reports_the_work_issue_of_an_idle_employee_only()
         {
             Host.Start();

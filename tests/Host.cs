@@ -19,6 +19,23 @@ namespace ActuallyWorkingEmployees.Tests
             }
         }
 
+        /// <summary>Runs a test in the example's world, loaded and entered as the game does, and takes the world away after.</summary>
+        internal static void InWorld(Action<Il2CppScheduleOne.Property.Property> test)
+        {
+            Start();
+            var prop = Example.GameHost.LoadWorld();
+            Example.GameHost.EnterWorld();
+            try { test(prop); }
+            finally
+            {
+                Example.GameHost.LeaveWorld();
+                Il2CppFishNet.InstanceFinder.IsServer = false;
+                Il2CppScheduleOne.Property.Property.Properties.Remove(prop);
+                Il2CppScheduleOne.Property.Property.OwnedProperties.Remove(prop);
+                foreach (var employee in prop.Employees) Il2CppScheduleOne.Employees.EmployeeManager.Instance.AllEmployees.Remove(employee);
+            }
+        }
+
         /// <summary>An employee of type T on the employee manager's roster, the manager created if the game has none yet.</summary>
         internal static T Employ<T>(string name) where T : Il2CppScheduleOne.Employees.Employee
         {

@@ -1,4 +1,9 @@
+using ActuallyWorkingEmployees.Config;
+using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.UI.Management;
 using UnityEngine;
 using Xunit;
@@ -30,6 +35,27 @@ namespace ActuallyWorkingEmployees.Tests
             Assert.Same(field.Routes[6], ui.RouteEntries[6].AssignedRoute);
             ui.RouteEntries[6].onDeleteClicked.Invoke();
             Assert.Equal(6, field.Routes.Count);
+        }
+
+        [Fact]
+        public void Packager_takes_its_route_from_the_mixing_station_to_the_lab_oven()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                packager.Movement ??= packager.gameObject.AddComponent<NPCMovement>();
+                packager.Inventory ??= packager.gameObject.AddComponent<NPCInventory>();
+                if (packager.Inventory.ItemSlots.Count == 0) packager.Inventory.ItemSlots.Add(new ItemSlot());
+                var route = packager.configuration.Routes.Routes[1];
+                route.Source.Cast<MixingStation>().ItemSlots[2].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                try
+                {
+                    Assert.True(Options.RoutePriorityMode.TrySet("Fullest", out _));
+                    Assert.Same(route, packager.GetTransitRouteReady(out var item));
+                    Assert.Equal(3, item.Quantity);
+                }
+                finally { Options.RoutePriorityMode.ResetToDefault(); }
+            });
         }
     }
 }

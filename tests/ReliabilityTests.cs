@@ -1,6 +1,11 @@
 using ActuallyWorkingEmployees.Config;
 using Il2CppFishNet;
+using ActuallyWorkingEmployees.Features.Reliability;
+using Il2CppFishNet.Object;
 using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using UnityEngine;
@@ -34,6 +39,40 @@ namespace ActuallyWorkingEmployees.Tests
                 InstanceFinder.IsServer = false;
                 Options.FixPartialWalkLoop.ResetToDefault();
             }
+        }
+
+        [Fact]
+        public void Sleep_releases_the_station_lock_and_slot_lock_a_packager_left_on_an_oven()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = prop.Employees.Find(e => e is Packager);
+                packager.NetworkObject ??= packager.gameObject.AddComponent<NetworkObject>();
+                var oven = (LabOven)prop.BuildableItems.Find(b => b is LabOven);
+                oven.Cast<IUsable>().SetNPCUser(packager.NetworkObject);
+                oven.ItemSlots[0].ActiveLock = new ItemSlotLock { LockOwner = packager.NetworkObject };
+                new GameObject("Sleep").AddComponent<SleepController>().RpcLogic___StartSleep_2166136261();
+                Assert.False(oven.Cast<IUsable>().IsInUse);
+                Assert.Null(oven.ItemSlots[0].ActiveLock);
+            });
+        }
+
+        [Fact]
+        public void Chemist_facing_an_oven_another_employee_uses_is_told_it_is_in_use()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                var packager = prop.Employees.Find(e => e is Packager);
+                chemist.NetworkObject ??= chemist.gameObject.AddComponent<NetworkObject>();
+                packager.NetworkObject ??= packager.gameObject.AddComponent<NetworkObject>();
+                chemist.configuration ??= new Il2CppScheduleOne.Management.ChemistConfiguration();
+                var oven = (LabOven)prop.BuildableItems.Find(b => b is LabOven);
+                chemist.configuration.LabOvens.Add(oven);
+                oven.Cast<IUsable>().SetNPCUser(packager.NetworkObject);
+                chemist.SubmitNoWorkReason(Fix5ClearReasons.VanillaText, "");
+                Assert.Equal("A lab oven is in use.", chemist.WorkIssues[chemist.WorkIssues.Count - 1].Reason);
+            });
         }
     }
 }
