@@ -42,6 +42,20 @@ namespace ActuallyWorkingEmployees.Tests
         }
 
         [Fact]
+        public void Opening_the_app_loads_its_page_from_the_mods_assembly()
+        {
+            Host.Start();
+            var app = Apps.Registered[PhoneApp.AppId];
+            try
+            {
+                Assert.True(app.Open());
+                Assert.Same(typeof(PhoneApp).Assembly, app.Assembly);
+                Assert.Contains("sideload.call(", app.Page);
+            }
+            finally { app.IsOpen = false; }
+        }
+
+        [Fact]
         public void Diag_call_reports_the_diagnostics()
         {
             var r = Call("diag");
