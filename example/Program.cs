@@ -34,20 +34,32 @@ namespace Example
             Il2CppFishNet.InstanceFinder.IsServer = true;
             S1API.Lifecycle.GameLifecycle.RaisePreLoad();
             Il2CppScheduleOne.GameTime.TimeManager.Instance = new GameObject("TimeManager").AddComponent<Il2CppScheduleOne.GameTime.TimeManager>();
-            Il2CppScheduleOne.Employees.EmployeeManager.Instance = new GameObject("EmployeeManager").AddComponent<Il2CppScheduleOne.Employees.EmployeeManager>();
+            var manager = Il2CppScheduleOne.Employees.EmployeeManager.Instance = new GameObject("EmployeeManager").AddComponent<Il2CppScheduleOne.Employees.EmployeeManager>();
+            manager.BotanistPrefab = Prefab<Il2CppScheduleOne.Employees.Botanist>(200, 1000);
+            manager.ChemistPrefab = Prefab<Il2CppScheduleOne.Employees.Chemist>(300, 1500);
+            manager.PackagerPrefab = Prefab<Il2CppScheduleOne.Employees.Packager>(200, 1000);
+            manager.CleanerPrefab = Prefab<Il2CppScheduleOne.Employees.Cleaner>(100, 500);
             var prop = new GameObject("Barn").AddComponent<Il2CppScheduleOne.Property.Property>();
             prop.PropertyName = "Barn";
             prop.EmployeeIdlePoints = new[] { new GameObject("Idle 1").transform, new GameObject("Idle 2").transform };
             Il2CppScheduleOne.Property.Property.Properties.Add(prop);
             Il2CppScheduleOne.Property.Property.OwnedProperties.Add(prop);
-            var pot = Place<Il2CppScheduleOne.ObjectScripts.Pot>(prop, "Pot");
-            var oven = Place<Il2CppScheduleOne.ObjectScripts.LabOven>(prop, "Lab oven");
-            var rack = Place<Il2CppScheduleOne.ObjectScripts.DryingRack>(prop, "Drying rack");
-            var mixer = Place<Il2CppScheduleOne.ObjectScripts.MixingStation>(prop, "Mixing station");
-            Hire<Il2CppScheduleOne.Employees.Botanist>(prop, "Botanist");
-            Hire<Il2CppScheduleOne.Employees.Chemist>(prop, "Chemist");
-            var packager = Hire<Il2CppScheduleOne.Employees.Packager>(prop, "Packager");
-            Hire<Il2CppScheduleOne.Employees.Cleaner>(prop, "Cleaner");
+            var pot = Place<Il2CppScheduleOne.ObjectScripts.Pot>(prop, "Pot", new Vector3(4f, 0f, 0f));
+            var oven = Place<Il2CppScheduleOne.ObjectScripts.LabOven>(prop, "Lab oven", new Vector3(0f, 0f, 4f));
+            var rack = Place<Il2CppScheduleOne.ObjectScripts.DryingRack>(prop, "Drying rack", new Vector3(-4f, 0f, 0f));
+            var mixer = Place<Il2CppScheduleOne.ObjectScripts.MixingStation>(prop, "Mixing station", new Vector3(0f, 0f, -4f));
+            var bin = Place<Il2CppScheduleOne.ObjectScripts.TrashContainerItem>(prop, "Trash can", new Vector3(4f, 0f, 4f));
+            var botanist = Hire(prop, manager.BotanistPrefab, "Bea Grower", "Bed");
+            botanist.configuration = new Il2CppScheduleOne.Management.BotanistConfiguration();
+            botanist.configuration.AssignedPots.Add(pot);
+            var chemist = Hire(prop, manager.ChemistPrefab, "Carl Mixer", "Locker");
+            chemist.configuration = new Il2CppScheduleOne.Management.ChemistConfiguration();
+            chemist.configuration.LabOvens.Add(oven);
+            chemist.configuration.MixStations.Add(mixer);
+            var packager = Hire(prop, manager.PackagerPrefab, "Pia Boxer", "Bed");
+            var cleaner = Hire(prop, manager.CleanerPrefab, "Cleo Sweep", "Locker");
+            cleaner.configuration = new Il2CppScheduleOne.Management.CleanerConfiguration();
+            cleaner.configuration.binItems.Add(bin);
             var routes = new Il2CppScheduleOne.Management.RouteListField { MaxRoutes = 5 };
             routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(new Il2CppScheduleOne.Management.ITransitEntity { Name = pot.name }, new Il2CppScheduleOne.Management.ITransitEntity { Name = rack.name }));
             routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(new Il2CppScheduleOne.Management.ITransitEntity { Name = mixer.name }, new Il2CppScheduleOne.Management.ITransitEntity { Name = oven.name }));
@@ -55,16 +67,47 @@ namespace Example
             return prop;
         }
 
-        static T Place<T>(Il2CppScheduleOne.Property.Property prop, string name) where T : Il2CppScheduleOne.EntityFramework.BuildableItem
+        static T Place<T>(Il2CppScheduleOne.Property.Property prop, string name, Vector3 position) where T : Il2CppScheduleOne.EntityFramework.BuildableItem
         {
             var item = new GameObject(name).AddComponent<T>();
+            item.transform.position = position;
             prop.BuildableItems.Add(item);
             return item;
         }
 
-        static T Hire<T>(Il2CppScheduleOne.Property.Property prop, string name) where T : Il2CppScheduleOne.Employees.Employee
+        /// <summary>The role's prefab on the employee manager, with its vanilla wage and signing fee.</summary>
+        static T Prefab<T>(float wage, float fee) where T : Il2CppScheduleOne.Employees.Employee
         {
-            var employee = new GameObject(name).AddComponent<T>();
+            var prefab = new GameObject(typeof(T).Name + " prefab").AddComponent<T>();
+            prefab.DailyWage = wage;
+            prefab.SigningFee = fee;
+            return prefab;
+        }
+
+        /// <summary>
+        /// Hires as the game does: a copy of the role's prefab with a full name, movement, an inventory, the role's
+        /// behaviours and a home (bed or locker), assigned to the property.
+        /// </summary>
+        static T Hire<T>(Il2CppScheduleOne.Property.Property prop, T prefab, string fullName, string home) where T : Il2CppScheduleOne.Employees.Employee
+        {
+            var employee = new GameObject(fullName).AddComponent<T>();
+            employee.FullName = fullName;
+            employee.DailyWage = prefab.DailyWage;
+            employee.SigningFee = prefab.SigningFee;
+            employee.Movement = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPCMovement>();
+            employee.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            employee.Inventory = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPCInventory>();
+            for (int i = 0; i < 5; i++) employee.Inventory.ItemSlots.Add(new Il2CppScheduleOne.ItemFramework.ItemSlot());
+            employee.Behaviour = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.NPCBehaviour>();
+            employee.WaitOutside = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.IdleBehaviour>();
+            employee.MoveItemBehaviour = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.MoveItemBehaviour>();
+            if (employee is Il2CppScheduleOne.Employees.Botanist)
+            {
+                employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.AddSoilToGrowContainerBehaviour>();
+                employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.HarvestPotBehaviour>();
+            }
+            employee.home = new GameObject(fullName + "'s " + home).AddComponent<Il2CppScheduleOne.Employees.EmployeeHome>();
+            employee.home.transform.position = new Vector3(0f, 0f, 10f + prop.Employees.Count);
             employee.AssignProperty(prop);
             Il2CppScheduleOne.Employees.EmployeeManager.Instance.AllEmployees.Add(employee);
             return employee;
@@ -72,13 +115,19 @@ namespace Example
 
         public static void LeaveWorld() => Start().OnSceneWasUnloaded(1, "Main");
 
-        /// <summary>Runs frames of the given length, each one calling the mod's OnUpdate.</summary>
+        /// <summary>Runs frames of the given length, each one walking and updating every employee, then calling the mod's OnUpdate.</summary>
         public static void Frames(int count, float dt = 0.1f)
         {
             for (int i = 0; i < count; i++)
             {
                 UnityEngine.Time.deltaTime = dt;
                 UnityEngine.Time.time += dt;
+                var employees = Il2CppScheduleOne.Employees.EmployeeManager.Instance?.AllEmployees;
+                for (int e = 0; employees != null && e < employees.Count; e++)
+                {
+                    employees[e].Movement?.Update();
+                    employees[e].UpdateBehaviour();
+                }
                 _mod.OnUpdate();
             }
         }
@@ -92,7 +141,9 @@ namespace Example
             GameHost.Start();
             GameHost.LoadWorld();
             GameHost.EnterWorld();
-            GameHost.Frames(50);
+            GameHost.Frames(300);
+            foreach (var e in Il2CppScheduleOne.Employees.EmployeeManager.Instance.AllEmployees)
+                Console.WriteLine($"[Example] {e.FullName} ({e.GetType().Name}): {e.Behaviour.activeBehaviour?.GetType().Name ?? "idle"}, at {e.transform.position}, wage {e.DailyWage}, fee {e.SigningFee}, walk speed {e.Movement.SpeedController.DefaultSpeed}{(e.WorkIssues.Count > 0 ? ", " + e.WorkIssues[0].Reason : "")}");
             GameHost.LeaveWorld();
         }
     }

@@ -1,17 +1,16 @@
 // Stand-in for UnityEngine's frame clock. The host loop sets deltaTime and moves time on each frame; each move on
-// counts one frame and moves unscaledTime by the same span without the time scale.
+// counts one frame and moves unscaledTime and realtimeSinceStartup by the same span without the time scale.
 namespace UnityEngine
 {
     public static class Time
     {
-        static readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
         static float _time;
 
         public static float deltaTime { get; set; } = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
         public static float unscaledTime { get; set; }
         public static int frameCount { get; set; }
-        public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
+        public static float realtimeSinceStartup => unscaledTime;
 
         public static float time
         {

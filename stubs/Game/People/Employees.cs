@@ -1,5 +1,6 @@
 // Stand-in for the game's employees (Il2CppScheduleOne.Employees): the four roles, their property, pay, work state
-// and idle reasons, and the manager that lists them.
+// and idle reasons, and the manager that lists them. Each update runs the active task or starts the next one; with
+// none the employee submits its work issue, and at the end of the day it goes home instead.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Il2CppScheduleOne.ItemFramework;
@@ -63,21 +64,57 @@ namespace Il2CppScheduleOne.Employees
             AssignedProperty = null;
         }
 
-        /// <summary>One work update: counts the ticks since the employee last had a task running.</summary>
+        /// <summary>
+        /// One work update: at the end of the day the employee walks home; otherwise the active task runs, or the next
+        /// task starts, and with none the employee submits that it has nothing to do. Counts the ticks since the
+        /// employee last had a task running.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void UpdateBehaviour()
         {
-            if (Behaviour != null && Behaviour.activeBehaviour != null) TicksSinceLastWork = 0;
-            else TicksSinceLastWork++;
+            WorkIssues.Clear();
+            var time = Il2CppScheduleOne.GameTime.TimeManager.Instance;
+            if (Behaviour != null && time != null && time.IsEndOfDay)
+            {
+                Behaviour.activeBehaviour?.Disable();
+                if (home != null && Movement != null && Movement.CurrentDestination != home.transform.position) Movement.SetDestination(home.transform.position);
+                SubmitNoWorkReason(EWorkIssue.ShiftEnded, EWorkIssueFix.None);
+                return;
+            }
+            if (Behaviour != null && Behaviour.activeBehaviour == null) NextWork()?.Activate();
+            if (Behaviour != null && Behaviour.activeBehaviour != null)
+            {
+                TicksSinceLastWork = 0;
+                Behaviour.activeBehaviour.ActiveUpdate();
+                return;
+            }
+            TicksSinceLastWork++;
+            SubmitNoWorkReason(EWorkIssue.NothingToDo, EWorkIssueFix.None);
         }
 
+        /// <summary>The task to start next, enabled; null when there is nothing to do.</summary>
+        protected virtual Il2CppScheduleOne.NPCs.Behaviour.Behaviour NextWork() => null;
+
         /// <summary>Adds a reason for not working.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SubmitNoWorkReason(string reason, string fix, int priority = 0)
+        public void SubmitNoWorkReason(string reason, string fix)
         {
-            WorkIssues.Add(new NoWorkReason(reason, fix, priority));
+            WorkIssues.Add(new NoWorkReason(reason, fix, 0));
+        }
+
+        /// <summary>Adds a reason for not working, worded from the issue and its fix.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SubmitNoWorkReason(EWorkIssue issue, EWorkIssueFix fix, int priority = 0)
+        {
+            string reason = issue == EWorkIssue.NothingToDo ? "There's nothing for me to do right now." : issue == EWorkIssue.ShiftEnded ? "My shift is over." : issue.ToString();
+            WorkIssues.Add(new NoWorkReason(reason, fix == EWorkIssueFix.None ? "" : fix.ToString(), priority));
         }
     }
+
+    /// <summary>Why an employee does not work.</summary>
+    public enum EWorkIssue { NothingToDo, ShiftEnded }
+
+    /// <summary>What the player can do about a work issue.</summary>
+    public enum EWorkIssueFix { None }
 
     /// <summary>The bed or locker an employee goes home to.</summary>
     public class EmployeeHome : MonoBehaviour { }
@@ -88,6 +125,27 @@ namespace Il2CppScheduleOne.Employees
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
+
+        /// <summary>Soil for an assigned pot without it, else the harvest of a pot with buds ready.</summary>
+        protected override Il2CppScheduleOne.NPCs.Behaviour.Behaviour NextWork()
+        {
+            if (configuration == null) return null;
+            foreach (var pot in configuration.AssignedPots)
+            {
+                GrowContainerBehaviour task = null;
+                if (pot.SoilLevel <= 0f) task = GetComponent<AddSoilToGrowContainerBehaviour>();
+                else if (pot.Plant != null && pot.Plant.ActiveHarvestables.Count > 0 && (task = GetComponent<HarvestPotBehaviour>()) != null)
+                {
+                    ((HarvestPotBehaviour)task)._pot = pot;
+                    ((HarvestPotBehaviour)task)._botanist = this;
+                }
+                if (task == null) continue;
+                task.Container = pot;
+                task.Enable();
+                return task;
+            }
+            return null;
+        }
     }
 
     public class Chemist : Employee

@@ -1,5 +1,6 @@
 // Stand-in for the game's NPC behaviours (Il2CppScheduleOne.NPCs.Behaviour): enabling, activating and ending tasks,
-// walk results, and the tasks at pots, stations, racks and routes with the station each one works at.
+// walk results, and the tasks at pots, stations, racks and routes with the station each one works at. The active task
+// runs each frame: it walks to its place, then works there; a pot action waits its time, then succeeds and ends.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Il2CppFishNet.Connection;
@@ -26,6 +27,35 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         public int consecutivePathingFailures;
 
         public NPC Npc { get => _npc != null ? _npc : _npc = GetComponentInParent<NPC>(); set => _npc = value; }
+
+        /// <summary>Where the task is done; null when it is done where the NPC stands.</summary>
+        public virtual Transform WorkPlace => null;
+
+        /// <summary>
+        /// One frame of the active task: away from its place it walks there, setting the destination again when the
+        /// walk was stopped; at its place a walk ends with success and the task works.
+        /// </summary>
+        public void ActiveUpdate()
+        {
+            var place = WorkPlace;
+            if (place != null && Vector3.Distance(Npc.transform.position, place.position) > 1f)
+            {
+                if (Npc.Movement != null && !Npc.Movement._hasDestination) Npc.Movement.SetDestination(place.position);
+                _walking = true;
+                return;
+            }
+            if (_walking)
+            {
+                _walking = false;
+                WalkCallback(NPCMovement.WalkResult.Success);
+            }
+            WorkUpdate();
+        }
+
+        bool _walking;
+
+        /// <summary>One frame of work at the place.</summary>
+        public virtual void WorkUpdate() { }
 
         public virtual void Enable()
         {
@@ -108,16 +138,35 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
 
     public class GrowContainerBehaviour : Behaviour
     {
+        public GrowContainer Container;
+        PerformActionCoroutine _action;
+
+        public override Transform WorkPlace => Container != null ? Container.transform : null;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual float GetActionDuration() => 5f;
 
-        /// <summary>The action coroutine: waits the action's duration once, then ends.</summary>
+        /// <summary>Steps the action each frame; when its wait is over the action succeeds and the task ends.</summary>
+        public override void WorkUpdate()
+        {
+            _action ??= new PerformActionCoroutine { __4__this = this };
+            if (_action.MoveNext()) return;
+            _action = null;
+            OnActionSuccess();
+            Disable();
+        }
+
+        /// <summary>What the action does to the container once its time is up.</summary>
+        public virtual void OnActionSuccess() { }
+
+        /// <summary>The action coroutine: takes the action's duration as its wait, then waits it frame by frame.</summary>
         public sealed class PerformActionCoroutine : Il2CppSystem.Object
         {
             public int __1__state { get; set; }
             public Il2CppSystem.Object __2__current { get; set; }
             public GrowContainerBehaviour __4__this { get; set; }
             public float _waitTime_5__2 { get; set; }
+            public float _waited_5__3 { get; set; }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             public bool MoveNext()
@@ -126,7 +175,13 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
                 {
                     __1__state = 1;
                     _waitTime_5__2 = __4__this.GetActionDuration();
-                    __2__current = new WaitForSeconds(_waitTime_5__2);
+                    __2__current = null;
+                    return true;
+                }
+                if (__1__state == 1 && _waited_5__3 < _waitTime_5__2)
+                {
+                    _waited_5__3 += Time.deltaTime;
+                    __2__current = null;
                     return true;
                 }
                 __1__state = -1;
@@ -139,21 +194,23 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override float GetActionDuration() => 10f;
+
+        public override void OnActionSuccess() { Container.SoilLevel = 1f; }
     }
     public class ApplyAdditiveToGrowContainerBehaviour : GrowContainerBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override float GetActionDuration() => 5f;
+        public override float GetActionDuration() => 10f;
     }
     public class ApplySpawnToMushroomBedBehaviour : GrowContainerBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override float GetActionDuration() => 5f;
+        public override float GetActionDuration() => 15f;
     }
     public class SowSeedInPotBehaviour : GrowContainerBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override float GetActionDuration() => 5f;
+        public override float GetActionDuration() => 15f;
     }
     public class WaterPotBehaviour : GrowContainerBehaviour
     {
@@ -162,18 +219,27 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         public bool AreTaskConditionsMetForContainer(GrowContainer container, float wateringThreshold) => container != null && wateringThreshold > 0f;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override float GetActionDuration() => 4f;
+        public override float GetActionDuration() => 10f;
     }
     public partial class HarvestPotBehaviour : GrowContainerBehaviour
     {
         public Pot _pot;
         public Il2CppScheduleOne.Employees.Botanist _botanist;
 
-        /// <summary>The harvest is done: the task ends.</summary>
+        /// <summary>The harvest is done: the plant's product goes to the botanist, its buds are cut.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnActionSuccess() { Deactivate(); }
+        public override void OnActionSuccess()
+        {
+            int quantity = GetQuantityToHarvest();
+            if (quantity <= 0) return;
+            Npc.Inventory?.InsertItem(_pot.Plant.GetHarvestedProduct(quantity));
+            var buds = _pot.Plant.ActiveHarvestables;
+            for (int i = buds.Count - 1; i >= 0; i--) _pot.SetHarvestableActive_Server(buds[i], false);
+        }
+
+        /// <summary>One second for each bud to cut.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override float GetActionDuration() => 1f;
+        public override float GetActionDuration() => GetQuantityToHarvest() * 1f;
     }
     public class HarvestMushroomBedBehaviour : GrowContainerBehaviour
     {

@@ -1,5 +1,5 @@
 // Stand-in for the game's NPCs (Il2CppScheduleOne.NPCs): the NPC with its movement, speed, inventory, behaviours and
-// avatar. Movement walks in straight lines over the stand-in NavMesh.
+// avatar. Movement walks in straight lines over the stand-in NavMesh, one step a frame at its speed.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
@@ -58,6 +58,20 @@ namespace Il2CppScheduleOne.NPCs
             IsMoving = false;
         }
 
+        /// <summary>One frame's walk: a step toward the destination at the move speed; reaching it ends the walk.</summary>
+        public void Update()
+        {
+            if (!_hasDestination) return;
+            var to = CurrentDestination - transform.position;
+            float step = SpeedController.MoveSpeed * Time.deltaTime;
+            if (to.magnitude <= step)
+            {
+                transform.position = CurrentDestination;
+                Stop();
+            }
+            else transform.position = transform.position + to * (step / to.magnitude);
+        }
+
         public void Warp(Vector3 position)
         {
             transform.position = position;
@@ -79,6 +93,20 @@ namespace Il2CppScheduleOne.NPCs
     public partial class NPCInventory : MonoBehaviour
     {
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
+
+        /// <summary>Puts the item into slots holding the same item, then into empty ones; what does not fit is left out.</summary>
+        public void InsertItem(ItemInstance item)
+        {
+            int left = item.Quantity;
+            foreach (var s in ItemSlots)
+            {
+                int n = System.Math.Min(left, s.GetCapacityForItem(item));
+                if (n <= 0) continue;
+                if (s.ItemInstance == null) s.ItemInstance = item.GetCopy(0);
+                s.ChangeQuantity(n, false);
+                left -= n;
+            }
+        }
     }
 }
 

@@ -9,6 +9,7 @@ namespace Il2CppScheduleOne.Growing
     public class GrowContainer : BuildableItem
     {
         public float WaterLevel;
+        public float SoilLevel;
     }
 
     public class Plant : MonoBehaviour
