@@ -111,5 +111,66 @@ namespace ActuallyWorkingEmployees.Tests
                 EmployeeManager.Instance.AllEmployees.Remove(packager);
             }
         }
+    
+
+        [Fact]
+        public void Botanist_soil_action_takes_the_options_seconds_on_the_example_world()
+        {
+            Host.Start();
+            var prop = Example.GameHost.LoadWorld();
+            var botanist = (Botanist)prop.Employees[0];
+            var pot = botanist.configuration.AssignedPots[0];
+            botanist.transform.position = pot.transform.position;
+            try
+            {
+                Assert.True(Options.BotanistSoilTime.TrySet("3", out _));
+                Example.GameHost.EnterWorld();
+                int frames = 0;
+                for (; pot.SoilLevel <= 0f && frames < 200; frames++) Example.GameHost.Frames(1);
+                Assert.InRange(frames * 0.1f, 3f, 3.3f);
+            }
+            finally
+            {
+                Options.BotanistSoilTime.ResetToDefault();
+                Unload(prop);
+            }
+        }
+
+        [Fact]
+        public void Work_through_the_end_of_day_keeps_the_employees_working_past_4_AM()
+        {
+            Host.Start();
+            var prop = Example.GameHost.LoadWorld();
+            var botanist = (Botanist)prop.Employees[0];
+            TimeManager.Instance._CurrentTime_k__BackingField = TimeManager.EndOfDayTime;
+            try
+            {
+                Assert.True(Options.WorkThroughEndOfDay.TrySet("on", out _));
+                Example.GameHost.EnterWorld();
+                Example.GameHost.Frames(20);
+                Assert.IsType<AddSoilToGrowContainerBehaviour>(botanist.Behaviour.activeBehaviour);
+                Assert.Equal(TimeManager.EndOfDayTime, TimeManager.Instance.CurrentTime);
+                Assert.True(Options.WorkThroughEndOfDay.TrySet("off", out _));
+                Example.GameHost.Frames(1);
+                Assert.Null(botanist.Behaviour.activeBehaviour);
+                Assert.Equal(botanist.GetHome().transform.position, botanist.Movement.CurrentDestination);
+            }
+            finally
+            {
+                Options.WorkThroughEndOfDay.ResetToDefault();
+                Unload(prop);
+            }
+        }
+
+        /// <summary>Leaves the example's world and takes it away again.</summary>
+        static void Unload(Il2CppScheduleOne.Property.Property prop)
+        {
+            Example.GameHost.LeaveWorld();
+            Il2CppScheduleOne.Property.Property.Properties.Remove(prop);
+            Il2CppScheduleOne.Property.Property.OwnedProperties.Remove(prop);
+            EmployeeManager.Instance = null;
+            TimeManager.Instance = null;
+            InstanceFinder.IsServer = false;
+        }
     }
 }
