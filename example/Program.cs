@@ -48,6 +48,9 @@ namespace Example
             var oven = Place<Il2CppScheduleOne.ObjectScripts.LabOven>(prop, "Lab oven", new Vector3(0f, 0f, 4f));
             var rack = Place<Il2CppScheduleOne.ObjectScripts.DryingRack>(prop, "Drying rack", new Vector3(-4f, 0f, 0f));
             var mixer = Place<Il2CppScheduleOne.ObjectScripts.MixingStation>(prop, "Mixing station", new Vector3(0f, 0f, -4f));
+            pot.Plant = pot.gameObject.AddComponent<Il2CppScheduleOne.Growing.WeedPlant>();
+            pot.Plant.Product = new Il2CppScheduleOne.ItemFramework.ItemDefinition { ID = "ogkush", Name = "OG Kush" };
+            for (int bud = 0; bud < 4; bud++) pot.SetHarvestableActive_Server(bud, true);
             var bin = Place<Il2CppScheduleOne.ObjectScripts.TrashContainerItem>(prop, "Trash can", new Vector3(4f, 0f, 4f));
             var botanist = Hire(prop, manager.BotanistPrefab, "Bea Grower", "Bed");
             botanist.configuration = new Il2CppScheduleOne.Management.BotanistConfiguration();
@@ -143,7 +146,7 @@ namespace Example
             GameHost.EnterWorld();
             GameHost.Frames(300);
             foreach (var e in Il2CppScheduleOne.Employees.EmployeeManager.Instance.AllEmployees)
-                Console.WriteLine($"[Example] {e.FullName} ({e.GetType().Name}): {e.Behaviour.activeBehaviour?.GetType().Name ?? "idle"}, at {e.transform.position}, wage {e.DailyWage}, fee {e.SigningFee}, walk speed {e.Movement.SpeedController.DefaultSpeed}{(e.WorkIssues.Count > 0 ? ", " + e.WorkIssues[0].Reason : "")}");
+                Console.WriteLine($"[Example] {e.FullName} ({e.GetType().Name}): {e.Behaviour.activeBehaviour?.GetType().Name ?? "idle"}, at {e.transform.position}, wage {e.DailyWage}, fee {e.SigningFee}, walk speed {e.Movement.SpeedController.DefaultSpeed}, carries {e.Inventory.ItemSlots[0].Quantity}{(e.WorkIssues.Count > 0 ? ", " + e.WorkIssues[0].Reason : "")}");
             GameHost.LeaveWorld();
         }
     }
