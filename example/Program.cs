@@ -27,7 +27,8 @@ namespace Example
 
         /// <summary>
         /// Builds a small world as a save load does: a property with a botanist, a chemist, a packager and a
-        /// cleaner, a pot, a lab oven, a drying rack, a mixing station and routes between the stations.
+        /// cleaner hired from the role prefabs, a pot with a plant, a lab oven, a drying rack, a mixing station, a
+        /// trash can and routes between the stations.
         /// </summary>
         public static Il2CppScheduleOne.Property.Property LoadWorld()
         {
