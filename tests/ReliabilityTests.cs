@@ -70,7 +70,7 @@ namespace ActuallyWorkingEmployees.Tests
                 var oven = (LabOven)prop.BuildableItems.Find(b => b is LabOven);
                 chemist.configuration.LabOvens.Add(oven);
                 oven.Cast<IUsable>().SetNPCUser(packager.NetworkObject);
-                chemist.SubmitNoWorkReason(Fix5ClearReasons.VanillaText, "");
+                chemist.SubmitNoWorkReason(EWorkIssue.NothingToDo, EWorkIssueFix.None);
                 Assert.Equal("A lab oven is in use.", chemist.WorkIssues[chemist.WorkIssues.Count - 1].Reason);
             });
         }
