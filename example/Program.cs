@@ -32,6 +32,7 @@ namespace Example
         public static Il2CppScheduleOne.Property.Property LoadWorld()
         {
             Il2CppFishNet.InstanceFinder.IsServer = true;
+            LoadPlayerAndStore();
             S1API.Lifecycle.GameLifecycle.RaisePreLoad();
             Il2CppScheduleOne.GameTime.TimeManager.Instance = new GameObject("TimeManager").AddComponent<Il2CppScheduleOne.GameTime.TimeManager>();
             Il2CppScheduleOne.Employees.EmployeeManager.Instance = new GameObject("EmployeeManager").AddComponent<Il2CppScheduleOne.Employees.EmployeeManager>();
@@ -53,6 +54,71 @@ namespace Example
             routes.Routes.Add(new Il2CppScheduleOne.Management.AdvancedTransitRoute(new Il2CppScheduleOne.Management.ITransitEntity { Name = mixer.name }, new Il2CppScheduleOne.Management.ITransitEntity { Name = oven.name }));
             packager.configuration = new Il2CppScheduleOne.Management.PackagerConfiguration { Routes = routes };
             return prop;
+        }
+
+        /// <summary>
+        /// What the game gives besides the property: the item registry with a vanilla tool (a machete with its held
+        /// arms setup, swing sound and stored model), the hardware store, and the local player with its first-person
+        /// arms, camera, combat manager, inventory and notifications.
+        /// </summary>
+        public static void LoadPlayerAndStore()
+        {
+            var registry = Il2CppScheduleOne.Registry.Instance ??= new GameObject("Registry").AddComponent<Il2CppScheduleOne.Registry>();
+            if (Il2CppScheduleOne.Registry.GetItem("machete") == null)
+            {
+                var prefabs = new GameObject("Item prefabs");
+                prefabs.SetActive(false);
+                var held = new GameObject("Machete_Equippable").AddComponent<Il2CppScheduleOne.Equipping.Equippable_MeleeWeapon>();
+                held.transform.SetParent(prefabs.transform, false);
+                held.AnimatorController = new RuntimeAnimatorController { name = "Machete" };
+                held.EquipTrigger = "Machete";
+                var whoosh = new GameObject("Whoosh");
+                whoosh.transform.SetParent(held.transform, false);
+                whoosh.AddComponent<AudioSource>();
+                held.WhooshSound = whoosh.AddComponent<Il2CppScheduleOne.Audio.AudioSourceController>();
+                var stored = new GameObject("Machete_Stored").AddComponent<Il2CppScheduleOne.Storage.StoredItem>();
+                stored.transform.SetParent(prefabs.transform, false);
+                var blade = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                blade.transform.SetParent(stored.transform, false);
+                blade.transform.localScale = new Vector3(0.1f, 0.05f, 0.7f);
+                var tile = new GameObject("Tile").AddComponent<Il2CppScheduleOne.Tiles.FootprintTile>();
+                tile.transform.SetParent(stored.transform, false);
+                stored._coordinateFootprintTilePairs.Add(new Il2CppScheduleOne.Building.CoordinateFootprintTilePair { footprintTile = tile });
+                registry.ItemRegistry.Add(new Il2CppScheduleOne.ItemFramework.StorableItemDefinition { ID = "machete", Name = "Machete", StackLimit = 1, BasePurchasePrice = 50, Equippable = held, StoredItem = stored });
+            }
+            if (!Il2CppScheduleOne.UI.Shop.ShopInterface.AllShops.Exists(s => s.ShopCode == "hardware_store"))
+            {
+                var store = new GameObject("Hardware store").AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
+                store.ShopCode = "hardware_store";
+                Il2CppScheduleOne.UI.Shop.ShopInterface.AllShops.Add(store);
+            }
+
+            // The player stands at the barn's door; its own layer is left out of melee hits, as the game's is.
+            const int playerLayer = 6;
+            var player = new GameObject("Player").AddComponent<Il2CppScheduleOne.PlayerScripts.Player>();
+            player.gameObject.layer = playerLayer;
+            player.transform.position = new Vector3(0f, 0f, -5f);
+            player.CapCol = player.gameObject.AddComponent<CapsuleCollider>();
+            Il2CppScheduleOne.PlayerScripts.Player.Local = player;
+            var movement = Il2CppScheduleOne.PlayerScripts.PlayerMovement.Instance = player.gameObject.AddComponent<Il2CppScheduleOne.PlayerScripts.PlayerMovement>();
+            movement.Controller = player.gameObject.AddComponent<CharacterController>();
+            var camera = Il2CppScheduleOne.PlayerScripts.PlayerCamera.Instance = new GameObject("Camera").AddComponent<Il2CppScheduleOne.PlayerScripts.PlayerCamera>();
+            camera.transform.SetParent(player.transform, false);
+            camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            camera.Camera = camera.gameObject.AddComponent<Camera>();
+            camera.Animator = camera.gameObject.AddComponent<Animator>();
+            var arms = Il2CppScheduleOne.PlayerScripts.ViewmodelAvatar.Instance = new GameObject("Viewmodel avatar").AddComponent<Il2CppScheduleOne.PlayerScripts.ViewmodelAvatar>();
+            arms.transform.SetParent(camera.transform, false);
+            arms.Animator = arms.gameObject.AddComponent<Animator>();
+            new GameObject("mixamorig:LeftShoulder").transform.SetParent(arms.transform, false);
+            arms.RightHandContainer = new GameObject("RightHandContainer").transform;
+            arms.RightHandContainer.SetParent(arms.transform, false);
+            Il2CppScheduleOne.Combat.CombatManager.Instance = new GameObject("CombatManager").AddComponent<Il2CppScheduleOne.Combat.CombatManager>();
+            Il2CppScheduleOne.Combat.CombatManager.Instance.MeleeLayerMask = ~(1 << playerLayer);
+            var inventory = Il2CppScheduleOne.PlayerScripts.PlayerInventory.Instance = player.gameObject.AddComponent<Il2CppScheduleOne.PlayerScripts.PlayerInventory>();
+            for (int i = 0; i < 8; i++) inventory.hotbarSlots.Add(new Il2CppScheduleOne.ItemFramework.ItemSlot());
+            var notifications = Il2CppScheduleOne.UI.NotificationsManager.Instance = new GameObject("Notifications").AddComponent<Il2CppScheduleOne.UI.NotificationsManager>();
+            notifications.EntryContainer = new GameObject("Entries", typeof(RectTransform)).GetComponent<RectTransform>();
         }
 
         static T Place<T>(Il2CppScheduleOne.Property.Property prop, string name) where T : Il2CppScheduleOne.EntityFramework.BuildableItem

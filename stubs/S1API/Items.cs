@@ -15,7 +15,8 @@ namespace S1API.Items
 
     public enum AvatarHand { Left, Right }
 
-    /// <summary>Item definitions by ID: the ones built here, then the game's registry.</summary>
+    /// <summary>Item definitions by ID: the ones built here, then the game's registry. A definition built here goes into
+    /// the game's registry once one is up, also when the registry came later.</summary>
     public static class ItemManager
     {
         private static readonly Dictionary<string, ItemDefinition> _definitions = new Dictionary<string, ItemDefinition>();
@@ -23,14 +24,20 @@ namespace S1API.Items
         public static void Register(ItemDefinition definition)
         {
             _definitions[definition.ID] = definition;
-            var registry = Registry.Instance;
-            if (registry != null && Registry.GetItem(definition.ID) == null) registry.ItemRegistry.Add(definition);
+            AddToRegistry(definition);
         }
 
         public static ItemDefinition GetDefinition(string id)
         {
-            if (id != null && _definitions.TryGetValue(id, out var definition)) return definition;
+            if (id != null && _definitions.TryGetValue(id, out var definition)) return AddToRegistry(definition);
             return Registry.GetItem(id);
+        }
+
+        private static ItemDefinition AddToRegistry(ItemDefinition definition)
+        {
+            var registry = Registry.Instance;
+            if (registry != null && Registry.GetItem(definition.ID) == null) registry.ItemRegistry.Add(definition);
+            return definition;
         }
     }
 

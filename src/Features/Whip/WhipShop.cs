@@ -25,8 +25,9 @@ internal static class WhipShop
         {
             var def = Registry.GetItem(WhipItem.Id)?.TryCast<StorableItemDefinition>();
             if (def == null) return;
-            // The price follows the option, also when it changes after listing.
-            def.BasePurchasePrice = Options.WhipPrice.Value;
+            // The price follows the option, also when it changes after listing; on a guest the host's value.
+            int price = int.TryParse(Options.WhipPrice.HostValueText, out var host) ? host : Options.WhipPrice.Value;
+            def.BasePurchasePrice = price;
             if (_shop != null && _shop.Listings.Exists(l => l.Item != null && l.Item.ID == WhipItem.Id)) return;
 
             _shop = null;
@@ -39,7 +40,7 @@ internal static class WhipShop
             }
             if (!_shop.Listings.Exists(l => l.Item != null && l.Item.ID == WhipItem.Id))
                 _shop.Listings.Add(new ShopListing { name = def.Name, Item = def });
-            Core.Log?.Msg($"[Whip] for sale in '{ShopCode}' at ${Options.WhipPrice.Value}.");
+            Core.Log?.Msg($"[Whip] for sale in '{ShopCode}' at ${price}.");
         }
         catch (Exception ex) { Core.Caught("whip: list in the shop", ex); }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and its collider, movement,
-// camera (open menus, shake, field of view, look ray), inventory and first-person arms.
+// camera (open menus, shake, field of view, look ray), inventory (hotbar, adding, equipping) and first-person arms.
 using UnityEngine;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -68,6 +68,32 @@ namespace Il2CppScheduleOne.PlayerScripts
     public partial class PlayerInventory : PlayerSingleton<PlayerInventory>
     {
         public ItemSlot equippedSlot;
+        public System.Collections.Generic.List<ItemSlot> hotbarSlots = new System.Collections.Generic.List<ItemSlot>();
+        GameObject _held;
+
+        /// <summary>Puts the item into the first hotbar slot with room for it; false when none has.</summary>
+        public bool AddItemToInventory(ItemInstance item)
+        {
+            foreach (var slot in hotbarSlots)
+            {
+                if (slot.GetCapacityForItem(item) < item.Quantity) continue;
+                if (slot.ItemInstance == null) slot.ItemInstance = item;
+                else slot.ChangeQuantity(item.Quantity);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>Takes the slot's item in hand (null puts it away): a copy of its equippable goes into the arms' right hand.</summary>
+        public void Equip(ItemSlot slot)
+        {
+            if (_held != null) Object.Destroy(_held);
+            _held = null;
+            equippedSlot = slot;
+            var equippable = slot?.ItemInstance?.Definition?.Equippable;
+            var hand = ViewmodelAvatar.Instance != null ? ViewmodelAvatar.Instance.RightHandContainer : null;
+            if (equippable != null && hand != null) _held = Object.Instantiate(equippable.gameObject, hand);
+        }
     }
 
     /// <summary>The first-person arms, with the container the held item hangs from.</summary>

@@ -110,6 +110,14 @@ namespace Il2CppScheduleOne.UI.Shop
         public static List<ShopInterface> AllShops = new List<ShopInterface>();
         public string ShopCode = "";
         public List<ShopListing> Listings = new List<ShopListing>();
+
+        /// <summary>Buys one of the listing's item: it goes into the local player's inventory, if there is room.</summary>
+        public bool Purchase(ShopListing listing)
+        {
+            var inventory = PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance;
+            return Listings.Contains(listing) && inventory != null
+                && inventory.AddItemToInventory(new ItemInstance { Definition = listing.Item, Quantity = 1 });
+        }
     }
 }
 
@@ -120,13 +128,21 @@ namespace Il2CppScheduleOne.UI
         public RectTransform EntryContainer;
         public List<string> Sent = new List<string>();
 
-        /// <summary>Adds a notification entry with the title and subtitle.</summary>
+        /// <summary>Adds a notification entry: a box ("Container") holding the title and the subtitle ("Title", "Subtitle").</summary>
         public void SendNotification(string title, string subtitle, Sprite icon, float duration = 5f, bool playSound = true)
         {
             Sent.Add(title + ": " + subtitle);
             if (EntryContainer == null) return;
             var entry = new GameObject(title, typeof(RectTransform));
             entry.transform.SetParent(EntryContainer, false);
+            var box = new GameObject("Container", typeof(RectTransform));
+            box.transform.SetParent(entry.transform, false);
+            foreach (var (name, text) in new[] { ("Title", title), ("Subtitle", subtitle) })
+            {
+                var label = new GameObject(name, typeof(RectTransform));
+                label.transform.SetParent(box.transform, false);
+                label.AddComponent<Il2CppTMPro.TextMeshProUGUI>().text = text;
+            }
         }
     }
 }
