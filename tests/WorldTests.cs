@@ -3,7 +3,10 @@ using Il2CppFishNet;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 using Property = Il2CppScheduleOne.Property.Property;
 
@@ -66,6 +69,64 @@ namespace ActuallyWorkingEmployees.Tests
                 Options.DisableEmployeeCollision.ResetToDefault();
                 Example.GameHost.LeaveWorld();
                 EmployeeManager.Instance.AllEmployees.Remove(emp);
+            }
+        }
+
+        [Fact]
+        public void Furniture_obstacles_are_switched_off_and_turning_it_off_restores_them()
+        {
+            Host.Start();
+            var prop = new GameObject("shed").AddComponent<Property>();
+            var pot = new GameObject("pot").AddComponent<Pot>();
+            var obstacle = pot.gameObject.AddComponent<NavMeshObstacle>();
+            prop.BuildableItems.Add(pot);
+            Property.Properties.Add(prop);
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(Options.DisableFurnitureCollision.TrySet("on", out _));
+                Example.GameHost.EnterWorld();
+                Example.GameHost.Frames(10, 1f);
+                Assert.False(obstacle.enabled);
+                Assert.True(Options.DisableFurnitureCollision.TrySet("off", out _));
+                Example.GameHost.Frames(10, 1f);
+                Assert.True(obstacle.enabled);
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                Options.DisableFurnitureCollision.ResetToDefault();
+                Example.GameHost.LeaveWorld();
+                Property.Properties.Remove(prop);
+            }
+        }
+
+        [Fact]
+        public void A_guest_passes_through_employees_while_the_host_says_so()
+        {
+            Host.Start();
+            Example.GameHost.LoadPlayerAndStore();
+            var emp = Host.Employ<Cleaner>("Cleo");
+            var body = emp.gameObject.AddComponent<CapsuleCollider>();
+            InstanceFinder.IsClient = true;
+            try
+            {
+                Options.PlayersPassThroughEmployees.SetHostValue("1");
+                Example.GameHost.EnterWorld();
+                Example.GameHost.Frames(20, 0.1f);
+                Assert.True(Physics.GetIgnoreCollision(Player.Local.CapCol, body));
+                Assert.True(Physics.GetIgnoreCollision(PlayerMovement.Instance.Controller, body));
+                Options.PlayersPassThroughEmployees.SetHostValue("0");
+                Example.GameHost.Frames(20, 0.1f);
+                Assert.False(Physics.GetIgnoreCollision(Player.Local.CapCol, body));
+            }
+            finally
+            {
+                InstanceFinder.IsClient = false;
+                Options.PlayersPassThroughEmployees.ClearHostValue();
+                Example.GameHost.LeaveWorld();
+                EmployeeManager.Instance.AllEmployees.Remove(emp);
+                Object.Destroy(emp.gameObject);
             }
         }
     }
