@@ -1,6 +1,17 @@
+using ActuallyWorkingEmployees.Config;
+using Il2CppFishNet;
+using Il2CppFishNet.Connection;
+using Il2CppFishNet.Managing.Client;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.NPCs.Behaviour;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Shop;
 using S1API.Items;
 using S1API.Lifecycle;
+using UnityEngine;
 using Xunit;
 
 namespace ActuallyWorkingEmployees.Tests
@@ -15,6 +26,119 @@ namespace ActuallyWorkingEmployees.Tests
             var whip = ItemManager.GetDefinition("awe_whip") as StorableItemDefinition;
             Assert.NotNull(whip);
             Assert.Equal(Config.Options.WhipPrice.Value, (int)whip.BasePurchasePrice);
+        }
+
+        /// <summary>The example's player and store, the world entered as the host; the whip's listing once it is for sale.</summary>
+        static ShopListing EnterWithStore()
+        {
+            Host.Start();
+            Example.GameHost.LoadPlayerAndStore();
+            GameLifecycle.RaisePreLoad();
+            InstanceFinder.IsServer = true;
+            Example.GameHost.EnterWorld();
+            Example.GameHost.Frames(30);
+            var store = ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store");
+            return store.Listings.Find(l => l.Item.ID == "awe_whip");
+        }
+
+        /// <summary>Buys the whip and takes it in hand; a working botanist stands two metres ahead of the player's eyes.</summary>
+        static Botanist WhipInHandBeforeAWorker()
+        {
+            var listing = EnterWithStore();
+            ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store").Purchase(listing);
+            var inventory = PlayerInventory.Instance;
+            inventory.Equip(inventory.hotbarSlots.Find(s => s.ItemInstance?.Definition == listing.Item));
+            var worker = Host.Employ<Botanist>("Bo");
+            worker.FullName = "Bo";
+            worker.transform.position = PlayerCamera.Instance.transform.position + new Vector3(0f, 0f, 2f);
+            worker.gameObject.AddComponent<CapsuleCollider>();
+            worker.Behaviour = worker.gameObject.AddComponent<NPCBehaviour>();
+            worker.gameObject.AddComponent<PickUpTrashBehaviour>().Activate();
+            return worker;
+        }
+
+        static void Lash()
+        {
+            GameInput.ButtonsDown.Add(GameInput.ButtonCode.PrimaryClick);
+            Example.GameHost.Frames(1);
+            GameInput.ButtonsDown.Clear();
+            Example.GameHost.Frames(4);
+        }
+
+        static void Leave(Employee worker)
+        {
+            InstanceFinder.IsServer = false;
+            InstanceFinder.IsClient = false;
+            GameInput.ButtonsDown.Clear();
+            PlayerInventory.Instance.Equip(null);
+            Example.GameHost.LeaveWorld();
+            if (worker == null) return;
+            EmployeeManager.Instance.AllEmployees.Remove(worker);
+            Object.Destroy(worker.gameObject);
+        }
+
+        [Fact]
+        public void Whip_is_for_sale_at_the_hosts_price_and_bought_into_the_inventory()
+        {
+            try
+            {
+                var listing = EnterWithStore();
+                Assert.Equal(Options.WhipPrice.Value, (int)listing.Item.BasePurchasePrice);
+                Assert.True(ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store").Purchase(listing));
+                Assert.Contains(PlayerInventory.Instance.hotbarSlots, s => s.ItemInstance?.Definition == listing.Item);
+
+                InstanceFinder.IsServer = false;
+                InstanceFinder.IsClient = true;
+                Options.WhipPrice.SetHostValue("250");
+                Example.GameHost.Frames(30);
+                Assert.Equal(250, (int)listing.Item.BasePurchasePrice);
+            }
+            finally
+            {
+                Options.WhipPrice.ClearHostValue();
+                Leave(null);
+            }
+        }
+
+        [Fact]
+        public void Each_lash_adds_a_boost_and_too_many_quick_lashes_drop_it()
+        {
+            var worker = WhipInHandBeforeAWorker();
+            try
+            {
+                float step = Options.WhipBoostPercent.Value / 100f;
+                Lash();
+                Assert.Equal(1f + step, worker.WorkSpeedController.Value, 3);
+                Lash();
+                Assert.Equal(1f + 2 * step, worker.WorkSpeedController.Value, 3);
+                Lash();
+                Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
+            }
+            finally { Leave(worker); }
+        }
+
+        [Fact]
+        public void A_guests_lash_is_applied_by_the_host_and_answered()
+        {
+            var worker = WhipInHandBeforeAWorker();
+            var connection = new NetworkConnection { ClientId = 7 };
+            connection.ClientManager = InstanceFinder.ClientManager = new ClientManager { Connection = connection, Server = InstanceFinder.ServerManager };
+            InstanceFinder.ServerManager.Clients[7] = connection;
+            try
+            {
+                InstanceFinder.IsServer = false;
+                InstanceFinder.IsClient = true;
+                Example.GameHost.Frames(1);
+                Lash();
+                Assert.True(worker.WorkSpeedController.Value > 1f);
+                Assert.Contains("Bo works", NotificationsManager.Instance.Sent[NotificationsManager.Instance.Sent.Count - 1]);
+            }
+            finally
+            {
+                InstanceFinder.ServerManager.Clients.Remove(7);
+                InstanceFinder.ClientManager = null;
+                Leave(worker);
+            }
         }
     }
 }
