@@ -45,6 +45,28 @@ namespace ActuallyWorkingEmployees.Tests
             }
         }
 
+        /// <summary>On the host: the option turned on applies within the frames, and turned off puts it back.</summary>
+        static void OnThenOff(BoolOption option, System.Func<bool> applied, int frames)
+        {
+            InstanceFinder.IsServer = true;
+            try
+            {
+                Assert.True(option.TrySet("on", out _));
+                Example.GameHost.EnterWorld();
+                Example.GameHost.Frames(frames, 1f);
+                Assert.True(applied());
+                Assert.True(option.TrySet("off", out _));
+                Example.GameHost.Frames(frames, 1f);
+                Assert.False(applied());
+            }
+            finally
+            {
+                InstanceFinder.IsServer = false;
+                option.ResetToDefault();
+                Example.GameHost.LeaveWorld();
+            }
+        }
+
         [Fact]
         public void Employees_pass_through_each_other_and_turning_it_off_restores_them()
         {
@@ -52,24 +74,8 @@ namespace ActuallyWorkingEmployees.Tests
             var emp = Host.Employ<Cleaner>("Cleo");
             emp.Movement = emp.gameObject.AddComponent<NPCMovement>();
             var cap = emp.Movement._capsuleCollider = emp.gameObject.AddComponent<CapsuleCollider>();
-            InstanceFinder.IsServer = true;
-            try
-            {
-                Assert.True(Options.DisableEmployeeCollision.TrySet("on", out _));
-                Example.GameHost.EnterWorld();
-                Example.GameHost.Frames(50, 1f);
-                Assert.True(cap.isTrigger);
-                Assert.True(Options.DisableEmployeeCollision.TrySet("off", out _));
-                Example.GameHost.Frames(50, 1f);
-                Assert.False(cap.isTrigger);
-            }
-            finally
-            {
-                InstanceFinder.IsServer = false;
-                Options.DisableEmployeeCollision.ResetToDefault();
-                Example.GameHost.LeaveWorld();
-                EmployeeManager.Instance.AllEmployees.Remove(emp);
-            }
+            try { OnThenOff(Options.DisableEmployeeCollision, () => cap.isTrigger, 50); }
+            finally { EmployeeManager.Instance.AllEmployees.Remove(emp); }
         }
 
         [Fact]
@@ -81,24 +87,8 @@ namespace ActuallyWorkingEmployees.Tests
             var obstacle = pot.gameObject.AddComponent<NavMeshObstacle>();
             prop.BuildableItems.Add(pot);
             Property.Properties.Add(prop);
-            InstanceFinder.IsServer = true;
-            try
-            {
-                Assert.True(Options.DisableFurnitureCollision.TrySet("on", out _));
-                Example.GameHost.EnterWorld();
-                Example.GameHost.Frames(10, 1f);
-                Assert.False(obstacle.enabled);
-                Assert.True(Options.DisableFurnitureCollision.TrySet("off", out _));
-                Example.GameHost.Frames(10, 1f);
-                Assert.True(obstacle.enabled);
-            }
-            finally
-            {
-                InstanceFinder.IsServer = false;
-                Options.DisableFurnitureCollision.ResetToDefault();
-                Example.GameHost.LeaveWorld();
-                Property.Properties.Remove(prop);
-            }
+            try { OnThenOff(Options.DisableFurnitureCollision, () => !obstacle.enabled, 10); }
+            finally { Property.Properties.Remove(prop); }
         }
 
         [Fact]
