@@ -74,5 +74,56 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Equal("A lab oven is in use.", chemist.WorkIssues[chemist.WorkIssues.Count - 1].Reason);
             });
         }
+            [Fact]
+        public void Packager_whose_move_is_disabled_puts_the_carried_item_back_into_the_route_source()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var route = packager.configuration.Routes.Routes[1];
+                var product = new ItemInstance { Definition = new ItemDefinition { ID = "meth", Name = "Meth" }, Quantity = 3 };
+                packager.Inventory.InsertItem(product);
+                packager.MoveItemBehaviour.Initialize(route, product);
+                packager.MoveItemBehaviour.grabbedAmount = 3;
+                packager.MoveItemBehaviour.Enable();
+                packager.MoveItemBehaviour.Activate();
+                packager.MoveItemBehaviour.Disable();
+                Assert.Equal(0, packager.Inventory.ItemSlots[0].Quantity);
+                Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
+            });
+        }
+
+        [Fact]
+        public void Chemist_at_a_cauldron_counts_as_working_only_with_the_fix_on()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                chemist.StartCauldronBehaviour = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
+                chemist.StartCauldronBehaviour.Enable();
+                chemist.StartCauldronBehaviour.Activate();
+                try
+                {
+                    Assert.True(chemist.IsAnyWorkInProgress());
+                    Assert.True(Options.FixChemistWorkInProgress.TrySet("off", out _));
+                    Assert.False(chemist.IsAnyWorkInProgress());
+                }
+                finally { Options.FixChemistWorkInProgress.ResetToDefault(); }
+            });
+        }
+
+        [Fact]
+        public void Chemist_with_tasks_enabled_and_none_running_has_them_reset_after_the_idle_timeout()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                chemist.gameObject.AddComponent<StartCauldronBehaviour>().Enable();
+                Example.GameHost.Frames(20);
+                Assert.Single(chemist.Behaviour.enabledBehaviours);
+                Example.GameHost.Frames((int)(Options.ChemistIdleTimeout.Value * 10) + 20);
+                Assert.Empty(chemist.Behaviour.enabledBehaviours);
+            });
+        }
     }
 }

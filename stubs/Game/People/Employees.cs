@@ -153,9 +153,9 @@ namespace Il2CppScheduleOne.Employees
         public ChemistConfiguration configuration;
         public StartCauldronBehaviour StartCauldronBehaviour;
 
-        /// <summary>True while one of the chemist's station tasks is running.</summary>
+        /// <summary>True while one of the chemist's station tasks is running; the cauldron's task is not counted.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IsAnyWorkInProgress() => Behaviour != null && Behaviour.activeBehaviour != null && Behaviour.activeBehaviour.Active;
+        public bool IsAnyWorkInProgress() => Behaviour != null && Behaviour.activeBehaviour != null && Behaviour.activeBehaviour.Active && Behaviour.activeBehaviour != StartCauldronBehaviour;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
