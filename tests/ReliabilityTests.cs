@@ -5,6 +5,7 @@ using Il2CppFishNet.Object;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
@@ -123,6 +124,61 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Single(chemist.Behaviour.enabledBehaviours);
                 Example.GameHost.Frames((int)(Options.ChemistIdleTimeout.Value * 10) + 20);
                 Assert.Empty(chemist.Behaviour.enabledBehaviours);
+            });
+        }
+    
+
+        [Fact]
+        public void Packager_told_an_oven_is_out_of_reach_sees_it_again_once_the_reach_cache_expires()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = prop.Employees.Find(e => e is Packager);
+                var oven = prop.BuildableItems.Find(b => b is LabOven).Cast<ITransitEntity>();
+                var accessPoints = oven.AccessPoints;
+                oven.AccessPoints = new Transform[0];
+                Assert.False(packager.Movement.CanGetTo(oven, 1f));
+                oven.AccessPoints = accessPoints;
+                Assert.False(packager.Movement.CanGetTo(oven, 1f));
+                Example.GameHost.Frames((int)(Options.ReachabilityCacheSeconds.Value * 10) + 1);
+                Assert.True(packager.Movement.CanGetTo(oven, 1f));
+            });
+        }
+    
+
+        [Fact]
+        public void Chemist_on_a_cauldron_task_without_progress_is_restarted_after_the_stuck_time()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                var cauldron = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
+                cauldron.Enable();
+                cauldron.Activate();
+                Example.GameHost.Frames((int)(Options.StuckWorkSeconds.Value * 10) - 20);
+                Assert.True(cauldron.Active);
+                Example.GameHost.Frames(40);
+                Assert.False(cauldron.Active);
+                Assert.Empty(chemist.Behaviour.enabledBehaviours);
+            });
+        }
+
+        [Fact]
+        public void Botanist_harvest_goes_to_the_pot_output_and_is_carried_to_the_pot_destination()
+        {
+            Host.InWorld(prop =>
+            {
+                var botanist = (Botanist)prop.Employees.Find(e => e is Botanist);
+                var pot = (Pot)prop.BuildableItems.Find(b => b is Pot);
+                var rack = prop.BuildableItems.Find(b => b is DryingRack);
+                var configuration = new PotConfiguration();
+                configuration.Destination.SelectedObject = rack;
+                pot.Configuration = configuration;
+                Example.GameHost.Frames(300);
+                Assert.Equal(0, botanist.Inventory.ItemSlots[0].Quantity);
+                Assert.Equal(4, pot.Cast<ITransitEntity>().OutputSlots[0].Quantity);
+                Assert.Equal(rack.Cast<ITransitEntity>().Name, botanist.MoveItemBehaviour.assignedRoute.Destination.Name);
+                Assert.True(botanist.MoveItemBehaviour.Enabled);
             });
         }
     }
