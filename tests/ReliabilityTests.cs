@@ -181,5 +181,21 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.True(botanist.MoveItemBehaviour.Enabled);
             });
         }
+    
+
+        [Fact]
+        public void Botanist_standing_still_on_the_walk_to_its_pot_is_stopped_then_warped_there()
+        {
+            Host.InWorld(prop =>
+            {
+                var botanist = prop.Employees.Find(e => e is Botanist);
+                var pot = prop.BuildableItems.Find(b => b is Pot);
+                botanist.Movement.SpeedController.SetSpeedMultiplier(0f);
+                Example.GameHost.Frames((int)(Options.StandstillSeconds.Value * 10));
+                Assert.Equal(Vector3.zero, botanist.transform.position);
+                Example.GameHost.Frames((int)(Options.StandstillSeconds.Value * 10) + 30);
+                Assert.True(Vector3.Distance(pot.transform.position, botanist.transform.position) <= 1f);
+            });
+        }
     }
 }
