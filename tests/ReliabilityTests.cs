@@ -5,6 +5,7 @@ using Il2CppFishNet.Object;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
@@ -72,6 +73,128 @@ namespace ActuallyWorkingEmployees.Tests
                 oven.Cast<IUsable>().SetNPCUser(packager.NetworkObject);
                 chemist.SubmitNoWorkReason(EWorkIssue.NothingToDo, EWorkIssueFix.None);
                 Assert.Equal("A lab oven is in use.", chemist.WorkIssues[chemist.WorkIssues.Count - 1].Reason);
+            });
+        }
+            [Fact]
+        public void Packager_whose_move_is_disabled_puts_the_carried_item_back_into_the_route_source()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var route = packager.configuration.Routes.Routes[1];
+                var product = new ItemInstance { Definition = new ItemDefinition { ID = "meth", Name = "Meth" }, Quantity = 3 };
+                packager.Inventory.InsertItem(product);
+                packager.MoveItemBehaviour.Initialize(route, product);
+                packager.MoveItemBehaviour.grabbedAmount = 3;
+                packager.MoveItemBehaviour.Enable();
+                packager.MoveItemBehaviour.Activate();
+                packager.MoveItemBehaviour.Disable();
+                Assert.Equal(0, packager.Inventory.ItemSlots[0].Quantity);
+                Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
+            });
+        }
+
+        [Fact]
+        public void Chemist_at_a_cauldron_counts_as_working_only_with_the_fix_on()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                chemist.StartCauldronBehaviour = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
+                chemist.StartCauldronBehaviour.Enable();
+                chemist.StartCauldronBehaviour.Activate();
+                try
+                {
+                    Assert.True(chemist.IsAnyWorkInProgress());
+                    Assert.True(Options.FixChemistWorkInProgress.TrySet("off", out _));
+                    Assert.False(chemist.IsAnyWorkInProgress());
+                }
+                finally { Options.FixChemistWorkInProgress.ResetToDefault(); }
+            });
+        }
+
+        [Fact]
+        public void Chemist_with_tasks_enabled_and_none_running_has_them_reset_after_the_idle_timeout()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                chemist.gameObject.AddComponent<StartCauldronBehaviour>().Enable();
+                Example.GameHost.Frames(20);
+                Assert.Single(chemist.Behaviour.enabledBehaviours);
+                Example.GameHost.Frames((int)(Options.ChemistIdleTimeout.Value * 10) + 20);
+                Assert.Empty(chemist.Behaviour.enabledBehaviours);
+            });
+        }
+    
+
+        [Fact]
+        public void Packager_told_an_oven_is_out_of_reach_sees_it_again_once_the_reach_cache_expires()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = prop.Employees.Find(e => e is Packager);
+                var oven = prop.BuildableItems.Find(b => b is LabOven).Cast<ITransitEntity>();
+                var accessPoints = oven.AccessPoints;
+                oven.AccessPoints = new Transform[0];
+                Assert.False(packager.Movement.CanGetTo(oven, 1f));
+                oven.AccessPoints = accessPoints;
+                Assert.False(packager.Movement.CanGetTo(oven, 1f));
+                Example.GameHost.Frames((int)(Options.ReachabilityCacheSeconds.Value * 10) + 1);
+                Assert.True(packager.Movement.CanGetTo(oven, 1f));
+            });
+        }
+    
+
+        [Fact]
+        public void Chemist_on_a_cauldron_task_without_progress_is_restarted_after_the_stuck_time()
+        {
+            Host.InWorld(prop =>
+            {
+                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
+                var cauldron = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
+                cauldron.Enable();
+                cauldron.Activate();
+                Example.GameHost.Frames((int)(Options.StuckWorkSeconds.Value * 10) - 20);
+                Assert.True(cauldron.Active);
+                Example.GameHost.Frames(40);
+                Assert.False(cauldron.Active);
+                Assert.Empty(chemist.Behaviour.enabledBehaviours);
+            });
+        }
+
+        [Fact]
+        public void Botanist_harvest_goes_to_the_pot_output_and_is_carried_to_the_pot_destination()
+        {
+            Host.InWorld(prop =>
+            {
+                var botanist = (Botanist)prop.Employees.Find(e => e is Botanist);
+                var pot = (Pot)prop.BuildableItems.Find(b => b is Pot);
+                var rack = prop.BuildableItems.Find(b => b is DryingRack);
+                var configuration = new PotConfiguration();
+                configuration.Destination.SelectedObject = rack;
+                pot.Configuration = configuration;
+                Example.GameHost.Frames(300);
+                Assert.Equal(0, botanist.Inventory.ItemSlots[0].Quantity);
+                Assert.Equal(4, pot.Cast<ITransitEntity>().OutputSlots[0].Quantity);
+                Assert.Equal(rack.Cast<ITransitEntity>().Name, botanist.MoveItemBehaviour.assignedRoute.Destination.Name);
+                Assert.True(botanist.MoveItemBehaviour.Enabled);
+            });
+        }
+    
+
+        [Fact]
+        public void Botanist_standing_still_on_the_walk_to_its_pot_is_stopped_then_warped_there()
+        {
+            Host.InWorld(prop =>
+            {
+                var botanist = prop.Employees.Find(e => e is Botanist);
+                var pot = prop.BuildableItems.Find(b => b is Pot);
+                botanist.Movement.SpeedController.SetSpeedMultiplier(0f);
+                Example.GameHost.Frames((int)(Options.StandstillSeconds.Value * 10));
+                Assert.Equal(Vector3.zero, botanist.transform.position);
+                Example.GameHost.Frames((int)(Options.StandstillSeconds.Value * 10) + 30);
+                Assert.True(Vector3.Distance(pot.transform.position, botanist.transform.position) <= 1f);
             });
         }
     }
