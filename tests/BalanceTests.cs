@@ -162,6 +162,101 @@ namespace ActuallyWorkingEmployees.Tests
             }
         }
 
+        [Fact]
+        public void Botanist_walks_holds_pots_and_is_hired_at_the_options_values() => InWorld(prop =>
+        {
+            var botanist = (Botanist)prop.Employees[0];
+            var prefab = EmployeeManager.Instance.BotanistPrefab;
+            Example.GameHost.Frames(1);
+            var start = botanist.transform.position;
+            Example.GameHost.Frames(5);
+            Assert.Equal(1.5f, Vector3.Distance(start, botanist.transform.position), 3);
+            Assert.Equal(12, botanist.configuration.Assigns.MaxItems);
+            Assert.Equal((350f, 900f), (prefab.DailyWage, prefab.SigningFee));
+            Assert.Equal((350f, 900f), (botanist.DailyWage, botanist.SigningFee));
+        }, (Options.BotanistWalkSpeed, "3"), (Options.BotanistMaxPots, "12"), (Options.BotanistDailyWage, "350"), (Options.BotanistSigningFee, "900"));
+
+        [Fact]
+        public void Botanist_harvest_takes_the_options_seconds_per_bud() => InWorld(prop =>
+        {
+            var botanist = (Botanist)prop.Employees[0];
+            var pot = botanist.configuration.AssignedPots[0];
+            pot.SoilLevel = 1f;
+            botanist.transform.position = pot.transform.position;
+            int frames = 0;
+            for (; pot.Plant.ActiveHarvestables.Count > 0 && frames < 200; frames++) Example.GameHost.Frames(1);
+            Assert.InRange(frames * 0.1f, 8f, 8.3f);
+        }, (Options.BotanistHarvestTimePerUnit, "2"));
+
+        [Fact]
+        public void Chemist_max_stations_follows_the_option_and_the_vanilla_switch() => InWorld(prop =>
+        {
+            var chemist = (Chemist)prop.Employees[1];
+            Example.GameHost.Frames(1);
+            Assert.Equal(6, chemist.configuration.Stations.MaxItems);
+            Assert.True(Options.UseVanillaBalance.TrySet("on", out _));
+            Example.GameHost.Frames(11);
+            Assert.Equal(4, chemist.configuration.Stations.MaxItems);
+        }, (Options.ChemistMaxStations, "6"), (Options.UseVanillaBalance, "off"));
+
+        [Fact]
+        public void Chemist_loads_a_lab_oven_at_the_options_seconds_and_walks_back_to_the_work_speed() => InWorld(prop =>
+        {
+            var chemist = (Chemist)prop.Employees[1];
+            var load = chemist.gameObject.AddComponent<StartLabOvenBehaviour>();
+            load.Enable();
+            load.Activate();
+            Example.GameHost.Frames(1);
+            Assert.Equal(3f, chemist.WorkSpeedController.Value);
+            load.Disable();
+            Example.GameHost.Frames(1);
+            Assert.Equal(1.5f, chemist.WorkSpeedController.Value);
+        }, (Options.ChemistWorkSpeed, "1.5"), (Options.ChemistLabOvenStartTime, "2.5"));
+
+        [Fact]
+        public void Cleaner_walks_and_holds_bins_at_the_options_values() => InWorld(prop =>
+        {
+            var cleaner = (Cleaner)prop.Employees[3];
+            Example.GameHost.Frames(1);
+            var start = cleaner.transform.position;
+            cleaner.Movement.SetDestination(start + new Vector3(10f, 0f, 0f));
+            Example.GameHost.Frames(5);
+            Assert.Equal(2f, Vector3.Distance(start, cleaner.transform.position), 3);
+            Assert.Equal(10, cleaner.configuration.Bins.MaxItems);
+        }, (Options.CleanerWalkSpeed, "4"), (Options.CleanerMaxBins, "10"));
+
+        [Fact]
+        public void Packager_holds_stations_and_packs_at_the_options_speed_and_seconds() => InWorld(prop =>
+        {
+            var packager = (Packager)prop.Employees[2];
+            Example.GameHost.Frames(1);
+            Assert.Equal(5, packager.configuration.Stations.MaxItems);
+            Assert.Equal(2f, packager.PackagingSpeedMultiplier);
+            var pack = packager.gameObject.AddComponent<PackagingStationBehaviour>();
+            pack.Enable();
+            pack.Activate();
+            Example.GameHost.Frames(1);
+            Assert.Equal(4f, packager.PackagingSpeedMultiplier);
+        }, (Options.PackagerMaxStations, "5"), (Options.PackagerPackagingSpeed, "2"), (Options.PackagerPackagingStationTime, "2.5"));
+
+        /// <summary>Sets the options, loads and enters the example's world, runs the test, then puts the options back and takes the world away.</summary>
+        static void InWorld(System.Action<Il2CppScheduleOne.Property.Property> test, params (Option option, string value)[] settings)
+        {
+            Host.Start();
+            var prop = Example.GameHost.LoadWorld();
+            try
+            {
+                foreach (var (option, value) in settings) Assert.True(option.TrySet(value, out _));
+                Example.GameHost.EnterWorld();
+                test(prop);
+            }
+            finally
+            {
+                foreach (var (option, _) in settings) option.ResetToDefault();
+                Unload(prop);
+            }
+        }
+
         /// <summary>Leaves the example's world and takes it away again.</summary>
         static void Unload(Il2CppScheduleOne.Property.Property prop)
         {

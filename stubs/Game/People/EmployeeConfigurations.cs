@@ -1,5 +1,5 @@
 // Stand-in for the game's employee configurations (Il2CppScheduleOne.Management): the stations, routes and bins each
-// role is assigned, with the list fields that cap how many.
+// role is assigned, with the list fields that cap how many (at the game's limits).
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppSystem.Collections.Generic;
 
@@ -7,7 +7,7 @@ namespace Il2CppScheduleOne.Management
 {
     public partial class BotanistConfiguration : Il2CppSystem.Object
     {
-        public ObjectListField Assigns = new ObjectListField();
+        public ObjectListField Assigns = new ObjectListField { MaxItems = 8 };
         public List<Pot> AssignedPots = new List<Pot>();
         public List<DryingRack> AssignedRacks = new List<DryingRack>();
         public List<MushroomBed> AssignedBeds = new List<MushroomBed>();
@@ -15,7 +15,7 @@ namespace Il2CppScheduleOne.Management
 
     public class ChemistConfiguration : Il2CppSystem.Object
     {
-        public ObjectListField Stations = new ObjectListField();
+        public ObjectListField Stations = new ObjectListField { MaxItems = 4 };
         public List<ChemistryStation> ChemStations = new List<ChemistryStation>();
         public List<LabOven> LabOvens = new List<LabOven>();
         public List<Cauldron> Cauldrons = new List<Cauldron>();
@@ -24,13 +24,13 @@ namespace Il2CppScheduleOne.Management
 
     public partial class PackagerConfiguration : Il2CppSystem.Object
     {
-        public ObjectListField Stations = new ObjectListField();
+        public ObjectListField Stations = new ObjectListField { MaxItems = 3 };
         public List<PackagingStation> AssignedStations = new List<PackagingStation>();
         public List<BrickPress> AssignedBrickPresses = new List<BrickPress>();
     }
 
     public partial class CleanerConfiguration : Il2CppSystem.Object
     {
-        public ObjectListField Bins = new ObjectListField();
+        public ObjectListField Bins = new ObjectListField { MaxItems = 6 };
     }
 }
