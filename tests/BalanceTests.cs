@@ -114,56 +114,32 @@ namespace ActuallyWorkingEmployees.Tests
     
 
         [Fact]
-        public void Botanist_soil_action_takes_the_options_seconds_on_the_example_world()
+        public void Botanist_soil_action_takes_the_options_seconds_on_the_example_world() => Host.InWorld(prop =>
         {
-            Host.Start();
-            var prop = Example.GameHost.LoadWorld();
             var botanist = (Botanist)prop.Employees[0];
             var pot = botanist.configuration.AssignedPots[0];
             botanist.transform.position = pot.transform.position;
-            try
-            {
-                Assert.True(Options.BotanistSoilTime.TrySet("3", out _));
-                Example.GameHost.EnterWorld();
-                int frames = 0;
-                for (; pot.SoilLevel <= 0f && frames < 200; frames++) Example.GameHost.Frames(1);
-                Assert.InRange(frames * 0.1f, 3f, 3.3f);
-            }
-            finally
-            {
-                Options.BotanistSoilTime.ResetToDefault();
-                Unload(prop);
-            }
-        }
+            int frames = 0;
+            for (; pot.SoilLevel <= 0f && frames < 200; frames++) Example.GameHost.Frames(1);
+            Assert.InRange(frames * 0.1f, 3f, 3.3f);
+        }, (Options.BotanistSoilTime, "3"));
 
         [Fact]
-        public void Work_through_the_end_of_day_keeps_the_employees_working_past_4_AM()
+        public void Work_through_the_end_of_day_keeps_the_employees_working_past_4_AM() => Host.InWorld(prop =>
         {
-            Host.Start();
-            var prop = Example.GameHost.LoadWorld();
             var botanist = (Botanist)prop.Employees[0];
             TimeManager.Instance._CurrentTime_k__BackingField = TimeManager.EndOfDayTime;
-            try
-            {
-                Assert.True(Options.WorkThroughEndOfDay.TrySet("on", out _));
-                Example.GameHost.EnterWorld();
-                Example.GameHost.Frames(20);
-                Assert.IsType<AddSoilToGrowContainerBehaviour>(botanist.Behaviour.activeBehaviour);
-                Assert.Equal(TimeManager.EndOfDayTime, TimeManager.Instance.CurrentTime);
-                Assert.True(Options.WorkThroughEndOfDay.TrySet("off", out _));
-                Example.GameHost.Frames(1);
-                Assert.Null(botanist.Behaviour.activeBehaviour);
-                Assert.Equal(botanist.GetHome().transform.position, botanist.Movement.CurrentDestination);
-            }
-            finally
-            {
-                Options.WorkThroughEndOfDay.ResetToDefault();
-                Unload(prop);
-            }
-        }
+            Example.GameHost.Frames(20);
+            Assert.IsType<AddSoilToGrowContainerBehaviour>(botanist.Behaviour.activeBehaviour);
+            Assert.Equal(TimeManager.EndOfDayTime, TimeManager.Instance.CurrentTime);
+            Assert.True(Options.WorkThroughEndOfDay.TrySet("off", out _));
+            Example.GameHost.Frames(1);
+            Assert.Null(botanist.Behaviour.activeBehaviour);
+            Assert.Equal(botanist.GetHome().transform.position, botanist.Movement.CurrentDestination);
+        }, (Options.WorkThroughEndOfDay, "on"));
 
         [Fact]
-        public void Botanist_walks_holds_pots_and_is_hired_at_the_options_values() => InWorld(prop =>
+        public void Botanist_walks_holds_pots_and_is_hired_at_the_options_values() => Host.InWorld(prop =>
         {
             var botanist = (Botanist)prop.Employees[0];
             var prefab = EmployeeManager.Instance.BotanistPrefab;
@@ -177,7 +153,7 @@ namespace ActuallyWorkingEmployees.Tests
         }, (Options.BotanistWalkSpeed, "3"), (Options.BotanistMaxPots, "12"), (Options.BotanistDailyWage, "350"), (Options.BotanistSigningFee, "900"));
 
         [Fact]
-        public void Botanist_harvest_takes_the_options_seconds_per_bud() => InWorld(prop =>
+        public void Botanist_harvest_takes_the_options_seconds_per_bud() => Host.InWorld(prop =>
         {
             var botanist = (Botanist)prop.Employees[0];
             var pot = botanist.configuration.AssignedPots[0];
@@ -189,7 +165,7 @@ namespace ActuallyWorkingEmployees.Tests
         }, (Options.BotanistHarvestTimePerUnit, "2"));
 
         [Fact]
-        public void Chemist_max_stations_follows_the_option_and_the_vanilla_switch() => InWorld(prop =>
+        public void Chemist_max_stations_follows_the_option_and_the_vanilla_switch() => Host.InWorld(prop =>
         {
             var chemist = (Chemist)prop.Employees[1];
             Example.GameHost.Frames(1);
@@ -200,7 +176,7 @@ namespace ActuallyWorkingEmployees.Tests
         }, (Options.ChemistMaxStations, "6"), (Options.UseVanillaBalance, "off"));
 
         [Fact]
-        public void Chemist_loads_a_lab_oven_at_the_options_seconds_and_walks_back_to_the_work_speed() => InWorld(prop =>
+        public void Chemist_loads_a_lab_oven_at_the_options_seconds_and_walks_back_to_the_work_speed() => Host.InWorld(prop =>
         {
             var chemist = (Chemist)prop.Employees[1];
             var load = chemist.gameObject.AddComponent<StartLabOvenBehaviour>();
@@ -214,7 +190,7 @@ namespace ActuallyWorkingEmployees.Tests
         }, (Options.ChemistWorkSpeed, "1.5"), (Options.ChemistLabOvenStartTime, "2.5"));
 
         [Fact]
-        public void Cleaner_walks_and_holds_bins_at_the_options_values() => InWorld(prop =>
+        public void Cleaner_walks_and_holds_bins_at_the_options_values() => Host.InWorld(prop =>
         {
             var cleaner = (Cleaner)prop.Employees[3];
             Example.GameHost.Frames(1);
@@ -226,7 +202,7 @@ namespace ActuallyWorkingEmployees.Tests
         }, (Options.CleanerWalkSpeed, "4"), (Options.CleanerMaxBins, "10"));
 
         [Fact]
-        public void Packager_holds_stations_and_packs_at_the_options_speed_and_seconds() => InWorld(prop =>
+        public void Packager_holds_stations_and_packs_at_the_options_speed_and_seconds() => Host.InWorld(prop =>
         {
             var packager = (Packager)prop.Employees[2];
             Example.GameHost.Frames(1);
@@ -238,34 +214,5 @@ namespace ActuallyWorkingEmployees.Tests
             Example.GameHost.Frames(1);
             Assert.Equal(4f, packager.PackagingSpeedMultiplier);
         }, (Options.PackagerMaxStations, "5"), (Options.PackagerPackagingSpeed, "2"), (Options.PackagerPackagingStationTime, "2.5"));
-
-        /// <summary>Sets the options, loads and enters the example's world, runs the test, then puts the options back and takes the world away.</summary>
-        static void InWorld(System.Action<Il2CppScheduleOne.Property.Property> test, params (Option option, string value)[] settings)
-        {
-            Host.Start();
-            var prop = Example.GameHost.LoadWorld();
-            try
-            {
-                foreach (var (option, value) in settings) Assert.True(option.TrySet(value, out _));
-                Example.GameHost.EnterWorld();
-                test(prop);
-            }
-            finally
-            {
-                foreach (var (option, _) in settings) option.ResetToDefault();
-                Unload(prop);
-            }
-        }
-
-        /// <summary>Leaves the example's world and takes it away again.</summary>
-        static void Unload(Il2CppScheduleOne.Property.Property prop)
-        {
-            Example.GameHost.LeaveWorld();
-            Il2CppScheduleOne.Property.Property.Properties.Remove(prop);
-            Il2CppScheduleOne.Property.Property.OwnedProperties.Remove(prop);
-            EmployeeManager.Instance = null;
-            TimeManager.Instance = null;
-            InstanceFinder.IsServer = false;
-        }
     }
 }

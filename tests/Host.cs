@@ -19,15 +19,20 @@ namespace ActuallyWorkingEmployees.Tests
             }
         }
 
-        /// <summary>Runs a test in the example's world, loaded and entered as the game does, and takes the world away after.</summary>
-        internal static void InWorld(Action<Il2CppScheduleOne.Property.Property> test)
+        /// <summary>Runs a test in the example's world with the given settings, loaded and entered as the game does, and takes the world away after.</summary>
+        internal static void InWorld(Action<Il2CppScheduleOne.Property.Property> test, params (ActuallyWorkingEmployees.Config.Option option, string value)[] settings)
         {
             Start();
             var prop = Example.GameHost.LoadWorld();
-            Example.GameHost.EnterWorld();
-            try { test(prop); }
+            try
+            {
+                foreach (var (option, value) in settings) Xunit.Assert.True(option.TrySet(value, out _));
+                Example.GameHost.EnterWorld();
+                test(prop);
+            }
             finally
             {
+                foreach (var (option, _) in settings) option.ResetToDefault();
                 Example.GameHost.LeaveWorld();
                 Il2CppFishNet.InstanceFinder.IsServer = false;
                 Il2CppScheduleOne.Property.Property.Properties.Remove(prop);
