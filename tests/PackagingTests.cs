@@ -57,5 +57,18 @@ namespace ActuallyWorkingEmployees.Tests
                 finally { Options.RoutePriorityMode.ResetToDefault(); }
             });
         }
+
+        [Fact]
+        public void Packager_carries_the_mix_to_the_lab_oven_by_itself()
+        {
+            Host.InWorld(prop =>
+            {
+                var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
+                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                Example.GameHost.Frames(300);
+                Assert.Equal(0, route.Source.OutputSlots[0].Quantity);
+                Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
+            });
+        }
     }
 }

@@ -168,6 +168,17 @@ namespace Il2CppScheduleOne.Employees
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateBehaviour() => base.UpdateBehaviour();
+
+        /// <summary>Carrying the item of the route the packager asks for, when one is ready.</summary>
+        protected override Il2CppScheduleOne.NPCs.Behaviour.Behaviour NextWork()
+        {
+            if (MoveItemBehaviour == null || Movement == null || Inventory == null) return null;
+            var route = GetTransitRouteReady(out var item);
+            if (route == null) return null;
+            MoveItemBehaviour.Initialize(route, item);
+            MoveItemBehaviour.Enable();
+            return MoveItemBehaviour;
+        }
     }
 
     public class Cleaner : Employee

@@ -122,6 +122,50 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             grabbedAmount = 0;
         }
 
+        ItemInstance _carried;
+
+        /// <summary>The source's access point until the item is taken, then the destination's.</summary>
+        public override Transform WorkPlace
+        {
+            get
+            {
+                var end = _carried == null ? assignedRoute?.Source : assignedRoute?.Destination;
+                return end != null && end.AccessPoints.Length > 0 ? end.AccessPoints[0] : null;
+            }
+        }
+
+        /// <summary>At the source it takes what the destination has room for from the output; at the destination it puts it into the input and ends.</summary>
+        public override void WorkUpdate()
+        {
+            if (assignedRoute == null) { Disable(); return; }
+            if (_carried == null)
+            {
+                int want = System.Math.Min(maxMoveAmount > 0 ? maxMoveAmount : itemToRetrieveTemplate.Quantity, assignedRoute.Destination.GetInputCapacityForItem(itemToRetrieveTemplate, Npc, true));
+                foreach (var s in assignedRoute.Source.OutputSlots)
+                {
+                    if (want <= 0 || s.ItemInstance == null || !s.ItemInstance.CanStackWith(itemToRetrieveTemplate, false)) continue;
+                    int n = System.Math.Min(want, s.Quantity);
+                    _carried ??= s.ItemInstance.GetCopy(0);
+                    _carried.Quantity += n;
+                    s.ChangeQuantity(-n);
+                    want -= n;
+                }
+                if (_carried == null) Disable();
+                else grabbedAmount = _carried.Quantity;
+                return;
+            }
+            foreach (var s in assignedRoute.Destination.InputSlots)
+            {
+                int n = System.Math.Min(_carried.Quantity, s.GetCapacityForItem(_carried));
+                if (n <= 0) continue;
+                if (s.ItemInstance == null) s.ItemInstance = _carried.GetCopy(0);
+                s.ChangeQuantity(n);
+                _carried.Quantity -= n;
+            }
+            _carried = null;
+            Disable();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Disable() => base.Disable();
 
