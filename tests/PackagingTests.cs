@@ -70,5 +70,26 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
             });
         }
+
+        [Fact]
+        public void Packager_takes_the_route_with_the_nearest_source_first()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var routes = packager.configuration.Routes.Routes;
+                foreach (var route in routes) route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 2 };
+                packager.transform.position = routes[1].Source.AccessPoints[0].position;
+                Il2CppFishNet.InstanceFinder.IsServer = true;
+                try
+                {
+                    Assert.True(Options.RoutePriorityMode.TrySet("NearestFirst", out _));
+                    Assert.Same(routes[1], packager.GetTransitRouteReady(out _));
+                    Assert.True(Options.RoutePriorityMode.TrySet("Vanilla", out _));
+                    Assert.Same(routes[0], packager.GetTransitRouteReady(out _));
+                }
+                finally { Options.RoutePriorityMode.ResetToDefault(); }
+            });
+        }
     }
 }
