@@ -91,5 +91,25 @@ namespace ActuallyWorkingEmployees.Tests
                 finally { Options.RoutePriorityMode.ResetToDefault(); }
             });
         }
+
+        [Fact]
+        public void Packager_says_it_cannot_walk_to_a_destination_without_access_point()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var route = packager.configuration.Routes.Routes[1];
+                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                route.Destination.AccessPoints = new Transform[0];
+                Il2CppFishNet.InstanceFinder.IsServer = true;
+                Assert.True(Options.RouteDiagnostics.TrySet("on", out _));
+                try
+                {
+                    Example.GameHost.Frames(10);
+                    Assert.Contains(packager.WorkIssues, r => r.Reason == "I can't find a way to walk to Lab oven.");
+                }
+                finally { Options.RouteDiagnostics.ResetToDefault(); }
+            });
+        }
     }
 }
