@@ -97,5 +97,19 @@ namespace ActuallyWorkingEmployees.Tests
                 Example.GameHost.LeaveWorld();
             }
         }
+
+        [Fact]
+        public void Badges_put_an_employee_without_a_bed_first_and_show_why_an_idle_one_waits()
+        {
+            Host.InWorld(prop =>
+            {
+                var cleaner = prop.Employees.Find(e => e is Cleaner);
+                cleaner.home = null;
+                Example.GameHost.Frames(10);
+                var badges = ProblemBadges.Build().FindAll(b => prop.Employees.Find(e => e.FullName == b.Name) != null);
+                Assert.Equal((cleaner.FullName, "No bed or locker assigned.", true), (badges[0].Name, badges[0].Text, badges[0].HasProblem));
+                Assert.Contains(badges, b => b.Text == "There's nothing for me to do right now." && !b.HasProblem);
+            });
+        }
     }
 }
