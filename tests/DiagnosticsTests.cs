@@ -111,5 +111,25 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Contains(badges, b => b.Text == "There's nothing for me to do right now." && !b.HasProblem);
             });
         }
+
+        [Fact]
+        public void Analytics_count_the_idle_chemist_and_its_reason_and_clear_when_the_world_is_left()
+        {
+            Assert.True(Options.EnableAnalytics.TrySet("on", out _));
+            try
+            {
+                Host.InWorld(prop =>
+                {
+                    var chemist = prop.Employees.Find(e => e is Chemist);
+                    InstanceFinder.IsServer = true;
+                    Example.GameHost.Frames(100);
+                    var stat = IdleAnalytics.Stats[chemist.GetInstanceID()];
+                    Assert.True(stat.IdleSamples > 0);
+                    Assert.Equal(stat.IdleSamples, stat.Reasons["A lab oven is missing ingredients."]);
+                });
+                Assert.Empty(IdleAnalytics.Stats);
+            }
+            finally { Options.EnableAnalytics.ResetToDefault(); }
+        }
     }
 }
