@@ -111,5 +111,30 @@ namespace ActuallyWorkingEmployees.Tests
                 finally { Options.RouteDiagnostics.ResetToDefault(); }
             });
         }
+
+        [Fact]
+        public void Packager_holds_a_small_load_until_the_batch_timeout()
+        {
+            Host.InWorld(prop =>
+            {
+                var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
+                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                Il2CppFishNet.InstanceFinder.IsServer = true;
+                Assert.True(Options.BatchHandling.TrySet("on", out _));
+                Assert.True(Options.BatchTimeoutSeconds.TrySet("5", out _));
+                try
+                {
+                    Example.GameHost.Frames(40);
+                    Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
+                    Example.GameHost.Frames(300);
+                    Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
+                }
+                finally
+                {
+                    Options.BatchHandling.ResetToDefault();
+                    Options.BatchTimeoutSeconds.ResetToDefault();
+                }
+            });
+        }
     }
 }
