@@ -97,5 +97,39 @@ namespace ActuallyWorkingEmployees.Tests
                 Example.GameHost.LeaveWorld();
             }
         }
+
+        [Fact]
+        public void Badges_put_an_employee_without_a_bed_first_and_show_why_an_idle_one_waits()
+        {
+            Host.InWorld(prop =>
+            {
+                var cleaner = prop.Employees.Find(e => e is Cleaner);
+                cleaner.home = null;
+                Example.GameHost.Frames(10);
+                var badges = ProblemBadges.Build().FindAll(b => prop.Employees.Find(e => e.FullName == b.Name) != null);
+                Assert.Equal((cleaner.FullName, "No bed or locker assigned.", true), (badges[0].Name, badges[0].Text, badges[0].HasProblem));
+                Assert.Contains(badges, b => b.Text == "There's nothing for me to do right now." && !b.HasProblem);
+            });
+        }
+
+        [Fact]
+        public void Analytics_count_the_idle_chemist_and_its_reason_and_clear_when_the_world_is_left()
+        {
+            Assert.True(Options.EnableAnalytics.TrySet("on", out _));
+            try
+            {
+                Host.InWorld(prop =>
+                {
+                    var chemist = prop.Employees.Find(e => e is Chemist);
+                    InstanceFinder.IsServer = true;
+                    Example.GameHost.Frames(100);
+                    var stat = IdleAnalytics.Stats[chemist.GetInstanceID()];
+                    Assert.True(stat.IdleSamples > 0);
+                    Assert.Equal(stat.IdleSamples, stat.Reasons["A lab oven is missing ingredients."]);
+                });
+                Assert.Empty(IdleAnalytics.Stats);
+            }
+            finally { Options.EnableAnalytics.ResetToDefault(); }
+        }
     }
 }

@@ -57,5 +57,84 @@ namespace ActuallyWorkingEmployees.Tests
                 finally { Options.RoutePriorityMode.ResetToDefault(); }
             });
         }
+
+        [Fact]
+        public void Packager_carries_the_mix_to_the_lab_oven_by_itself()
+        {
+            Host.InWorld(prop =>
+            {
+                var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
+                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                Example.GameHost.Frames(300);
+                Assert.Equal(0, route.Source.OutputSlots[0].Quantity);
+                Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
+            });
+        }
+
+        [Fact]
+        public void Packager_takes_the_route_with_the_nearest_source_first()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var routes = packager.configuration.Routes.Routes;
+                foreach (var route in routes) route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 2 };
+                packager.transform.position = routes[1].Source.AccessPoints[0].position;
+                Il2CppFishNet.InstanceFinder.IsServer = true;
+                try
+                {
+                    Assert.True(Options.RoutePriorityMode.TrySet("NearestFirst", out _));
+                    Assert.Same(routes[1], packager.GetTransitRouteReady(out _));
+                    Assert.True(Options.RoutePriorityMode.TrySet("Vanilla", out _));
+                    Assert.Same(routes[0], packager.GetTransitRouteReady(out _));
+                }
+                finally { Options.RoutePriorityMode.ResetToDefault(); }
+            });
+        }
+
+        [Fact]
+        public void Packager_says_it_cannot_walk_to_a_destination_without_access_point()
+        {
+            Host.InWorld(prop =>
+            {
+                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var route = packager.configuration.Routes.Routes[1];
+                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                route.Destination.AccessPoints = new Transform[0];
+                Il2CppFishNet.InstanceFinder.IsServer = true;
+                Assert.True(Options.RouteDiagnostics.TrySet("on", out _));
+                try
+                {
+                    Example.GameHost.Frames(10);
+                    Assert.Contains(packager.WorkIssues, r => r.Reason == "I can't find a way to walk to Lab oven.");
+                }
+                finally { Options.RouteDiagnostics.ResetToDefault(); }
+            });
+        }
+
+        [Fact]
+        public void Packager_holds_a_small_load_until_the_batch_timeout()
+        {
+            Host.InWorld(prop =>
+            {
+                var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
+                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                Il2CppFishNet.InstanceFinder.IsServer = true;
+                Assert.True(Options.BatchHandling.TrySet("on", out _));
+                Assert.True(Options.BatchTimeoutSeconds.TrySet("5", out _));
+                try
+                {
+                    Example.GameHost.Frames(40);
+                    Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
+                    Example.GameHost.Frames(300);
+                    Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
+                }
+                finally
+                {
+                    Options.BatchHandling.ResetToDefault();
+                    Options.BatchTimeoutSeconds.ResetToDefault();
+                }
+            });
+        }
     }
 }
