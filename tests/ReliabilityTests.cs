@@ -176,12 +176,10 @@ namespace ActuallyWorkingEmployees.Tests
                 pot.Configuration = configuration;
                 Example.GameHost.Frames(300);
                 Assert.Equal(0, botanist.Inventory.ItemSlots[0].Quantity);
-                Assert.Equal(4, pot.Cast<ITransitEntity>().OutputSlots[0].Quantity);
-                Assert.Equal(rack.Cast<ITransitEntity>().Name, botanist.MoveItemBehaviour.assignedRoute.Destination.Name);
-                Assert.True(botanist.MoveItemBehaviour.Enabled);
+                Assert.Equal(0, pot.Cast<ITransitEntity>().OutputSlots[0].Quantity);
+                Assert.Equal(4, rack.Cast<ITransitEntity>().InputSlots[0].Quantity);
             });
         }
-    
 
         [Fact]
         public void Botanist_standing_still_on_the_walk_to_its_pot_is_stopped_then_warped_there()
