@@ -38,6 +38,33 @@ namespace ActuallyWorkingEmployees.Tests
         }
 
         [Fact]
+        public void Route_list_past_five_rows_scrolls_and_a_new_route_scrolls_to_the_end()
+        {
+            Host.Start();
+            var ui = new GameObject("routes", typeof(RectTransform)).AddComponent<RouteListFieldUI>();
+            var contents = new GameObject("Contents", typeof(RectTransform)).transform;
+            contents.SetParent(ui.transform, false);
+            var rows = new RouteEntryUI[5];
+            for (int i = 0; i < 5; i++)
+            {
+                var go = new GameObject("row", typeof(RectTransform));
+                go.transform.SetParent(contents, false);
+                rows[i] = go.AddComponent<RouteEntryUI>();
+            }
+            ui.RouteEntries = rows;
+            var field = new RouteListField { MaxRoutes = 8 };
+            for (int i = 0; i < 6; i++) field.Routes.Add(new AdvancedTransitRoute(null, null));
+            ui.Fields.Add(field);
+
+            ui.Start();
+            var scroll = Features.Packaging.RouteListScroll.Of(ui);
+            Assert.Equal(1f, scroll.verticalNormalizedPosition);
+            field.Routes.Add(new AdvancedTransitRoute(null, null));
+            ui.Refresh(field.Routes);
+            Assert.Equal(0f, scroll.verticalNormalizedPosition);
+        }
+
+        [Fact]
         public void Packager_takes_its_route_from_the_mixing_station_to_the_lab_oven()
         {
             Host.InWorld(prop =>
