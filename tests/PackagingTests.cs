@@ -75,14 +75,9 @@ namespace ActuallyWorkingEmployees.Tests
                 if (packager.Inventory.ItemSlots.Count == 0) packager.Inventory.ItemSlots.Add(new ItemSlot());
                 var route = packager.configuration.Routes.Routes[1];
                 route.Source.Cast<MixingStation>().ItemSlots[2].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
-                try
-                {
-                    Assert.True(Options.RoutePriorityMode.TrySet("Fullest", out _));
-                    Assert.Same(route, packager.GetTransitRouteReady(out var item));
-                    Assert.Equal(3, item.Quantity);
-                }
-                finally { Options.RoutePriorityMode.ResetToDefault(); }
-            });
+                Assert.Same(route, packager.GetTransitRouteReady(out var item));
+                Assert.Equal(3, item.Quantity);
+            }, (Options.RoutePriorityMode, "Fullest"));
         }
 
         [Fact]
@@ -107,16 +102,10 @@ namespace ActuallyWorkingEmployees.Tests
                 var routes = packager.configuration.Routes.Routes;
                 foreach (var route in routes) route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 2 };
                 packager.transform.position = routes[1].Source.AccessPoints[0].position;
-                Il2CppFishNet.InstanceFinder.IsServer = true;
-                try
-                {
-                    Assert.True(Options.RoutePriorityMode.TrySet("NearestFirst", out _));
-                    Assert.Same(routes[1], packager.GetTransitRouteReady(out _));
-                    Assert.True(Options.RoutePriorityMode.TrySet("Vanilla", out _));
-                    Assert.Same(routes[0], packager.GetTransitRouteReady(out _));
-                }
-                finally { Options.RoutePriorityMode.ResetToDefault(); }
-            });
+                Assert.Same(routes[1], packager.GetTransitRouteReady(out _));
+                Assert.True(Options.RoutePriorityMode.TrySet("Vanilla", out _));
+                Assert.Same(routes[0], packager.GetTransitRouteReady(out _));
+            }, (Options.RoutePriorityMode, "NearestFirst"));
         }
 
         [Fact]
@@ -128,15 +117,9 @@ namespace ActuallyWorkingEmployees.Tests
                 var route = packager.configuration.Routes.Routes[1];
                 route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
                 route.Destination.AccessPoints = new Transform[0];
-                Il2CppFishNet.InstanceFinder.IsServer = true;
-                Assert.True(Options.RouteDiagnostics.TrySet("on", out _));
-                try
-                {
-                    Example.GameHost.Frames(10);
-                    Assert.Contains(packager.WorkIssues, r => r.Reason == "I can't find a way to walk to Lab oven.");
-                }
-                finally { Options.RouteDiagnostics.ResetToDefault(); }
-            });
+                Example.GameHost.Frames(10);
+                Assert.Contains(packager.WorkIssues, r => r.Reason == "I can't find a way to walk to Lab oven.");
+            }, (Options.RouteDiagnostics, "on"));
         }
 
         [Fact]
@@ -146,22 +129,11 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
                 route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
-                Il2CppFishNet.InstanceFinder.IsServer = true;
-                Assert.True(Options.BatchHandling.TrySet("on", out _));
-                Assert.True(Options.BatchTimeoutSeconds.TrySet("5", out _));
-                try
-                {
-                    Example.GameHost.Frames(40);
-                    Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
-                    Example.GameHost.Frames(300);
-                    Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
-                }
-                finally
-                {
-                    Options.BatchHandling.ResetToDefault();
-                    Options.BatchTimeoutSeconds.ResetToDefault();
-                }
-            });
+                Example.GameHost.Frames(40);
+                Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
+                Example.GameHost.Frames(300);
+                Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
+            }, (Options.BatchHandling, "on"), (Options.BatchTimeoutSeconds, "5"));
         }
     }
 }
