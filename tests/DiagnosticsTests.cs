@@ -22,25 +22,14 @@ namespace ActuallyWorkingEmployees.Tests
             return prop;
         }
 
-        [Fact]
-        public void Doctor_finds_a_botanist_without_pots_and_not_once_one_is_assigned()
+        /// <summary>Runs the doctor's test as the host with the doctor on, then takes the property and the world away.</summary>
+        static void WithDoctor(Property prop, System.Action test)
         {
-            Host.Start();
-            var prop = OwnedPropertyInWorld("Shed");
-            var botanist = new GameObject("Bea").AddComponent<Botanist>();
-            botanist.configuration = new BotanistConfiguration();
-            botanist.AssignProperty(prop);
             InstanceFinder.IsServer = true;
             try
             {
                 Assert.True(Options.EnableSetupDoctor.TrySet("on", out _));
-                Assert.True(SetupDoctor.Run(out _));
-                Assert.Contains(SetupDoctor.Findings, f => f.Severity == Sev.Problem && f.Message == "No pots, racks or beds assigned.");
-                var pot = new GameObject("pot").AddComponent<Pot>();
-                prop.BuildableItems.Add(pot);
-                botanist.configuration.AssignedPots.Add(pot);
-                Assert.True(SetupDoctor.Run(out _));
-                Assert.DoesNotContain(SetupDoctor.Findings, f => f.Severity == Sev.Problem && f.Message == "No pots, racks or beds assigned.");
+                test();
             }
             finally
             {
@@ -52,6 +41,26 @@ namespace ActuallyWorkingEmployees.Tests
         }
 
         [Fact]
+        public void Doctor_finds_a_botanist_without_pots_and_not_once_one_is_assigned()
+        {
+            Host.Start();
+            var prop = OwnedPropertyInWorld("Shed");
+            var botanist = new GameObject("Bea").AddComponent<Botanist>();
+            botanist.configuration = new BotanistConfiguration();
+            botanist.AssignProperty(prop);
+            WithDoctor(prop, () =>
+            {
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.Contains(SetupDoctor.Findings, f => f.Severity == Sev.Problem && f.Message == "No pots, racks or beds assigned.");
+                var pot = new GameObject("pot").AddComponent<Pot>();
+                prop.BuildableItems.Add(pot);
+                botanist.configuration.AssignedPots.Add(pot);
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.DoesNotContain(SetupDoctor.Findings, f => f.Severity == Sev.Problem && f.Message == "No pots, racks or beds assigned.");
+            });
+        }
+
+        [Fact]
         public void Doctor_names_a_station_no_employee_uses_and_not_one_a_chemist_uses()
         {
             Host.InWorld(prop =>
@@ -59,15 +68,10 @@ namespace ActuallyWorkingEmployees.Tests
                 var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
                 chemist.configuration ??= new ChemistConfiguration();
                 chemist.configuration.LabOvens.Add((LabOven)prop.BuildableItems.Find(b => b is LabOven));
-                try
-                {
-                    Assert.True(Options.EnableSetupDoctor.TrySet("on", out _));
-                    Assert.True(SetupDoctor.Run(out _));
-                    Assert.Contains(SetupDoctor.Findings, f => f.Message == "A drying rack is not assigned to any employee.");
-                    Assert.DoesNotContain(SetupDoctor.Findings, f => f.Message == "A lab oven is not assigned to any employee.");
-                }
-                finally { Options.EnableSetupDoctor.ResetToDefault(); }
-            });
+                Assert.True(SetupDoctor.Run(out _));
+                Assert.Contains(SetupDoctor.Findings, f => f.Message == "A drying rack is not assigned to any employee.");
+                Assert.DoesNotContain(SetupDoctor.Findings, f => f.Message == "A lab oven is not assigned to any employee.");
+            }, (Options.EnableSetupDoctor, "on"));
         }
 
         [Fact]
@@ -79,23 +83,14 @@ namespace ActuallyWorkingEmployees.Tests
             chemist.configuration = new ChemistConfiguration();
             chemist.AssignProperty(prop);
             chemist.SubmitNoWorkReason("No lab ovens need attention", "Assign a lab oven");
-            InstanceFinder.IsServer = true;
-            try
+            WithDoctor(prop, () =>
             {
-                Assert.True(Options.EnableSetupDoctor.TrySet("on", out _));
                 Assert.True(SetupDoctor.Run(out _));
                 Assert.DoesNotContain(SetupDoctor.Findings, f => f.Message == "No lab ovens need attention");
                 chemist.TicksSinceLastWork = 5;
                 Assert.True(SetupDoctor.Run(out _));
                 Assert.Contains(SetupDoctor.Findings, f => f.Message == "No lab ovens need attention" && f.Fix == "Assign a lab oven");
-            }
-            finally
-            {
-                InstanceFinder.IsServer = false;
-                Options.EnableSetupDoctor.ResetToDefault();
-                Property.OwnedProperties.Remove(prop);
-                Example.GameHost.LeaveWorld();
-            }
+            });
         }
 
         [Fact]
@@ -115,21 +110,16 @@ namespace ActuallyWorkingEmployees.Tests
         [Fact]
         public void Analytics_count_the_idle_chemist_and_its_reason_and_clear_when_the_world_is_left()
         {
-            Assert.True(Options.EnableAnalytics.TrySet("on", out _));
-            try
+            Host.InWorld(prop =>
             {
-                Host.InWorld(prop =>
-                {
-                    var chemist = prop.Employees.Find(e => e is Chemist);
-                    InstanceFinder.IsServer = true;
-                    Example.GameHost.Frames(100);
-                    var stat = IdleAnalytics.Stats[chemist.GetInstanceID()];
-                    Assert.True(stat.IdleSamples > 0);
-                    Assert.Equal(stat.IdleSamples, stat.Reasons["A lab oven is missing ingredients."]);
-                });
-                Assert.Empty(IdleAnalytics.Stats);
-            }
-            finally { Options.EnableAnalytics.ResetToDefault(); }
+                var chemist = prop.Employees.Find(e => e is Chemist);
+                InstanceFinder.IsServer = true;
+                Example.GameHost.Frames(100);
+                var stat = IdleAnalytics.Stats[chemist.GetInstanceID()];
+                Assert.True(stat.IdleSamples > 0);
+                Assert.Equal(stat.IdleSamples, stat.Reasons["A lab oven is missing ingredients."]);
+            }, (Options.EnableAnalytics, "on"));
+            Assert.Empty(IdleAnalytics.Stats);
         }
     }
 }

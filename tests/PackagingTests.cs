@@ -12,6 +12,12 @@ namespace ActuallyWorkingEmployees.Tests
 {
     public class PackagingTests
     {
+        static Packager PackagerOf(Il2CppScheduleOne.Property.Property prop) => (Packager)prop.Employees.Find(e => e is Packager);
+
+        /// <summary>Puts units of Mix into the route's source output.</summary>
+        static void Stock(AdvancedTransitRoute route, int quantity)
+            => route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = quantity };
+
         [Fact]
         public void Route_list_grows_to_the_field_max_and_deletes_from_a_new_row()
         {
@@ -69,12 +75,12 @@ namespace ActuallyWorkingEmployees.Tests
         {
             Host.InWorld(prop =>
             {
-                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var packager = PackagerOf(prop);
                 packager.Movement ??= packager.gameObject.AddComponent<NPCMovement>();
                 packager.Inventory ??= packager.gameObject.AddComponent<NPCInventory>();
                 if (packager.Inventory.ItemSlots.Count == 0) packager.Inventory.ItemSlots.Add(new ItemSlot());
                 var route = packager.configuration.Routes.Routes[1];
-                route.Source.Cast<MixingStation>().ItemSlots[2].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                Stock(route, 3);
                 Assert.Same(route, packager.GetTransitRouteReady(out var item));
                 Assert.Equal(3, item.Quantity);
             }, (Options.RoutePriorityMode, "Fullest"));
@@ -85,8 +91,8 @@ namespace ActuallyWorkingEmployees.Tests
         {
             Host.InWorld(prop =>
             {
-                var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
-                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                var route = PackagerOf(prop).configuration.Routes.Routes[1];
+                Stock(route, 3);
                 Example.GameHost.Frames(300);
                 Assert.Equal(0, route.Source.OutputSlots[0].Quantity);
                 Assert.Equal(3, route.Destination.InputSlots.Find(s => s.Quantity > 0)?.Quantity);
@@ -98,9 +104,9 @@ namespace ActuallyWorkingEmployees.Tests
         {
             Host.InWorld(prop =>
             {
-                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var packager = PackagerOf(prop);
                 var routes = packager.configuration.Routes.Routes;
-                foreach (var route in routes) route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 2 };
+                foreach (var route in routes) Stock(route, 2);
                 packager.transform.position = routes[1].Source.AccessPoints[0].position;
                 Assert.Same(routes[1], packager.GetTransitRouteReady(out _));
                 Assert.True(Options.RoutePriorityMode.TrySet("Vanilla", out _));
@@ -113,9 +119,9 @@ namespace ActuallyWorkingEmployees.Tests
         {
             Host.InWorld(prop =>
             {
-                var packager = (Packager)prop.Employees.Find(e => e is Packager);
+                var packager = PackagerOf(prop);
                 var route = packager.configuration.Routes.Routes[1];
-                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                Stock(route, 3);
                 route.Destination.AccessPoints = new Transform[0];
                 Example.GameHost.Frames(10);
                 Assert.Contains(packager.WorkIssues, r => r.Reason == "I can't find a way to walk to Lab oven.");
@@ -127,8 +133,8 @@ namespace ActuallyWorkingEmployees.Tests
         {
             Host.InWorld(prop =>
             {
-                var route = ((Packager)prop.Employees.Find(e => e is Packager)).configuration.Routes.Routes[1];
-                route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = 3 };
+                var route = PackagerOf(prop).configuration.Routes.Routes[1];
+                Stock(route, 3);
                 Example.GameHost.Frames(40);
                 Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
                 Example.GameHost.Frames(300);

@@ -103,14 +103,10 @@ namespace ActuallyWorkingEmployees.Tests
                 chemist.StartCauldronBehaviour = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
                 chemist.StartCauldronBehaviour.Enable();
                 chemist.StartCauldronBehaviour.Activate();
-                try
-                {
-                    Assert.True(chemist.IsAnyWorkInProgress());
-                    Assert.True(Options.FixChemistWorkInProgress.TrySet("off", out _));
-                    Assert.False(chemist.IsAnyWorkInProgress());
-                }
-                finally { Options.FixChemistWorkInProgress.ResetToDefault(); }
-            });
+                Assert.True(chemist.IsAnyWorkInProgress());
+                Assert.True(Options.FixChemistWorkInProgress.TrySet("off", out _));
+                Assert.False(chemist.IsAnyWorkInProgress());
+            }, (Options.FixChemistWorkInProgress, "on"));
         }
 
         [Fact]
