@@ -50,19 +50,7 @@ namespace Il2CppScheduleOne.Management
 
         public int GetInputCapacityForItem(ItemInstance item, NPC asker, bool checkPlayerFilters) => Room(InputSlots, item);
 
-        public void InsertItemIntoOutput(ItemInstance item, NPC inserter)
-        {
-            int left = item.Quantity;
-            foreach (var s in OutputSlots)
-            {
-                if (left <= 0) break;
-                if (s.ItemInstance != null && !s.ItemInstance.CanStackWith(item, false)) continue;
-                if (s.ItemInstance == null) s.ItemInstance = item.GetCopy(0);
-                int n = System.Math.Min(left, item.StackLimit - s.Quantity);
-                s.ChangeQuantity(n, false);
-                left -= n;
-            }
-        }
+        public void InsertItemIntoOutput(ItemInstance item, NPC inserter) => ItemSlot.Insert(OutputSlots, item);
 
         public void RemoveSlotLocks(NetworkObject owner)
         {

@@ -154,14 +154,7 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
                 else grabbedAmount = _carried.Quantity;
                 return;
             }
-            foreach (var s in assignedRoute.Destination.InputSlots)
-            {
-                int n = System.Math.Min(_carried.Quantity, s.GetCapacityForItem(_carried));
-                if (n <= 0) continue;
-                if (s.ItemInstance == null) s.ItemInstance = _carried.GetCopy(0);
-                s.ChangeQuantity(n);
-                _carried.Quantity -= n;
-            }
+            ItemSlot.Insert(assignedRoute.Destination.InputSlots, _carried);
             _carried = null;
             Disable();
         }

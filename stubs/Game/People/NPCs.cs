@@ -95,18 +95,7 @@ namespace Il2CppScheduleOne.NPCs
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
 
         /// <summary>Puts the item into slots holding the same item, then into empty ones; what does not fit is left out.</summary>
-        public void InsertItem(ItemInstance item)
-        {
-            int left = item.Quantity;
-            foreach (var s in ItemSlots)
-            {
-                int n = System.Math.Min(left, s.GetCapacityForItem(item));
-                if (n <= 0) continue;
-                if (s.ItemInstance == null) s.ItemInstance = item.GetCopy(0);
-                s.ChangeQuantity(n, false);
-                left -= n;
-            }
-        }
+        public void InsertItem(ItemInstance item) => ItemSlot.Insert(ItemSlots, item);
     }
 }
 

@@ -72,5 +72,19 @@ namespace Il2CppScheduleOne.ItemFramework
         }
 
         public void RemoveLock(bool _internal = false) => ActiveLock = null;
+
+        /// <summary>Puts the item into the slots, each taking what it has room for; what does not fit is left out.</summary>
+        internal static void Insert(System.Collections.Generic.IEnumerable<ItemSlot> slots, ItemInstance item)
+        {
+            int left = item.Quantity;
+            foreach (var s in slots)
+            {
+                int n = System.Math.Min(left, s.GetCapacityForItem(item));
+                if (n <= 0) continue;
+                if (s.ItemInstance == null) s.ItemInstance = item.GetCopy(0);
+                s.ChangeQuantity(n);
+                left -= n;
+            }
+        }
     }
 }
