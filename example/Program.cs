@@ -26,9 +26,9 @@ namespace Example
         public static void EnterWorld() => Start().OnSceneWasLoaded(1, "Main");
 
         /// <summary>
-        /// Builds a small world as a save load does: a property with a botanist, a chemist, a packager and a
-        /// cleaner hired from the role prefabs, a pot with a plant, a lab oven, a drying rack, a mixing station, a
-        /// trash can and routes between the stations.
+        /// Builds a small world as a save load does: the game's sleep controller and lobby, a property with a
+        /// botanist, a chemist, a packager and a cleaner hired from the role prefabs, a pot with a plant, a lab oven,
+        /// a drying rack, a mixing station, a trash can and routes between the stations.
         /// </summary>
         public static Il2CppScheduleOne.Property.Property LoadWorld()
         {
@@ -36,6 +36,8 @@ namespace Example
             LoadPlayerAndStore();
             S1API.Lifecycle.GameLifecycle.RaisePreLoad();
             Il2CppScheduleOne.GameTime.TimeManager.Instance = new GameObject("TimeManager").AddComponent<Il2CppScheduleOne.GameTime.TimeManager>();
+            Il2CppScheduleOne.GameTime.SleepController.Instance = new GameObject("SleepController").AddComponent<Il2CppScheduleOne.GameTime.SleepController>();
+            Il2CppScheduleOne.Networking.Lobby.Instance ??= new Il2CppScheduleOne.Networking.Lobby { _lobbyService = new Il2CppScheduleOne.Networking.MemoryLobbyService() };
             var manager = Il2CppScheduleOne.Employees.EmployeeManager.Instance = new GameObject("EmployeeManager").AddComponent<Il2CppScheduleOne.Employees.EmployeeManager>();
             manager.BotanistPrefab = Prefab<Il2CppScheduleOne.Employees.Botanist>(200, 1000);
             manager.ChemistPrefab = Prefab<Il2CppScheduleOne.Employees.Chemist>(300, 1500);
@@ -44,6 +46,8 @@ namespace Example
             var prop = new GameObject("Barn").AddComponent<Il2CppScheduleOne.Property.Property>();
             prop.PropertyName = "Barn";
             prop.EmployeeIdlePoints = new[] { new GameObject("Idle 1").transform, new GameObject("Idle 2").transform };
+            prop.EmployeeIdlePoints[0].position = new Vector3(2f, 0f, -3f);
+            prop.EmployeeIdlePoints[1].position = new Vector3(-2f, 0f, -3f);
             Il2CppScheduleOne.Property.Property.Properties.Add(prop);
             Il2CppScheduleOne.Property.Property.OwnedProperties.Add(prop);
             var pot = Place<Il2CppScheduleOne.ObjectScripts.Pot>(prop, "Pot", new Vector3(4f, 0f, 0f));
@@ -161,8 +165,8 @@ namespace Example
         }
 
         /// <summary>
-        /// Hires as the game does: a copy of the role's prefab with a full name, movement, an inventory, the role's
-        /// behaviours and a home (bed or locker), assigned to the property.
+        /// Hires as the game does: a copy of the role's prefab with a full name, movement with its capsule, a network
+        /// object, an avatar, an inventory, the role's behaviours and a home (bed or locker), assigned to the property.
         /// </summary>
         static T Hire<T>(Il2CppScheduleOne.Property.Property prop, T prefab, string fullName, string home) where T : Il2CppScheduleOne.Employees.Employee
         {
@@ -171,7 +175,13 @@ namespace Example
             employee.DailyWage = prefab.DailyWage;
             employee.SigningFee = prefab.SigningFee;
             employee.Movement = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPCMovement>();
+            employee.Movement._capsuleCollider = employee.gameObject.AddComponent<CapsuleCollider>();
             employee.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            employee.NetworkObject = employee.gameObject.AddComponent<Il2CppFishNet.Object.NetworkObject>();
+            employee.Avatar = new GameObject("Avatar").AddComponent<Il2CppScheduleOne.AvatarFramework.Avatar>();
+            employee.Avatar.transform.SetParent(employee.transform, false);
+            employee.Avatar.Animation = employee.Avatar.gameObject.AddComponent<Il2CppScheduleOne.AvatarFramework.Animation.AvatarAnimation>();
+            employee.Avatar.Animation._animator = employee.Avatar.gameObject.AddComponent<Animator>();
             employee.Inventory = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPCInventory>();
             for (int i = 0; i < 5; i++) employee.Inventory.ItemSlots.Add(new Il2CppScheduleOne.ItemFramework.ItemSlot());
             employee.Behaviour = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.NPCBehaviour>();
@@ -182,6 +192,12 @@ namespace Example
                 employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.AddSoilToGrowContainerBehaviour>();
                 employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.HarvestPotBehaviour>();
             }
+            if (employee is Il2CppScheduleOne.Employees.Chemist chemist)
+            {
+                employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.StartLabOvenBehaviour>();
+                employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.StartMixingStationBehaviour>();
+                chemist.StartCauldronBehaviour = employee.gameObject.AddComponent<Il2CppScheduleOne.NPCs.Behaviour.StartCauldronBehaviour>();
+            }
             employee.home = new GameObject(fullName + "'s " + home).AddComponent<Il2CppScheduleOne.Employees.EmployeeHome>();
             employee.home.transform.position = new Vector3(0f, 0f, 10f + prop.Employees.Count);
             employee.AssignProperty(prop);
@@ -189,7 +205,23 @@ namespace Example
             return employee;
         }
 
-        public static void LeaveWorld() => Start().OnSceneWasUnloaded(1, "Main");
+        /// <summary>Unloads the main scene: each property leaves the game's lists and its employees the employee manager, all of them destroyed.</summary>
+        public static void LeaveWorld()
+        {
+            foreach (var prop in Il2CppScheduleOne.Property.Property.Properties.ToArray())
+            {
+                foreach (var employee in prop.Employees)
+                {
+                    Il2CppScheduleOne.Employees.EmployeeManager.Instance?.AllEmployees.Remove(employee);
+                    UnityEngine.Object.Destroy(employee.gameObject);
+                }
+                foreach (var item in prop.BuildableItems) UnityEngine.Object.Destroy(item.gameObject);
+                Il2CppScheduleOne.Property.Property.Properties.Remove(prop);
+                Il2CppScheduleOne.Property.Property.OwnedProperties.Remove(prop);
+                UnityEngine.Object.Destroy(prop.gameObject);
+            }
+            Start().OnSceneWasUnloaded(1, "Main");
+        }
 
         /// <summary>Runs frames of the given length, each one walking and updating every employee, then calling the mod's OnUpdate.</summary>
         public static void Frames(int count, float dt = 0.1f)

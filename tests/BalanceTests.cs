@@ -179,7 +179,7 @@ namespace ActuallyWorkingEmployees.Tests
         public void Chemist_loads_a_lab_oven_at_the_options_seconds_and_walks_back_to_the_work_speed() => Host.InWorld(prop =>
         {
             var chemist = (Chemist)prop.Employees[1];
-            var load = chemist.gameObject.AddComponent<StartLabOvenBehaviour>();
+            var load = chemist.GetComponent<StartLabOvenBehaviour>();
             load.Enable();
             load.Activate();
             Example.GameHost.Frames(1);

@@ -35,9 +35,6 @@ namespace ActuallyWorkingEmployees.Tests
                 foreach (var (option, _) in settings) option.ResetToDefault();
                 Example.GameHost.LeaveWorld();
                 Il2CppFishNet.InstanceFinder.IsServer = false;
-                Il2CppScheduleOne.Property.Property.Properties.Remove(prop);
-                Il2CppScheduleOne.Property.Property.OwnedProperties.Remove(prop);
-                foreach (var employee in prop.Employees) Il2CppScheduleOne.Employees.EmployeeManager.Instance.AllEmployees.Remove(employee);
             }
         }
 

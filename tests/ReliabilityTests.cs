@@ -48,11 +48,10 @@ namespace ActuallyWorkingEmployees.Tests
             Host.InWorld(prop =>
             {
                 var packager = prop.Employees.Find(e => e is Packager);
-                packager.NetworkObject ??= packager.gameObject.AddComponent<NetworkObject>();
                 var oven = (LabOven)prop.BuildableItems.Find(b => b is LabOven);
                 oven.Cast<IUsable>().SetNPCUser(packager.NetworkObject);
                 oven.ItemSlots[0].ActiveLock = new ItemSlotLock { LockOwner = packager.NetworkObject };
-                new GameObject("Sleep").AddComponent<SleepController>().RpcLogic___StartSleep_2166136261();
+                SleepController.Instance.RpcLogic___StartSleep_2166136261();
                 Assert.False(oven.Cast<IUsable>().IsInUse);
                 Assert.Null(oven.ItemSlots[0].ActiveLock);
             });
@@ -65,13 +64,9 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
                 var packager = prop.Employees.Find(e => e is Packager);
-                chemist.NetworkObject ??= chemist.gameObject.AddComponent<NetworkObject>();
-                packager.NetworkObject ??= packager.gameObject.AddComponent<NetworkObject>();
-                chemist.configuration ??= new Il2CppScheduleOne.Management.ChemistConfiguration();
                 var oven = (LabOven)prop.BuildableItems.Find(b => b is LabOven);
-                chemist.configuration.LabOvens.Add(oven);
                 oven.Cast<IUsable>().SetNPCUser(packager.NetworkObject);
-                chemist.SubmitNoWorkReason(EWorkIssue.NothingToDo, EWorkIssueFix.None);
+                Example.GameHost.Frames(1);
                 Assert.Equal("A lab oven is in use.", chemist.WorkIssues[chemist.WorkIssues.Count - 1].Reason);
             });
         }
@@ -100,7 +95,6 @@ namespace ActuallyWorkingEmployees.Tests
             Host.InWorld(prop =>
             {
                 var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
-                chemist.StartCauldronBehaviour = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
                 chemist.StartCauldronBehaviour.Enable();
                 chemist.StartCauldronBehaviour.Activate();
                 Assert.True(chemist.IsAnyWorkInProgress());
@@ -115,7 +109,7 @@ namespace ActuallyWorkingEmployees.Tests
             Host.InWorld(prop =>
             {
                 var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
-                chemist.gameObject.AddComponent<StartCauldronBehaviour>().Enable();
+                chemist.StartCauldronBehaviour.Enable();
                 Example.GameHost.Frames(20);
                 Assert.Single(chemist.Behaviour.enabledBehaviours);
                 Example.GameHost.Frames((int)(Options.ChemistIdleTimeout.Value * 10) + 20);
@@ -148,7 +142,7 @@ namespace ActuallyWorkingEmployees.Tests
             Host.InWorld(prop =>
             {
                 var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
-                var cauldron = chemist.gameObject.AddComponent<StartCauldronBehaviour>();
+                var cauldron = chemist.StartCauldronBehaviour;
                 cauldron.Enable();
                 cauldron.Activate();
                 Example.GameHost.Frames((int)(Options.StuckWorkSeconds.Value * 10) - 20);

@@ -41,21 +41,25 @@ namespace ActuallyWorkingEmployees.Tests
             return store.Listings.Find(l => l.Item.ID == "awe_whip");
         }
 
-        /// <summary>Buys the whip and takes it in hand; a working botanist stands two metres ahead of the player's eyes.</summary>
-        static Botanist WhipInHandBeforeAWorker()
+        /// <summary>In the example's world as the host: buys the whip and takes it in hand; the player's eyes are two metres before the world's botanist at work.</summary>
+        static void WhipInHandBeforeTheBotanist(System.Action<Botanist> test) => Host.InWorld(prop =>
         {
-            var listing = EnterWithStore();
-            ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store").Purchase(listing);
+            Example.GameHost.Frames(30);
+            var store = ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store");
+            var listing = store.Listings.Find(l => l.Item.ID == "awe_whip");
+            store.Purchase(listing);
             var inventory = PlayerInventory.Instance;
             inventory.Equip(inventory.hotbarSlots.Find(s => s.ItemInstance?.Definition == listing.Item));
-            var worker = Host.Employ<Botanist>("Bo");
-            worker.FullName = "Bo";
-            worker.transform.position = PlayerCamera.Instance.transform.position + new Vector3(0f, 0f, 2f);
-            worker.gameObject.AddComponent<CapsuleCollider>();
-            worker.Behaviour = worker.gameObject.AddComponent<NPCBehaviour>();
-            worker.gameObject.AddComponent<PickUpTrashBehaviour>().Activate();
-            return worker;
-        }
+            var worker = (Botanist)prop.Employees.Find(e => e is Botanist);
+            Player.Local.transform.position += worker.transform.position - new Vector3(0f, 0f, 2f) - PlayerCamera.Instance.transform.position;
+            try { test(worker); }
+            finally
+            {
+                InstanceFinder.IsClient = false;
+                GameInput.ButtonsDown.Clear();
+                PlayerInventory.Instance.Equip(null);
+            }
+        });
 
         static void Lash()
         {
@@ -65,16 +69,11 @@ namespace ActuallyWorkingEmployees.Tests
             Example.GameHost.Frames(4);
         }
 
-        static void Leave(Employee worker)
+        static void Leave()
         {
             InstanceFinder.IsServer = false;
             InstanceFinder.IsClient = false;
-            GameInput.ButtonsDown.Clear();
-            PlayerInventory.Instance.Equip(null);
             Example.GameHost.LeaveWorld();
-            if (worker == null) return;
-            EmployeeManager.Instance.AllEmployees.Remove(worker);
-            Object.Destroy(worker.gameObject);
         }
 
         [Fact]
@@ -96,31 +95,26 @@ namespace ActuallyWorkingEmployees.Tests
             finally
             {
                 Options.WhipPrice.ClearHostValue();
-                Leave(null);
+                Leave();
             }
         }
 
         [Fact]
-        public void Each_lash_adds_a_boost_and_too_many_quick_lashes_drop_it()
+        public void Each_lash_adds_a_boost_and_makes_the_worker_flinch_and_too_many_quick_lashes_drop_it() => WhipInHandBeforeTheBotanist(worker =>
         {
-            var worker = WhipInHandBeforeAWorker();
-            try
-            {
-                float step = Options.WhipBoostPercent.Value / 100f;
-                Lash();
-                Assert.Equal(1f + step, worker.WorkSpeedController.Value, 3);
-                Lash();
-                Assert.Equal(1f + 2 * step, worker.WorkSpeedController.Value, 3);
-                Lash();
-                Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
-            }
-            finally { Leave(worker); }
-        }
+            float step = Options.WhipBoostPercent.Value / 100f;
+            Lash();
+            Assert.Equal(1f + step, worker.WorkSpeedController.Value, 3);
+            Assert.True(worker.Avatar.Animation._animator.IsTriggerSet("Flinch_Heavy"));
+            Lash();
+            Assert.Equal(1f + 2 * step, worker.WorkSpeedController.Value, 3);
+            Lash();
+            Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
+        });
 
         [Fact]
-        public void A_guests_lash_is_applied_by_the_host_and_answered()
+        public void A_guests_lash_is_applied_by_the_host_and_answered() => WhipInHandBeforeTheBotanist(worker =>
         {
-            var worker = WhipInHandBeforeAWorker();
             var connection = new NetworkConnection { ClientId = 7 };
             connection.ClientManager = InstanceFinder.ClientManager = new ClientManager { Connection = connection, Server = InstanceFinder.ServerManager };
             InstanceFinder.ServerManager.Clients[7] = connection;
@@ -131,14 +125,13 @@ namespace ActuallyWorkingEmployees.Tests
                 Example.GameHost.Frames(1);
                 Lash();
                 Assert.True(worker.WorkSpeedController.Value > 1f);
-                Assert.Contains("Bo works", NotificationsManager.Instance.Sent[NotificationsManager.Instance.Sent.Count - 1]);
+                Assert.Contains("Bea Grower works", NotificationsManager.Instance.Sent[NotificationsManager.Instance.Sent.Count - 1]);
             }
             finally
             {
                 InstanceFinder.ServerManager.Clients.Remove(7);
                 InstanceFinder.ClientManager = null;
-                Leave(worker);
             }
-        }
+        });
     }
 }

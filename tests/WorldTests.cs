@@ -45,64 +45,37 @@ namespace ActuallyWorkingEmployees.Tests
             }
         }
 
-        /// <summary>On the host: the option turned on applies within the frames, and turned off puts it back.</summary>
+        /// <summary>In the example's world: the option, on, applies within the frames, and turned off puts it back.</summary>
         static void OnThenOff(BoolOption option, System.Func<bool> applied, int frames)
         {
-            InstanceFinder.IsServer = true;
-            try
-            {
-                Assert.True(option.TrySet("on", out _));
-                Example.GameHost.EnterWorld();
-                Example.GameHost.Frames(frames, 1f);
-                Assert.True(applied());
-                Assert.True(option.TrySet("off", out _));
-                Example.GameHost.Frames(frames, 1f);
-                Assert.False(applied());
-            }
-            finally
-            {
-                InstanceFinder.IsServer = false;
-                option.ResetToDefault();
-                Example.GameHost.LeaveWorld();
-            }
+            Example.GameHost.Frames(frames, 1f);
+            Assert.True(applied());
+            Assert.True(option.TrySet("off", out _));
+            Example.GameHost.Frames(frames, 1f);
+            Assert.False(applied());
         }
 
         [Fact]
-        public void Employees_pass_through_each_other_and_turning_it_off_restores_them()
-        {
-            Host.Start();
-            var emp = Host.Employ<Cleaner>("Cleo");
-            emp.Movement = emp.gameObject.AddComponent<NPCMovement>();
-            var cap = emp.Movement._capsuleCollider = emp.gameObject.AddComponent<CapsuleCollider>();
-            try { OnThenOff(Options.DisableEmployeeCollision, () => cap.isTrigger, 50); }
-            finally { EmployeeManager.Instance.AllEmployees.Remove(emp); }
-        }
+        public void Employees_pass_through_each_other_and_turning_it_off_restores_them() => Host.InWorld(prop =>
+            OnThenOff(Options.DisableEmployeeCollision, () => prop.Employees.TrueForAll(e => e.Movement._capsuleCollider.isTrigger), 50),
+            (Options.DisableEmployeeCollision, "on"));
 
         [Fact]
-        public void Furniture_obstacles_are_switched_off_and_turning_it_off_restores_them()
+        public void Furniture_obstacles_are_switched_off_and_turning_it_off_restores_them() => Host.InWorld(prop =>
         {
-            Host.Start();
-            var prop = new GameObject("shed").AddComponent<Property>();
-            var pot = new GameObject("pot").AddComponent<Pot>();
-            var obstacle = pot.gameObject.AddComponent<NavMeshObstacle>();
-            prop.BuildableItems.Add(pot);
-            Property.Properties.Add(prop);
-            try { OnThenOff(Options.DisableFurnitureCollision, () => !obstacle.enabled, 10); }
-            finally { Property.Properties.Remove(prop); }
-        }
+            var obstacle = prop.BuildableItems.Find(b => b is Pot).gameObject.AddComponent<NavMeshObstacle>();
+            OnThenOff(Options.DisableFurnitureCollision, () => !obstacle.enabled, 10);
+        }, (Options.DisableFurnitureCollision, "on"));
 
         [Fact]
-        public void A_guest_passes_through_employees_while_the_host_says_so()
+        public void A_guest_passes_through_employees_while_the_host_says_so() => Host.InWorld(prop =>
         {
-            Host.Start();
-            Example.GameHost.LoadPlayerAndStore();
-            var emp = Host.Employ<Cleaner>("Cleo");
-            var body = emp.gameObject.AddComponent<CapsuleCollider>();
+            var body = prop.Employees[0].Movement._capsuleCollider;
+            InstanceFinder.IsServer = false;
             InstanceFinder.IsClient = true;
             try
             {
                 Options.PlayersPassThroughEmployees.SetHostValue("1");
-                Example.GameHost.EnterWorld();
                 Example.GameHost.Frames(20, 0.1f);
                 Assert.True(Physics.GetIgnoreCollision(Player.Local.CapCol, body));
                 Assert.True(Physics.GetIgnoreCollision(PlayerMovement.Instance.Controller, body));
@@ -114,10 +87,7 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 InstanceFinder.IsClient = false;
                 Options.PlayersPassThroughEmployees.ClearHostValue();
-                Example.GameHost.LeaveWorld();
-                EmployeeManager.Instance.AllEmployees.Remove(emp);
-                Object.Destroy(emp.gameObject);
             }
-        }
+        });
     }
 }
