@@ -25,6 +25,10 @@ namespace Example
         /// <summary>Loads the game's main scene.</summary>
         public static void EnterWorld() => Start().OnSceneWasLoaded(1, "Main");
 
+        /// <summary>Opens the packager's route list as the player does, from the clipboard; the list has started.</summary>
+        public static Il2CppScheduleOne.UI.Management.RouteListFieldUI OpenRouteList(Il2CppScheduleOne.Employees.Packager packager)
+            => Il2CppScheduleOne.UI.Management.PackagerConfigPanel.Open(packager.configuration).RouteListUI;
+
         /// <summary>
         /// Builds a small world as a save load does: a property with a botanist, a chemist, a packager and a
         /// cleaner hired from the role prefabs, a pot with a plant, a lab oven, a drying rack, a mixing station, a

@@ -4,7 +4,6 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
-using Il2CppScheduleOne.UI.Management;
 using UnityEngine;
 using Xunit;
 
@@ -21,53 +20,36 @@ namespace ActuallyWorkingEmployees.Tests
         [Fact]
         public void Route_list_grows_to_the_field_max_and_deletes_from_a_new_row()
         {
-            Host.Start();
-            var ui = new GameObject("routes").AddComponent<RouteListFieldUI>();
-            var rows = new RouteEntryUI[5];
-            for (int i = 0; i < 5; i++)
+            Host.InWorld(prop =>
             {
-                var go = new GameObject("row");
-                go.transform.SetParent(ui.transform, false);
-                rows[i] = go.AddComponent<RouteEntryUI>();
-            }
-            ui.RouteEntries = rows;
-            var field = new RouteListField { MaxRoutes = 8 };
-            for (int i = 0; i < 7; i++) field.Routes.Add(new AdvancedTransitRoute(null, null));
-            ui.Fields.Add(field);
-
-            ui.Start();
-
-            Assert.Equal(8, ui.RouteEntries.Length);
-            Assert.Same(field.Routes[6], ui.RouteEntries[6].AssignedRoute);
-            ui.RouteEntries[6].onDeleteClicked.Invoke();
-            Assert.Equal(6, field.Routes.Count);
+                var packager = PackagerOf(prop);
+                var field = packager.configuration.Routes;
+                Example.GameHost.Frames(1); // the mod writes the route max from its setting
+                while (field.Routes.Count < 7) field.Routes.Add(new AdvancedTransitRoute(null, null));
+                var ui = Example.GameHost.OpenRouteList(packager);
+                Assert.Equal(8, ui.RouteEntries.Length);
+                Assert.Same(field.Routes[6], ui.RouteEntries[6].AssignedRoute);
+                ui.RouteEntries[6].onDeleteClicked.Invoke();
+                Assert.Equal(6, field.Routes.Count);
+            }, (Options.PackagerMaxRoutes, "8"));
         }
 
         [Fact]
         public void Route_list_past_five_rows_scrolls_and_a_new_route_scrolls_to_the_end()
         {
-            Host.Start();
-            var ui = new GameObject("routes", typeof(RectTransform)).AddComponent<RouteListFieldUI>();
-            var contents = new GameObject("Contents", typeof(RectTransform)).transform;
-            contents.SetParent(ui.transform, false);
-            var rows = new RouteEntryUI[5];
-            for (int i = 0; i < 5; i++)
+            Host.InWorld(prop =>
             {
-                var go = new GameObject("row", typeof(RectTransform));
-                go.transform.SetParent(contents, false);
-                rows[i] = go.AddComponent<RouteEntryUI>();
-            }
-            ui.RouteEntries = rows;
-            var field = new RouteListField { MaxRoutes = 8 };
-            for (int i = 0; i < 6; i++) field.Routes.Add(new AdvancedTransitRoute(null, null));
-            ui.Fields.Add(field);
-
-            ui.Start();
-            var scroll = Features.Packaging.RouteListScroll.Of(ui);
-            Assert.Equal(1f, scroll.verticalNormalizedPosition);
-            field.Routes.Add(new AdvancedTransitRoute(null, null));
-            ui.Refresh(field.Routes);
-            Assert.Equal(0f, scroll.verticalNormalizedPosition);
+                var packager = PackagerOf(prop);
+                var field = packager.configuration.Routes;
+                Example.GameHost.Frames(1); // the mod writes the route max from its setting
+                while (field.Routes.Count < 6) field.Routes.Add(new AdvancedTransitRoute(null, null));
+                var ui = Example.GameHost.OpenRouteList(packager);
+                var scroll = Features.Packaging.RouteListScroll.Of(ui);
+                Assert.Equal(1f, scroll.verticalNormalizedPosition);
+                field.Routes.Add(new AdvancedTransitRoute(null, null));
+                ui.Refresh(field.Routes);
+                Assert.Equal(0f, scroll.verticalNormalizedPosition);
+            }, (Options.PackagerMaxRoutes, "8"));
         }
 
         [Fact]

@@ -1,7 +1,9 @@
-// Stand-in for the game's screens (Il2CppScheduleOne.UI.*): the route list, station screens, shops and notifications.
+// Stand-in for the game's screens (Il2CppScheduleOne.UI.*): the route list and the clipboard's packager page holding it,
+// station screens, shops and notifications.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.UI;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -57,6 +59,43 @@ namespace Il2CppScheduleOne.UI.Management
         {
             foreach (var field in Fields) field.Routes.Remove(entry.AssignedRoute);
             if (Fields.Count > 0) Refresh(Fields[0].Routes);
+        }
+    }
+
+    /// <summary>The clipboard's page for a packager: a masked card holding the route list.</summary>
+    public class PackagerConfigPanel : MonoBehaviour
+    {
+        public RouteListFieldUI RouteListUI;
+
+        /// <summary>
+        /// Opens the page as the player opens the clipboard on a packager: the route list with five rows and an Add
+        /// button under a content object, in the masked card, bound to the configuration's route field, then started.
+        /// </summary>
+        public static PackagerConfigPanel Open(PackagerConfiguration configuration)
+        {
+            var page = Child("Packager page", null, 300f).gameObject.AddComponent<PackagerConfigPanel>();
+            page.gameObject.AddComponent<Mask>();
+            var ui = page.RouteListUI = Child("Routes", page.transform, 300f).gameObject.AddComponent<RouteListFieldUI>();
+            var contents = Child("Contents", ui.transform, 0f);
+            contents.anchorMin = contents.anchorMax = contents.pivot = new Vector2(0.5f, 1f);
+            contents.anchoredPosition = Vector2.zero;
+            contents.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 4f;
+            contents.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            var rows = new RouteEntryUI[5];
+            for (int i = 0; i < rows.Length; i++) rows[i] = Child("Entry", contents, 30f).gameObject.AddComponent<RouteEntryUI>();
+            ui.RouteEntries = rows;
+            ui.AddButton = Child("Add", contents, 30f);
+            ui.Fields.Add(configuration.Routes);
+            ui.Start();
+            return page;
+        }
+
+        static RectTransform Child(string name, Transform parent, float height)
+        {
+            var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            rect.SetParent(parent, false);
+            rect.sizeDelta = new Vector2(360f, height);
+            return rect;
         }
     }
 }
