@@ -65,9 +65,6 @@ namespace ActuallyWorkingEmployees.Tests
         {
             Host.InWorld(prop =>
             {
-                var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
-                chemist.configuration ??= new ChemistConfiguration();
-                chemist.configuration.LabOvens.Add((LabOven)prop.BuildableItems.Find(b => b is LabOven));
                 Assert.True(SetupDoctor.Run(out _));
                 Assert.Contains(SetupDoctor.Findings, f => f.Message == "A drying rack is not assigned to any employee.");
                 Assert.DoesNotContain(SetupDoctor.Findings, f => f.Message == "A lab oven is not assigned to any employee.");

@@ -58,9 +58,6 @@ namespace ActuallyWorkingEmployees.Tests
             Host.InWorld(prop =>
             {
                 var packager = PackagerOf(prop);
-                packager.Movement ??= packager.gameObject.AddComponent<NPCMovement>();
-                packager.Inventory ??= packager.gameObject.AddComponent<NPCInventory>();
-                if (packager.Inventory.ItemSlots.Count == 0) packager.Inventory.ItemSlots.Add(new ItemSlot());
                 var route = packager.configuration.Routes.Routes[1];
                 Stock(route, 3);
                 Assert.Same(route, packager.GetTransitRouteReady(out var item));
