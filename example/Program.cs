@@ -50,6 +50,7 @@ namespace Example
             var oven = Place<Il2CppScheduleOne.ObjectScripts.LabOven>(prop, "Lab oven", new Vector3(0f, 0f, 4f));
             var rack = Place<Il2CppScheduleOne.ObjectScripts.DryingRack>(prop, "Drying rack", new Vector3(-4f, 0f, 0f));
             var mixer = Place<Il2CppScheduleOne.ObjectScripts.MixingStation>(prop, "Mixing station", new Vector3(0f, 0f, -4f));
+            pot.Configuration = new Il2CppScheduleOne.Management.PotConfiguration();
             pot.Plant = pot.gameObject.AddComponent<Il2CppScheduleOne.Growing.WeedPlant>();
             pot.Plant.Product = new Il2CppScheduleOne.ItemFramework.ItemDefinition { ID = "ogkush", Name = "OG Kush" };
             for (int bud = 0; bud < 4; bud++) pot.SetHarvestableActive_Server(bud, true);

@@ -74,6 +74,7 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 Assert.True(Options.BotanistUseSprinklers.TrySet("on", out _));
                 sprinkler.ApplyWater();
+                pot.WaterLevel = 0.2f;
                 Assert.False(water.AreTaskConditionsMetForContainer(pot, 0.5f));
                 TimeManager.Instance.ElapsedDays = 1;
                 Assert.True(water.AreTaskConditionsMetForContainer(pot, 0.5f));

@@ -76,21 +76,18 @@ namespace ActuallyWorkingEmployees.Tests
             });
         }
             [Fact]
-        public void Packager_whose_move_is_disabled_puts_the_carried_item_back_into_the_route_source()
+        public void Packager_still_carrying_the_harvest_at_4_AM_puts_it_back_into_the_pot()
         {
             Host.InWorld(prop =>
             {
                 var packager = (Packager)prop.Employees.Find(e => e is Packager);
-                var route = packager.configuration.Routes.Routes[1];
-                var product = new ItemInstance { Definition = new ItemDefinition { ID = "meth", Name = "Meth" }, Quantity = 3 };
-                packager.Inventory.InsertItem(product);
-                packager.MoveItemBehaviour.Initialize(route, product);
-                packager.MoveItemBehaviour.grabbedAmount = 3;
-                packager.MoveItemBehaviour.Enable();
-                packager.MoveItemBehaviour.Activate();
-                packager.MoveItemBehaviour.Disable();
+                var pot = packager.configuration.Routes.Routes[0].Source;
+                for (int i = 0; i < 600 && packager.MoveItemBehaviour.grabbedAmount == 0; i++) Example.GameHost.Frames(1);
+                Assert.Equal(4, packager.Inventory.ItemSlots[0].Quantity);
+                TimeManager.Instance._CurrentTime_k__BackingField = TimeManager.EndOfDayTime;
+                Example.GameHost.Frames(1);
                 Assert.Equal(0, packager.Inventory.ItemSlots[0].Quantity);
-                Assert.Equal(3, route.Source.OutputSlots[0].Quantity);
+                Assert.Equal(4, pot.OutputSlots[0].Quantity);
             });
         }
 
@@ -116,6 +113,7 @@ namespace ActuallyWorkingEmployees.Tests
             {
                 var chemist = (Chemist)prop.Employees.Find(e => e is Chemist);
                 chemist.gameObject.AddComponent<StartCauldronBehaviour>().Enable();
+                TimeManager.Instance._CurrentTime_k__BackingField = TimeManager.EndOfDayTime;
                 Example.GameHost.Frames(20);
                 Assert.Single(chemist.Behaviour.enabledBehaviours);
                 Example.GameHost.Frames((int)(Options.ChemistIdleTimeout.Value * 10) + 20);
@@ -167,10 +165,9 @@ namespace ActuallyWorkingEmployees.Tests
                 var botanist = (Botanist)prop.Employees.Find(e => e is Botanist);
                 var pot = (Pot)prop.BuildableItems.Find(b => b is Pot);
                 var rack = prop.BuildableItems.Find(b => b is DryingRack);
-                var configuration = new PotConfiguration();
-                configuration.Destination.SelectedObject = rack;
-                pot.Configuration = configuration;
+                pot.Configuration.Cast<PotConfiguration>().Destination.SelectedObject = rack;
                 Example.GameHost.Frames(300);
+                Assert.True(Vector3.Distance(rack.transform.position, botanist.transform.position) <= 1f);
                 Assert.Equal(0, botanist.Inventory.ItemSlots[0].Quantity);
                 Assert.Equal(0, pot.Cast<ITransitEntity>().OutputSlots[0].Quantity);
                 Assert.Equal(4, rack.Cast<ITransitEntity>().InputSlots[0].Quantity);

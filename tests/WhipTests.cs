@@ -4,6 +4,7 @@ using Il2CppFishNet.Connection;
 using Il2CppFishNet.Managing.Client;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.PlayerScripts;
@@ -115,6 +116,30 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
             }
             finally { Leave(worker); }
+        }
+
+        [Fact]
+        public void A_lash_at_half_past_eleven_lasts_its_minutes_past_midnight()
+        {
+            var worker = WhipInHandBeforeAWorker();
+            var clock = TimeManager.Instance = new GameObject("TimeManager").AddComponent<TimeManager>();
+            try
+            {
+                Assert.True(Options.WhipBoostMinutes.TrySet("90", out _));
+                clock.SkipToTimeAndSync(2330);
+                Lash();
+                clock.SkipToTimeAndSync(59);
+                Example.GameHost.Frames(10);
+                Assert.True(worker.WorkSpeedController.Value > 1f);
+                clock.SkipToTimeAndSync(100);
+                Example.GameHost.Frames(10);
+                Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
+            }
+            finally
+            {
+                Options.WhipBoostMinutes.ResetToDefault();
+                Leave(worker);
+            }
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the game's employees (Il2CppScheduleOne.Employees): the four roles, their property, pay, work state
-// and idle reasons, and the manager that lists them. Each update runs the active task or starts the next one; with
-// none the employee submits its work issue, and at the end of the day it goes home instead.
+// and idle reasons, and the manager that lists them. Each update runs the active task or starts an enabled one or the
+// next one; with none the employee submits its work issue, and at the end of the day it goes home instead.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Il2CppScheduleOne.ItemFramework;
@@ -65,9 +65,9 @@ namespace Il2CppScheduleOne.Employees
         }
 
         /// <summary>
-        /// One work update: at the end of the day the employee walks home; otherwise the active task runs, or the next
-        /// task starts, and with none the employee submits that it has nothing to do. Counts the ticks since the
-        /// employee last had a task running.
+        /// One work update: at the end of the day the employee walks home; otherwise the active task runs, or an enabled
+        /// task or the next one starts, and with none the employee submits that it has nothing to do. Counts the ticks
+        /// since the employee last had a task running.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void UpdateBehaviour()
@@ -81,7 +81,7 @@ namespace Il2CppScheduleOne.Employees
                 SubmitNoWorkReason(EWorkIssue.ShiftEnded, EWorkIssueFix.None);
                 return;
             }
-            if (Behaviour != null && Behaviour.activeBehaviour == null) NextWork()?.Activate();
+            if (Behaviour != null && Behaviour.StartEnabled() == null) NextWork()?.Activate();
             if (Behaviour != null && Behaviour.activeBehaviour != null)
             {
                 TicksSinceLastWork = 0;

@@ -1,6 +1,7 @@
 // Stand-in for the game's NPC behaviours (Il2CppScheduleOne.NPCs.Behaviour): enabling, activating and ending tasks,
-// walk results, and the tasks at pots, stations, racks and routes with the station each one works at. The active task
-// runs each frame: it walks to its place, then works there; a pot action waits its time, then succeeds and ends.
+// walk results, and the tasks at pots, stations, racks and routes with the station each one works at. An enabled task
+// starts when none is active. The active task runs each frame: it walks to its place, then works there; a pot action
+// waits its time, then succeeds and ends; a carry holds its item in the NPC's inventory.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Il2CppFishNet.Connection;
@@ -16,6 +17,13 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
     {
         public Behaviour activeBehaviour;
         public Il2CppSystem.Collections.Generic.List<Behaviour> enabledBehaviours = new Il2CppSystem.Collections.Generic.List<Behaviour>();
+
+        /// <summary>Starts the first enabled task when none is active; returns the active task, null when there is none.</summary>
+        public Behaviour StartEnabled()
+        {
+            if (activeBehaviour == null && enabledBehaviours.Count > 0) enabledBehaviours[0].Activate();
+            return activeBehaviour;
+        }
     }
 
     /// <summary>One task of an NPC: enabled tasks may run, the active one runs now.</summary>
@@ -122,47 +130,54 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             grabbedAmount = 0;
         }
 
-        ItemInstance _carried;
-
-        /// <summary>The source's access point until the item is taken, then the destination's.</summary>
+        /// <summary>The source's access point until the item is grabbed, then the destination's.</summary>
         public override Transform WorkPlace
         {
             get
             {
-                var end = _carried == null ? assignedRoute?.Source : assignedRoute?.Destination;
+                var end = grabbedAmount == 0 ? assignedRoute?.Source : assignedRoute?.Destination;
                 return end != null && end.AccessPoints.Length > 0 ? end.AccessPoints[0] : null;
             }
         }
 
-        /// <summary>At the source it takes what the destination has room for from the output; at the destination it puts it into the input and ends.</summary>
+        /// <summary>
+        /// At the source it takes from the output into the NPC's inventory what the destination and the inventory have
+        /// room for; at the destination it puts what it grabbed and the input has room for from the inventory into the
+        /// input and ends.
+        /// </summary>
         public override void WorkUpdate()
         {
             if (assignedRoute == null) { Disable(); return; }
-            if (_carried == null)
+            if (grabbedAmount == 0)
             {
                 int want = System.Math.Min(maxMoveAmount > 0 ? maxMoveAmount : itemToRetrieveTemplate.Quantity, assignedRoute.Destination.GetInputCapacityForItem(itemToRetrieveTemplate, Npc, true));
-                foreach (var s in assignedRoute.Source.OutputSlots)
-                {
-                    if (want <= 0 || s.ItemInstance == null || !s.ItemInstance.CanStackWith(itemToRetrieveTemplate, false)) continue;
-                    int n = System.Math.Min(want, s.Quantity);
-                    _carried ??= s.ItemInstance.GetCopy(0);
-                    _carried.Quantity += n;
-                    s.ChangeQuantity(-n);
-                    want -= n;
-                }
-                if (_carried == null) Disable();
-                else grabbedAmount = _carried.Quantity;
+                grabbedAmount = Move(assignedRoute.Source.OutputSlots, Npc.Inventory.ItemSlots, System.Math.Min(want, Npc.Inventory.GetCapacityForItem(itemToRetrieveTemplate)));
+                if (grabbedAmount == 0) Disable();
                 return;
             }
-            ItemSlot.Insert(assignedRoute.Destination.InputSlots, _carried);
-            _carried = null;
+            Move(Npc.Inventory.ItemSlots, assignedRoute.Destination.InputSlots, System.Math.Min(grabbedAmount, assignedRoute.Destination.GetInputCapacityForItem(itemToRetrieveTemplate, Npc, true)));
             Disable();
+        }
+
+        /// <summary>Moves up to count of the item from the slots holding it into the other slots; returns how many moved.</summary>
+        int Move(Il2CppSystem.Collections.Generic.List<ItemSlot> from, Il2CppSystem.Collections.Generic.List<ItemSlot> to, int count)
+        {
+            int moved = 0;
+            foreach (var s in from)
+            {
+                if (moved >= count || s.ItemInstance == null || !s.ItemInstance.CanStackWith(itemToRetrieveTemplate, false)) continue;
+                int n = System.Math.Min(count - moved, s.Quantity);
+                ItemSlot.Insert(to, s.ItemInstance.GetCopy(n));
+                s.ChangeQuantity(-n);
+                moved += n;
+            }
+            return moved;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Disable() => base.Disable();
 
-        /// <summary>Ends the move: the route and what was carried are forgotten.</summary>
+        /// <summary>Ends the move: the route and what was grabbed are forgotten; the item stays in the NPC's inventory.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Deactivate()
         {
@@ -251,9 +266,9 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
     }
     public class WaterPotBehaviour : GrowContainerBehaviour
     {
-        /// <summary>Whether the container is one to water at this threshold: there must be a container and a threshold.</summary>
+        /// <summary>Whether the container is one to water at this threshold: its water level is below it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool AreTaskConditionsMetForContainer(GrowContainer container, float wateringThreshold) => container != null && wateringThreshold > 0f;
+        public bool AreTaskConditionsMetForContainer(GrowContainer container, float wateringThreshold) => container != null && container.WaterLevel < wateringThreshold;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override float GetActionDuration() => 10f;

@@ -17,8 +17,8 @@ namespace Il2CppScheduleOne.GameTime
 
         public bool IsEndOfDay => CurrentTime == EndOfDayTime;
 
-        /// <summary>Minutes since the start of the first day.</summary>
-        public int GetTotalMinSum() => ElapsedDays * 1440 + (CurrentTime / 100) * 60 + CurrentTime % 100;
+        /// <summary>Minutes since the start of the first day, each day counted from 4 AM.</summary>
+        public int GetTotalMinSum() => ElapsedDays * 1440 + FromDayStart(CurrentTime);
 
         /// <summary>Moves the clock to the time; a time not later than now (counted from 4 AM) is on the next day.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
