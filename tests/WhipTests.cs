@@ -4,6 +4,7 @@ using Il2CppFishNet.Connection;
 using Il2CppFishNet.Managing.Client;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.PlayerScripts;
@@ -110,6 +111,25 @@ namespace ActuallyWorkingEmployees.Tests
             Assert.Equal(1f + 2 * step, worker.WorkSpeedController.Value, 3);
             Lash();
             Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
+        });
+
+        [Fact]
+        public void A_lash_at_half_past_eleven_lasts_its_minutes_past_midnight() => WhipInHandBeforeTheBotanist(worker =>
+        {
+            var clock = TimeManager.Instance;
+            try
+            {
+                Assert.True(Options.WhipBoostMinutes.TrySet("90", out _));
+                clock.SkipToTimeAndSync(2330);
+                Lash();
+                clock.SkipToTimeAndSync(59);
+                Example.GameHost.Frames(10);
+                Assert.True(worker.WorkSpeedController.Value > 1f);
+                clock.SkipToTimeAndSync(100);
+                Example.GameHost.Frames(10);
+                Assert.Equal(1f, worker.WorkSpeedController.Value, 3);
+            }
+            finally { Options.WhipBoostMinutes.ResetToDefault(); }
         });
 
         [Fact]
