@@ -17,40 +17,34 @@ namespace ActuallyWorkingEmployees.Tests
         static void Stock(AdvancedTransitRoute route, int quantity)
             => route.Source.OutputSlots[0].ItemInstance = new ItemInstance { Definition = new ItemDefinition { Name = "Mix" }, Quantity = quantity };
 
-        [Fact]
-        public void Route_list_grows_to_the_field_max_and_deletes_from_a_new_row()
+        /// <summary>In the example's world with up to eight routes: the packager's field filled to the count, then its route list opened as the player opens it.</summary>
+        static void WithRouteList(int routes, System.Action<RouteListField, Il2CppScheduleOne.UI.Management.RouteListFieldUI> test) => Host.InWorld(prop =>
         {
-            Host.InWorld(prop =>
-            {
-                var packager = PackagerOf(prop);
-                var field = packager.configuration.Routes;
-                Example.GameHost.Frames(1); // the mod writes the route max from its setting
-                while (field.Routes.Count < 7) field.Routes.Add(new AdvancedTransitRoute(null, null));
-                var ui = Example.GameHost.OpenRouteList(packager);
-                Assert.Equal(8, ui.RouteEntries.Length);
-                Assert.Same(field.Routes[6], ui.RouteEntries[6].AssignedRoute);
-                ui.RouteEntries[6].onDeleteClicked.Invoke();
-                Assert.Equal(6, field.Routes.Count);
-            }, (Options.PackagerMaxRoutes, "8"));
-        }
+            var packager = PackagerOf(prop);
+            var field = packager.configuration.Routes;
+            Example.GameHost.Frames(1); // the mod writes the route max from its setting
+            while (field.Routes.Count < routes) field.Routes.Add(new AdvancedTransitRoute(null, null));
+            test(field, Example.GameHost.OpenRouteList(packager));
+        }, (Options.PackagerMaxRoutes, "8"));
 
         [Fact]
-        public void Route_list_past_five_rows_scrolls_and_a_new_route_scrolls_to_the_end()
+        public void Route_list_grows_to_the_field_max_and_deletes_from_a_new_row() => WithRouteList(7, (field, ui) =>
         {
-            Host.InWorld(prop =>
-            {
-                var packager = PackagerOf(prop);
-                var field = packager.configuration.Routes;
-                Example.GameHost.Frames(1); // the mod writes the route max from its setting
-                while (field.Routes.Count < 6) field.Routes.Add(new AdvancedTransitRoute(null, null));
-                var ui = Example.GameHost.OpenRouteList(packager);
-                var scroll = Features.Packaging.RouteListScroll.Of(ui);
-                Assert.Equal(1f, scroll.verticalNormalizedPosition);
-                field.Routes.Add(new AdvancedTransitRoute(null, null));
-                ui.Refresh(field.Routes);
-                Assert.Equal(0f, scroll.verticalNormalizedPosition);
-            }, (Options.PackagerMaxRoutes, "8"));
-        }
+            Assert.Equal(8, ui.RouteEntries.Length);
+            Assert.Same(field.Routes[6], ui.RouteEntries[6].AssignedRoute);
+            ui.RouteEntries[6].onDeleteClicked.Invoke();
+            Assert.Equal(6, field.Routes.Count);
+        });
+
+        [Fact]
+        public void Route_list_past_five_rows_scrolls_and_a_new_route_scrolls_to_the_end() => WithRouteList(6, (field, ui) =>
+        {
+            var scroll = Features.Packaging.RouteListScroll.Of(ui);
+            Assert.Equal(1f, scroll.verticalNormalizedPosition);
+            field.Routes.Add(new AdvancedTransitRoute(null, null));
+            ui.Refresh(field.Routes);
+            Assert.Equal(0f, scroll.verticalNormalizedPosition);
+        });
 
         [Fact]
         public void Packager_takes_its_route_from_the_mixing_station_to_the_lab_oven()
