@@ -91,9 +91,9 @@ internal static partial class ChemRecipes
             return;
         }
 
+        _lastSpeed = s;
         RefreshEntries(ui);
         Core.Log?.Msg(FormattableString.Invariant($"[bal-stations] chemistry station speed {Eff.F(s)}: {written} recipe cook time(s) written ({Describe()})."));
-        _lastSpeed = s;
     }
 
     // The game's value again for every recipe we changed (not a restore of anything we never
