@@ -75,6 +75,15 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Equal("Alles zurücksetzen", Loc.Text("Reset all"));
                 Assert.Equal("botanist.maxpots: 99 liegt außerhalb von 1-32.", Loc.Text("botanist.maxpots: 99 is outside 1-32."));
                 Assert.Equal("No such text", Loc.Text("No such text"));
+                var row = Call("list").SelectToken("groups[0].options[?(@.key == 'general.disableemployeecollision')]");
+                Assert.Equal("Angestellte gehen durcheinander hindurch", (string)row["label"]);
+                Assert.Equal("Angestellte blockieren sich beim Gehen nicht mehr gegenseitig. Vanilla: aus.", (string)row["help"]);
+                Host.InWorld(_ =>
+                {
+                    var doctor = Call("doctorRun")["doctor"];
+                    Assert.Contains(doctor["findings"], f => (string)f["msg"] == "Ein Trockengestell ist keinem Angestellten zugewiesen.");
+                    Assert.StartsWith(doctor["total"] + " Befund(e), " + doctor["shown"] + " angezeigt, ", (string)doctor["summary"]);
+                }, (Options.EnableSetupDoctor, "on"));
                 L10n.Language = "en";
                 Assert.Equal("Reset all", Loc.Text("Reset all"));
             }

@@ -136,7 +136,7 @@ namespace ActuallyWorkingEmployees.Host {
                 ["ran"] = ran,
                 ["total"] = ran ? SetupDoctor.Total : 0,
                 ["shown"] = ran ? SetupDoctor.Shown : 0,
-                ["summary"] = ran ? SetupDoctor.Summary() : "",
+                ["summary"] = ran ? Loc.Text(SetupDoctor.Summary()) : "",
                 ["ageSec"] = ran ? (int)(UnityEngine.Time.realtimeSinceStartup - SetupDoctor.RanAt) : 0,
                 ["findings"] = items
             };

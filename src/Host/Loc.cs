@@ -293,6 +293,7 @@ namespace ActuallyWorkingEmployees.Host
             P(@"^([\w.]+): (\S+) is outside (\S+)-(\S+)\.$", "{0}: {1} is outside {2}-{3}."),
             P(@"^([\w.]+): (\S+) is not a usable number\.$", "{0}: {1} is not a usable number."),
             P(@"^([\w.]+): expected one of (.+), got '(.*)'\.$", "{0}: expected one of {1}, got '{2}'."),
+            P(@"^(\d+) finding\(s\), (\d+) shown, (\d+) propert\(ies\), (\d+) employee\(s\), (\d+) route\(s\), (\d+) path-tested, (\d+) ms$", "{0} finding(s), {1} shown, {2} propert(ies), {3} employee(s), {4} route(s), {5} path-tested, {6} ms"),
         };
 
         /// <summary>
