@@ -29,25 +29,18 @@ namespace ActuallyWorkingEmployees.Tests
             Assert.Equal(Config.Options.WhipPrice.Value, (int)whip.BasePurchasePrice);
         }
 
-        /// <summary>The example's player and store, the world entered as the host; the whip's listing once it is for sale.</summary>
-        static ShopListing EnterWithStore()
+        /// <summary>In the example's world: the hardware store and, once the whip is for sale, its listing there.</summary>
+        static ShopListing WhipForSale(out ShopInterface store)
         {
-            Host.Start();
-            Example.GameHost.LoadPlayerAndStore();
-            GameLifecycle.RaisePreLoad();
-            InstanceFinder.IsServer = true;
-            Example.GameHost.EnterWorld();
             Example.GameHost.Frames(30);
-            var store = ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store");
+            store = ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store");
             return store.Listings.Find(l => l.Item.ID == "awe_whip");
         }
 
         /// <summary>In the example's world as the host: buys the whip and takes it in hand; the player's eyes are two metres before the world's botanist at work.</summary>
         static void WhipInHandBeforeTheBotanist(System.Action<Botanist> test) => Host.InWorld(prop =>
         {
-            Example.GameHost.Frames(30);
-            var store = ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store");
-            var listing = store.Listings.Find(l => l.Item.ID == "awe_whip");
+            var listing = WhipForSale(out var store);
             store.Purchase(listing);
             var inventory = PlayerInventory.Instance;
             inventory.Equip(inventory.hotbarSlots.Find(s => s.ItemInstance?.Definition == listing.Item));
@@ -70,25 +63,18 @@ namespace ActuallyWorkingEmployees.Tests
             Example.GameHost.Frames(4);
         }
 
-        static void Leave()
-        {
-            InstanceFinder.IsServer = false;
-            InstanceFinder.IsClient = false;
-            Example.GameHost.LeaveWorld();
-        }
-
         [Fact]
-        public void Whip_is_for_sale_at_the_hosts_price_and_bought_into_the_inventory()
+        public void Whip_is_for_sale_at_the_hosts_price_and_bought_into_the_inventory() => Host.InWorld(_ =>
         {
+            var listing = WhipForSale(out var store);
+            Assert.Equal(Options.WhipPrice.Value, (int)listing.Item.BasePurchasePrice);
+            Assert.True(store.Purchase(listing));
+            Assert.Contains(PlayerInventory.Instance.hotbarSlots, s => s.ItemInstance?.Definition == listing.Item);
+
+            InstanceFinder.IsServer = false;
+            InstanceFinder.IsClient = true;
             try
             {
-                var listing = EnterWithStore();
-                Assert.Equal(Options.WhipPrice.Value, (int)listing.Item.BasePurchasePrice);
-                Assert.True(ShopInterface.AllShops.Find(s => s.ShopCode == "hardware_store").Purchase(listing));
-                Assert.Contains(PlayerInventory.Instance.hotbarSlots, s => s.ItemInstance?.Definition == listing.Item);
-
-                InstanceFinder.IsServer = false;
-                InstanceFinder.IsClient = true;
                 Options.WhipPrice.SetHostValue("250");
                 Example.GameHost.Frames(30);
                 Assert.Equal(250, (int)listing.Item.BasePurchasePrice);
@@ -96,9 +82,9 @@ namespace ActuallyWorkingEmployees.Tests
             finally
             {
                 Options.WhipPrice.ClearHostValue();
-                Leave();
+                InstanceFinder.IsClient = false;
             }
-        }
+        });
 
         [Fact]
         public void Each_lash_adds_a_boost_and_makes_the_worker_flinch_and_too_many_quick_lashes_drop_it() => WhipInHandBeforeTheBotanist(worker =>
