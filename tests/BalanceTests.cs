@@ -62,6 +62,20 @@ namespace ActuallyWorkingEmployees.Tests
         }
 
         [Fact]
+        public void Plant_growth_speed_set_back_to_vanilla_mid_sweep_restores_every_pot() => Host.InWorld(prop =>
+        {
+            var pots = new System.Collections.Generic.List<Pot>();
+            for (int i = 0; i < 60; i++) pots.Add(new GameObject("Pot " + i).AddComponent<Pot>());
+            prop.BuildableItems.AddRange(pots);
+            Assert.True(Options.PlantGrowthSpeed.TrySet("2", out _));
+            Example.GameHost.Frames(1);
+            Assert.Contains(pots, p => p.GrowSpeedMultiplier == 2f);
+            Assert.True(Options.PlantGrowthSpeed.TrySet("1", out _));
+            Example.GameHost.Frames(3);
+            Assert.All(pots, p => Assert.Equal(1f, p.GrowSpeedMultiplier));
+        }, (Options.EnableStationSpeed, "on"), (Options.PlantGrowthSpeed, "1"));
+
+        [Fact]
         public void Botanist_leaves_a_pot_a_sprinkler_sprayed_within_three_hours()
         {
             Host.Start();

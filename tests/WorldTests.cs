@@ -71,11 +71,15 @@ namespace ActuallyWorkingEmployees.Tests
         public void A_guest_passes_through_employees_while_the_host_says_so() => Host.InWorld(prop =>
         {
             var body = prop.Employees[0].Movement._capsuleCollider;
+            var controller = PlayerMovement.Instance.Controller;
             InstanceFinder.IsServer = false;
             InstanceFinder.IsClient = true;
             try
             {
                 Options.PlayersPassThroughEmployees.SetHostValue("1");
+                PlayerMovement.Instance.Controller = null;
+                Example.GameHost.Frames(20, 0.1f);
+                PlayerMovement.Instance.Controller = controller;
                 Example.GameHost.Frames(20, 0.1f);
                 Assert.True(Physics.GetIgnoreCollision(Player.Local.CapCol, body));
                 Assert.True(Physics.GetIgnoreCollision(PlayerMovement.Instance.Controller, body));

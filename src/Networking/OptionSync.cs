@@ -174,6 +174,8 @@ namespace ActuallyWorkingEmployees.Networking
 			Lobby lobby = SafeLobby("client poll");
 			if (lobby == null) return;
 			string raw = ReadKey(lobby);
+			// A read that could not happen says nothing about the host's key.
+			if (raw == null) return;
 			if (string.IsNullOrEmpty(raw))
 			{
 				// Values are cleared only if some were applied, so an empty key before the first

@@ -45,7 +45,7 @@ internal sealed class BotanistBalance : BalanceFeature
         // Shows only the first botanist's limit. "no botanist" also covers a botanist whose
         // configuration is not set yet.
         Eff.Add(CfgBot.BotanistMaxPots, () =>
-            First() != null && First().configuration != null
+            First() != null && First().configuration != null && First().configuration.Assigns != null
                 ? First().configuration.Assigns.MaxItems.ToString()
                 : "no botanist");
         Eff.Add(CfgBot.BotanistWorkSpeed, () => First() != null

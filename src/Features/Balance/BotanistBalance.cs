@@ -38,7 +38,7 @@ internal sealed class BotanistBalance : BalanceFeature
         Eff.Add(Config.Options.BotanistSigningFee, () => CommonEmployee.LiveMoney(First(), NetworkSingleton<EmployeeManager>.Instance?.BotanistPrefab, true));
         // The line reads "no botanist" both when there is none and when the first one has no
         // configuration yet.
-        Eff.Add(Config.Options.BotanistMaxPots, () => First() != null && First().configuration != null ? First().configuration.Assigns.MaxItems.ToString() : "no botanist");
+        Eff.Add(Config.Options.BotanistMaxPots, () => First() != null && First().configuration != null && First().configuration.Assigns != null ? First().configuration.Assigns.MaxItems.ToString() : "no botanist");
         Eff.Add(Config.Options.BotanistWorkSpeed, () => First() != null ? Eff.F(WorkSpeed.AppliedFactor(First())) : "no botanist");
         Eff.Add(Config.Options.BotanistDryingRackTime, () => WorkSpeed.LiveSeconds(Config.Options.BotanistDryingRackTime.Key));
         Eff.Add(Config.Options.BotanistSpawnStationTime, () => WorkSpeed.LiveSeconds(Config.Options.BotanistSpawnStationTime.Key));

@@ -44,7 +44,7 @@ internal sealed class ChemistBalance : BalanceFeature
         // Shows only the first chemist's limit. "no chemist" also covers a chemist whose
         // configuration is not set yet.
         Eff.Add(CfgChem.ChemistMaxStations, () =>
-            First() != null && First().configuration != null
+            First() != null && First().configuration != null && First().configuration.Stations != null
                 ? First().configuration.Stations.MaxItems.ToString()
                 : "no chemist");
         Eff.Add(CfgChem.ChemistWorkSpeed, () => First() != null

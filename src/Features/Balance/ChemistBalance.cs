@@ -52,7 +52,7 @@ internal sealed class ChemistBalance : BalanceFeature
         Eff.Add(Options.ChemistDailyWage, () => CommonEmployee.LiveMoney(First(), NetworkSingleton<EmployeeManager>.Instance?.ChemistPrefab, false));
         Eff.Add(Options.ChemistSigningFee, () => CommonEmployee.LiveMoney(First(), NetworkSingleton<EmployeeManager>.Instance?.ChemistPrefab, true));
         Eff.Add(Options.ChemistMaxStations, () =>
-            First() == null || First().configuration == null ? "no chemist" : First().configuration.Stations.MaxItems.ToString());
+            First() == null || First().configuration == null || First().configuration.Stations == null ? "no chemist" : First().configuration.Stations.MaxItems.ToString());
         Eff.Add(Options.ChemistWorkSpeed, () => First() != null ? Eff.F(WorkSpeed.AppliedFactor(First())) : "no chemist");
         foreach (var spec in Specs.Values)
         {

@@ -38,7 +38,7 @@ internal sealed class CleanerBalance : BalanceFeature
         // The limit lives on the Bins list rather than Stations; the readout reports it for the
         // first cleaner or says none exists.
         Eff.Add(Options.CleanerMaxBins, () =>
-            First() == null || First().configuration == null ? "no cleaner" : First().configuration.Bins.MaxItems.ToString());
+            First() == null || First().configuration == null || First().configuration.Bins == null ? "no cleaner" : First().configuration.Bins.MaxItems.ToString());
         Eff.Add(Options.CleanerWorkSpeed, () => CleanerWaits.Seen(CleanerWaits.Kind.Any));
         Eff.Add(Options.CleanerTrashPickupTime, () => CleanerWaits.Seen(CleanerWaits.Kind.Pickup));
         Eff.Add(Options.CleanerBagTime, () => CleanerWaits.Seen(CleanerWaits.Kind.Bag));

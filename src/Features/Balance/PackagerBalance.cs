@@ -57,7 +57,7 @@ internal sealed class PackagerBalance : BalanceFeature
         Eff.Add(Options.PackagerDailyWage, () => CommonEmployee.LiveMoney(First(), NetworkSingleton<EmployeeManager>.Instance?.PackagerPrefab, false));
         Eff.Add(Options.PackagerSigningFee, () => CommonEmployee.LiveMoney(First(), NetworkSingleton<EmployeeManager>.Instance?.PackagerPrefab, true));
         Eff.Add(Options.PackagerMaxStations, () =>
-            First() == null || First().configuration == null ? "no packager" : First().configuration.Stations.MaxItems.ToString());
+            First() == null || First().configuration == null || First().configuration.Stations == null ? "no packager" : First().configuration.Stations.MaxItems.ToString());
         Eff.Add(Options.PackagerWorkSpeed, () => First() != null ? Eff.F(WorkSpeed.AppliedFactor(First())) : "no packager");
         // Shows the multiplier currently on the first packager, which includes any duration
         // scaling applied while it is packing or pressing.

@@ -27,7 +27,7 @@ internal sealed class PackagerRoutes : BalanceFeature
     protected override void OnInit()
     {
         Eff.Add(Options.PackagerMaxRoutes, () =>
-            Roster.Packagers.Count <= 0 || Roster.Packagers[0].configuration == null
+            Roster.Packagers.Count <= 0 || Roster.Packagers[0].configuration == null || Roster.Packagers[0].configuration.Routes == null
                 ? "no packager"
                 : Roster.Packagers[0].configuration.Routes.MaxRoutes.ToString());
     }

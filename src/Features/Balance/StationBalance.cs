@@ -200,9 +200,9 @@ namespace ActuallyWorkingEmployees.Features.Balance
         /// </summary>
         protected override void Sync()
         {
-            // Both parts are needed: with only AnyActive, objects changed by an earlier sweep
-            // would keep their modified timers after every option returned to 1.
-            if (!_touched && !AnyActive())
+            // All three are needed: with only AnyActive, objects changed by an earlier sweep, or by
+            // the sweep still running, would keep their modified timers after every option returned to 1.
+            if (!_touched && !_sweepActive && !AnyActive())
             {
                 _sweeping = false;
                 // The idle message is logged once per idle stretch, and _idleLogged is cleared as

@@ -142,9 +142,10 @@ namespace ActuallyWorkingEmployees.Features.Balance
 
         protected override void Sync()
         {
-            // _touched means the last finished sweep wrote non-vanilla values, so one more sweep
-            // is needed to put vanilla back even when every option is now vanilla.
-            if (!_touched && !AnyActive())
+            // _touched means the last finished sweep wrote non-vanilla values, and _sweepActive that
+            // the running one did, so one more sweep is needed to put vanilla back even when every
+            // option is now vanilla.
+            if (!_touched && !_sweepActive && !AnyActive())
             {
                 // Every station option is vanilla and nothing in this mod has been changed by this feature.
                 _sweeping = false;

@@ -114,6 +114,8 @@ internal sealed class HarvestGuard : IFeature {
         // Deactivates the first cut indices of the snapshot. With active buds 4, 7, 9 and cut 2,
         // buds 4 and 7 go.
         for (var i = 0; i < cut; i++) pot.SetHarvestableActive_Server(active[i], false);
+        // Nothing went into the output, so there is nothing to carry.
+        if (product.Quantity <= 0) return true;
 
         // Any missing link in the chain, or a selected object that is no ITransitEntity, leaves
         // destination null.

@@ -25,6 +25,8 @@ namespace ActuallyWorkingEmployees.Features.Whip
         private static Vector3[] _dirs;
         private static float[] _spin;
         private static Transform _flash;
+        private static Material _dustMaterial;
+        private static Material _flashMaterial;
 
         private static Vector3 _origin;
         private static float _scale = 1f;
@@ -169,8 +171,8 @@ namespace ActuallyWorkingEmployees.Features.Whip
             // The frame changed, so the old parts go and a new set is built under the new frame.
             if (_holder != null) UnityEngine.Object.Destroy(_holder);
 
-            Material dust = MakeMaterial("Universal Render Pipeline/Lit", Dust, "AWEWhipDust");
-            Material flash = MakeMaterial("Universal Render Pipeline/Unlit", FlashColor, "AWEWhipFlash");
+            Material dust = _dustMaterial ??= MakeMaterial("Universal Render Pipeline/Lit", Dust, "AWEWhipDust");
+            Material flash = _flashMaterial ??= MakeMaterial("Universal Render Pipeline/Unlit", FlashColor, "AWEWhipFlash");
             // Both materials are needed. Without them, puffs stay off for the rest of the run.
             if (dust == null || flash == null)
             {

@@ -224,11 +224,11 @@ internal static class WhipModel
                     int c = (i + 1) * sides + s;
                     int cNext = (i + 1) * sides + (s + 1) % sides;
                     tris[k++] = a;
-                    tris[k++] = c;
-                    tris[k++] = b;
                     tris[k++] = b;
                     tris[k++] = c;
+                    tris[k++] = b;
                     tris[k++] = cNext;
+                    tris[k++] = c;
                 }
             }
 

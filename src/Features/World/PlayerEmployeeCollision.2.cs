@@ -198,7 +198,8 @@ internal sealed class PlayerEmployeeCollision : IFeature
             Core.WarnOnce("player-collision:nocols", "[player-collision] the local player has no collider; nothing to ignore.");
             return false;
         }
-        return true;
+        // Without the controller the collection is not done, and the next pass collects again.
+        return pm != null && pm.Controller != null;
     }
 
     // Physics.IgnoreCollision works on one pair at a time.

@@ -226,7 +226,8 @@ namespace ActuallyWorkingEmployees.Features.World
                 return false;
             }
 
-            return true;
+            // Without the controller the collection is not done, and the next pass collects again.
+            return mov != null && mov.Controller != null;
         }
 
         private void SetPairs(List<Collider> employeeCols, bool ignore)
