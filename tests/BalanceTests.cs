@@ -76,6 +76,22 @@ namespace ActuallyWorkingEmployees.Tests
         }, (Options.EnableStationSpeed, "on"), (Options.PlantGrowthSpeed, "1"));
 
         [Fact]
+        public void Chemistry_station_speed_halves_the_recipe_time_again_after_a_save_reload()
+        {
+            var recipe = new Il2CppScheduleOne.StationFramework.StationRecipe { CookTime_Mins = 60, RecipeTitle = "Meth" };
+            for (int session = 0; session < 2; session++)
+                Host.InWorld(prop =>
+                {
+                    var ui = new GameObject("Chemistry station UI").AddComponent<Il2CppScheduleOne.UI.Stations.ChemistryStationInterface>();
+                    ui.Recipes.Add(recipe);
+                    Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.Stations.ChemistryStationInterface>.Instance = ui;
+                    Example.GameHost.Frames(1);
+                    Assert.Equal(30, recipe.CookTime_Mins);
+                    Object.Destroy(ui.gameObject);
+                }, (Options.EnableStationSpeed, "on"), (Options.ChemistryStationSpeed, "2"));
+        }
+
+        [Fact]
         public void Botanist_leaves_a_pot_a_sprinkler_sprayed_within_three_hours()
         {
             Host.Start();

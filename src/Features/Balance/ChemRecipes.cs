@@ -111,8 +111,8 @@ internal static partial class ChemRecipes
         if (recipes == null)
         {
             Core.Log?.Warning(FormattableString.Invariant($"[bal-stations] {_written.Count} chemistry recipe(s) keep the changed cook time: the recipe list is gone."));
-            // The bookkeeping is dropped even though the assets keep their written times.
-            _written.Clear();
+            // The bookkeeping is kept with the written times, so the next Apply still knows them as
+            // its own and scales from the game's time.
             return;
         }
 
