@@ -120,7 +120,7 @@ internal sealed class SetupDoctor : IFeature
             }
             catch (Exception ex)
             {
-                Core.Failed("doctor: audit property " + Safe(prop), ex);
+                Core.Failed("doctor: audit property " + PropName(prop), ex);
             }
         }
 
@@ -145,7 +145,7 @@ internal sealed class SetupDoctor : IFeature
     private static void AuditProperty(Il2CppScheduleOne.Property.Property prop, System.Collections.Generic.List<Finding> f,
         ref int emps, ref int routes, ref int tested)
     {
-        var where = Safe(prop);
+        var where = PropName(prop);
         var employees = prop.Employees;
         var count = employees?.Count ?? 0;
         var cap = prop.EmployeeCapacity;
@@ -303,7 +303,7 @@ internal sealed class SetupDoctor : IFeature
 
         // Only employees idle for at least 5 ticks are asked about a work issue, to avoid
         // reporting ones between tasks.
-        if (e.TicksSinceLastWork >= 5 && WorkIssueInfo.TryFirstIssue(e, out var reason, out var fix))
+        if (e.TicksSinceLastWork >= WorkIssueInfo.IdleTicks && WorkIssueInfo.TryFirstIssue(e, out var reason, out var fix))
         {
             if (WorkIssueInfo.IsLockerIssue(reason))
                 return; // reported as Employee: No bed or locker assigned.
@@ -523,7 +523,7 @@ internal sealed class SetupDoctor : IFeature
     /// The property object and its name can both be null; either gives "?" so log keys and labels
     /// always have text.
     /// </summary>
-    private static string Safe(Il2CppScheduleOne.Property.Property p) => p != null ? p.PropertyName ?? "?" : "?";
+    private static string PropName(Il2CppScheduleOne.Property.Property p) => p != null ? p.PropertyName ?? "?" : "?";
     private static string EmpName(Employee e) => e != null ? e.FullName ?? "?" : "?";
     private static string EntityName(ITransitEntity t) => t?.Name ?? "?";
 }
