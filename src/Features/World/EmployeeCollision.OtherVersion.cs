@@ -73,8 +73,8 @@ internal sealed class EmployeeCollision : IFeature
     /// True while the employee changes are in place; a pass with the option off then restores once
     /// and clears it.
     /// </summary>
-    private bool _empWas;
-    private bool _furnWas;
+    private bool _employeesChanged;
+    private bool _furnitureChanged;
     /// <summary>
     /// Counts every obstacle found, including ones that were already off, so it can exceed the
     /// disabled count.
@@ -104,7 +104,7 @@ internal sealed class EmployeeCollision : IFeature
         _movement.Clear();
         _disabled.Clear();
         _scannedItems.Clear();
-        _empWas = _furnWas = false;
+        _employeesChanged = _furnitureChanged = false;
         _lastItemCount = -1;
         _obstaclesSeen = 0;
         _nextEmp = _nextFurn = _nextRescan = 0f;
@@ -120,7 +120,7 @@ internal sealed class EmployeeCollision : IFeature
         bool wantEmp = Config.Options.DisableEmployeeCollision.Value;
         bool wantFurn = Config.Options.DisableFurnitureCollision.Value;
         // Nothing to do while neither pass is on and neither was.
-        if (!wantEmp && !_empWas && !wantFurn && !_furnWas)
+        if (!wantEmp && !_employeesChanged && !wantFurn && !_furnitureChanged)
         {
             return;
         }
@@ -133,7 +133,7 @@ internal sealed class EmployeeCollision : IFeature
         }
 
         // The pass also runs once after the option is turned off, to restore.
-        if (now >= _nextEmp && (wantEmp || _empWas))
+        if (now >= _nextEmp && (wantEmp || _employeesChanged))
         {
             // The next time is set before the pass runs, so an exception in the pass still waits a
             // full interval before the next try.
@@ -141,7 +141,7 @@ internal sealed class EmployeeCollision : IFeature
             EmployeePassNow(wantEmp);
         }
 
-        if (now >= _nextFurn && (wantFurn || _furnWas))
+        if (now >= _nextFurn && (wantFurn || _furnitureChanged))
         {
             _nextFurn = now + FurniturePass;
             FurniturePassNow(wantFurn, now);
@@ -153,14 +153,14 @@ internal sealed class EmployeeCollision : IFeature
         if (!on)
         {
             RestoreEmployees();
-            _empWas = false;
+            _employeesChanged = false;
             return;
         }
-        if (!_empWas)
+        if (!_employeesChanged)
         {
             Core.Log?.Msg("[collision] employees pass through each other.");
         }
-        _empWas = true;
+        _employeesChanged = true;
 
         foreach (var e in Features.Reliability.Rel.Employees())
         {
@@ -303,14 +303,14 @@ internal sealed class EmployeeCollision : IFeature
             _disabled.Clear();
             _scannedItems.Clear();
             _lastItemCount = -1;
-            _furnWas = false;
+            _furnitureChanged = false;
             return;
         }
-        if (!_furnWas)
+        if (!_furnitureChanged)
         {
             Core.Log?.Msg("[collision] employees ignore furniture colliders.");
         }
-        _furnWas = true;
+        _furnitureChanged = true;
 
         int items = CountItems();
         // An unchanged count skips the scan until the rescan time; the furniture timer still

@@ -59,8 +59,8 @@ namespace ActuallyWorkingEmployees.Features.World
         /// </summary>
         private int _lastItemCount = -1;
 
-        private bool _empWas;
-        private bool _furnWas;
+        private bool _employeesChanged;
+        private bool _furnitureChanged;
         private int _obstaclesSeen;
 
         private float _nextEmp;
@@ -79,7 +79,7 @@ namespace ActuallyWorkingEmployees.Features.World
             _movement.Clear();
             _disabled.Clear();
             _scannedItems.Clear();
-            _empWas = _furnWas = false;
+            _employeesChanged = _furnitureChanged = false;
             _lastItemCount = -1;
             _obstaclesSeen = 0;
             _nextEmp = _nextFurn = _nextRescan = 0f;
@@ -101,7 +101,7 @@ namespace ActuallyWorkingEmployees.Features.World
             bool furn = Config.Options.DisableFurnitureCollision.Value;
             // With both options off and nothing left to undo, Tick returns before the host check,
             // so clients log nothing.
-            if (!emp && !_empWas && !furn && !_furnWas) return;
+            if (!emp && !_employeesChanged && !furn && !_furnitureChanged) return;
             // Only the host changes collision.
             if (!Net.IsServer)
             {
@@ -110,14 +110,14 @@ namespace ActuallyWorkingEmployees.Features.World
                 return;
             }
 
-            // _empWas keeps the pass running once more after the option turns off, so the changes
+            // _employeesChanged keeps the pass running once more after the option turns off, so the changes
             // are undone.
-            if (now >= _nextEmp && (emp || _empWas))
+            if (now >= _nextEmp && (emp || _employeesChanged))
             {
                 _nextEmp = now + EmployeePass;
                 EmployeePassNow(emp);
             }
-            if (now >= _nextFurn && (furn || _furnWas))
+            if (now >= _nextFurn && (furn || _furnitureChanged))
             {
                 _nextFurn = now + FurniturePass;
                 FurniturePassNow(furn, now);
@@ -132,9 +132,9 @@ namespace ActuallyWorkingEmployees.Features.World
 
         private void EmployeePassNow(bool on)
         {
-            if (!on) { RestoreEmployees(); _empWas = false; return; }
-            if (!_empWas) Core.Log?.Msg("[collision] employees pass through each other.");
-            _empWas = true;
+            if (!on) { RestoreEmployees(); _employeesChanged = false; return; }
+            if (!_employeesChanged) Core.Log?.Msg("[collision] employees pass through each other.");
+            _employeesChanged = true;
 
             foreach (Il2CppScheduleOne.Employees.Employee employee in Rel.Employees())
             {
@@ -145,10 +145,10 @@ namespace ActuallyWorkingEmployees.Features.World
                 if (_changedColliders.ContainsKey(id))
                 {
                     // Re-apply: avoidance may have been switched back on.
-                    NPCMovement? rem;
-                    if (_movement.TryGetValue(id, out rem)
-                        && rem != null && rem._obstacleAvoidanceEnabled)
-                        rem.SetObstacleAvoidanceEnabled(false);
+                    NPCMovement? saved;
+                    if (_movement.TryGetValue(id, out saved)
+                        && saved != null && saved._obstacleAvoidanceEnabled)
+                        saved.SetObstacleAvoidanceEnabled(false);
                     continue;
                 }
 
@@ -224,9 +224,9 @@ namespace ActuallyWorkingEmployees.Features.World
                     agent.radius = kv.Value.Radius;
                     agent.avoidancePriority = kv.Value.Priority;
                     agent.obstacleAvoidanceType = kv.Value.Avoidance;
-                    NPCMovement? back;
-                    if (_movement.TryGetValue(kv.Key, out back) && back != null)
-                        back.SetObstacleAvoidanceEnabled(kv.Value.AvoidanceFlag);
+                    NPCMovement? saved;
+                    if (_movement.TryGetValue(kv.Key, out saved) && saved != null)
+                        saved.SetObstacleAvoidanceEnabled(kv.Value.AvoidanceFlag);
                 }
             }
             Core.Log?.Msg("[collision] employee collision restored on "
@@ -267,11 +267,11 @@ namespace ActuallyWorkingEmployees.Features.World
                 // Cleared so that turning the option on again rescans every item.
                 _scannedItems.Clear();
                 _lastItemCount = -1;
-                _furnWas = false;
+                _furnitureChanged = false;
                 return;
             }
-            if (!_furnWas) Core.Log?.Msg("[collision] employees ignore furniture colliders.");
-            _furnWas = true;
+            if (!_furnitureChanged) Core.Log?.Msg("[collision] employees ignore furniture colliders.");
+            _furnitureChanged = true;
 
             int count = CountItems();
             // Skips the scan while the item count is unchanged and the 30 s timer has not run out.
@@ -310,8 +310,8 @@ namespace ActuallyWorkingEmployees.Features.World
             var props = Property.Properties;
             // A null property or a null item list counts as zero items.
             if (props != null) for (int i = 0; i < props.Count; i++) n += props[i]?.BuildableItems?.Count ?? 0;
-            var bars = Business.Businesses;
-            if (bars != null) for (int i = 0; i < bars.Count; i++) n += bars[i]?.BuildableItems?.Count ?? 0;
+            var businesses = Business.Businesses;
+            if (businesses != null) for (int i = 0; i < businesses.Count; i++) n += businesses[i]?.BuildableItems?.Count ?? 0;
             return n;
         }
 
@@ -319,8 +319,8 @@ namespace ActuallyWorkingEmployees.Features.World
         {
             var props = Property.Properties;
             if (props != null) for (int i = 0; i < props.Count; i++) ScanItems(props[i]?.BuildableItems);
-            var bars = Business.Businesses;
-            if (bars != null) for (int i = 0; i < bars.Count; i++) ScanItems(bars[i]?.BuildableItems);
+            var businesses = Business.Businesses;
+            if (businesses != null) for (int i = 0; i < businesses.Count; i++) ScanItems(businesses[i]?.BuildableItems);
         }
 
         private void ScanItems(Il2CppSystem.Collections.Generic.List<BuildableItem>? items)

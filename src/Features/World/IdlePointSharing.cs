@@ -217,8 +217,8 @@ namespace ActuallyWorkingEmployees.Features.World
         /// </summary>
         internal static void Restore(Property prop, Swap swap)
         {
-            var now = prop.EmployeeIdlePoints;
-            if (now != null && now.Pointer == swap.Extended)
+            var current = prop.EmployeeIdlePoints;
+            if (current != null && current.Pointer == swap.Extended)
             {
                 prop.EmployeeIdlePoints = swap.Original;
                 return;

@@ -36,7 +36,7 @@ internal sealed class PlayerEmployeeCollision : IFeature
     /// <summary>
     /// True while pairs are ignored; a tick with the option off then restores once and clears it.
     /// </summary>
-    private bool _was;
+    private bool _applied;
     private float _next;
 
     public string Name => FeatureName;
@@ -48,7 +48,7 @@ internal sealed class PlayerEmployeeCollision : IFeature
         _ignored.Clear();
         _playerCols.Clear();
         _playerId = 0;
-        _was = false;
+        _applied = false;
         _next = 0f;
     }
 
@@ -75,7 +75,7 @@ internal sealed class PlayerEmployeeCollision : IFeature
     {
         bool want = On;
         // Nothing to do while the switch is off and never was on.
-        if (!want && !_was)
+        if (!want && !_applied)
         {
             return;
         }
@@ -95,7 +95,7 @@ internal sealed class PlayerEmployeeCollision : IFeature
         if (!on)
         {
             Restore("the option is off");
-            _was = false;
+            _applied = false;
             return;
         }
 
@@ -123,11 +123,11 @@ internal sealed class PlayerEmployeeCollision : IFeature
             _playerId = p.GetInstanceID();
         }
 
-        if (!_was)
+        if (!_applied)
         {
             Core.Log?.Msg($"[player-collision] players pass through employees ({_playerCols.Count} player collider(s)).");
         }
-        _was = true;
+        _applied = true;
 
         int newly = 0;
         foreach (var e in Rel.Employees())

@@ -31,7 +31,7 @@ namespace ActuallyWorkingEmployees.Features.World
         /// True while pairs are applied. It lets Tick run one more pass after the option turns off,
         /// so that pass can restore them.
         /// </summary>
-        private bool _was;
+        private bool _applied;
         private float _next;
 
         public string Name => FeatureName;
@@ -42,7 +42,7 @@ namespace ActuallyWorkingEmployees.Features.World
             _ignored.Clear();
             _playerCols.Clear();
             _playerId = 0;
-            _was = false;
+            _applied = false;
             _next = 0f;
         }
 
@@ -72,7 +72,7 @@ namespace ActuallyWorkingEmployees.Features.World
         {
             var want = On;
             // Off with nothing applied: return without touching the timer.
-            if (!want && !_was)
+            if (!want && !_applied)
             {
                 return;
             }
@@ -94,7 +94,7 @@ namespace ActuallyWorkingEmployees.Features.World
             if (!on)
             {
                 Restore("the option is off");
-                _was = false;
+                _applied = false;
                 return;
             }
 
@@ -126,13 +126,13 @@ namespace ActuallyWorkingEmployees.Features.World
                 _playerId = player.GetInstanceID();
             }
 
-            if (!_was)
+            if (!_applied)
             {
                 Core.Log?.Msg("[player-collision] players pass through employees ("
                               + _playerCols.Count + " player collider(s)).");
             }
 
-            _was = true;
+            _applied = true;
 
             // Every employee that is not handled yet.
             var found = 0;
