@@ -114,8 +114,6 @@ namespace ActuallyWorkingEmployees.Features.Packaging
         /// </summary>
         private static void ResetDeleteHandler(RouteEntryUI row, RouteListFieldUI ui, bool started)
         {
-            // Captured so the rebuilt handler names the row it came from, not whichever row is visited last.
-            RouteEntryUI captured = row;
             // The delete button is wired either through an onDeleteClicked UnityEvent or through a C# event named
             // OnDeleteClicked. Cover both.
             if (GameCompat.TryGet(row, out UnityEvent ev, "onDeleteClicked"))
@@ -127,7 +125,7 @@ namespace ActuallyWorkingEmployees.Features.Packaging
                 }
                 else if (started)
                 {
-                    fresh.AddListener((UnityAction)(Action)(() => ui.EntryDeleteClicked(captured)));
+                    fresh.AddListener((UnityAction)(Action)(() => ui.EntryDeleteClicked(row)));
                 }
                 return;
             }
@@ -143,7 +141,7 @@ namespace ActuallyWorkingEmployees.Features.Packaging
             }
             // The lambda captures one specific row, so each copy's delete button names its own
             // row.
-            GameCompat.Call(row, new[] { "add_OnDeleteClicked" }, (Il2CppSystem.Action)(Action)(() => ui.EntryDeleteClicked(captured)));
+            GameCompat.Call(row, new[] { "add_OnDeleteClicked" }, (Il2CppSystem.Action)(Action)(() => ui.EntryDeleteClicked(row)));
         }
 
         // Forgets which UIs were marked started.

@@ -223,14 +223,14 @@ internal static class RouteListScroll
             return -1f;
         }
 
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> wm = new(4);
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> wv = new(4);
-        mask.GetWorldCorners(wm);
-        view.GetWorldCorners(wv);
+        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> maskCorners = new(4);
+        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> viewCorners = new(4);
+        mask.GetWorldCorners(maskCorners);
+        view.GetWorldCorners(viewCorners);
         // Corners: 0 bottom-left, 1 top-left, taken into the viewport's local
         // frame. Distance from the viewport top (corner 1) to the mask bottom.
-        float maskBottom = view.InverseTransformPoint(wm[0]).y;
-        float viewTop = view.InverseTransformPoint(wv[1]).y;
+        float maskBottom = view.InverseTransformPoint(maskCorners[0]).y;
+        float viewTop = view.InverseTransformPoint(viewCorners[1]).y;
         // Example: a viewport top at 0 and a mask bottom at -184, both in viewport space, give
         // 180.
         return viewTop - maskBottom - 4f;
