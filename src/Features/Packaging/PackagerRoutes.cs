@@ -429,13 +429,13 @@ namespace ActuallyWorkingEmployees.Features.Packaging
                     return route.Destination.GetInputCapacityForItem(it, null, true);
                 case "NearestFirst":
                     // Distance to the source's first access point.
-                    Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Transform> ap = route.Source.AccessPoints;
+                    Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Transform> accessPoints = route.Source.AccessPoints;
                     // A source without an access point scores lowest and loses to any route with a
                     // measured distance.
-                    if (ap == null || ap.Count == 0 || ap[0] == null) return float.MinValue;
+                    if (accessPoints == null || accessPoints.Count == 0 || accessPoints[0] == null) return float.MinValue;
                     // Squared distance, negated: sources 3 m and 4 m away score -9 and -16, so the
                     // 3 m route wins.
-                    return -(ap[0].position - p.transform.position).sqrMagnitude;
+                    return -(accessPoints[0].position - p.transform.position).sqrMagnitude;
             }
             return 0f;
         }

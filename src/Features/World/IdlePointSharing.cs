@@ -21,7 +21,7 @@ namespace ActuallyWorkingEmployees.Features.World
     /// If the assignment still throws an <see cref="IndexOutOfRangeException"/>, the
     /// employee's idle point and spawn point are set from the property directly.
     /// </summary>
-    internal sealed partial class IdlePointSharing : IFeature
+    internal sealed class IdlePointSharing : IFeature
     {
         internal const string FeatureName = "idle-points";
 
