@@ -21,7 +21,7 @@ namespace ActuallyWorkingEmployees.Features.World
     /// If the assignment still throws an <see cref="IndexOutOfRangeException"/>, the
     /// employee's idle point and spawn point are set from the property directly.
     /// </summary>
-    internal sealed partial class IdlePointSharing : IFeature
+    internal sealed class IdlePointSharing : IFeature
     {
         internal const string FeatureName = "idle-points";
 
@@ -217,8 +217,8 @@ namespace ActuallyWorkingEmployees.Features.World
         /// </summary>
         internal static void Restore(Property prop, Swap swap)
         {
-            var now = prop.EmployeeIdlePoints;
-            if (now != null && now.Pointer == swap.Extended)
+            var current = prop.EmployeeIdlePoints;
+            if (current != null && current.Pointer == swap.Extended)
             {
                 prop.EmployeeIdlePoints = swap.Original;
                 return;
