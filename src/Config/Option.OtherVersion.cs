@@ -99,7 +99,7 @@ namespace ActuallyWorkingEmployees.Config
             if (!TryStore(r, out error)) return false;
             if (Core.Verbose)
                 Core.Log?.Msg("[Options] " + Key + " = " + ValueText);
-            OptionsFile.MarkDirty();
+            OptionsFile.Save();
             RaiseChanged();
             return true;
         }
@@ -114,7 +114,7 @@ namespace ActuallyWorkingEmployees.Config
                 Core.Log?.Error("[Options] reset " + Key + " failed: " + err);
                 return;
             }
-            OptionsFile.MarkDirty();
+            OptionsFile.Save();
             RaiseChanged();
         }
 

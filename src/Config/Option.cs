@@ -2,7 +2,7 @@
  * Serves as the base of every setting. It holds the key, labels and flags, plus a host value kept
  * apart from the local one. Subclasses provide parsing and storage through TryStore and Bind, and
  * the text forms. Local edits go through TrySet, which checks Editable, maps the words "default"
- * and "vanilla" to the default, stores, marks the file dirty and then notifies. Host values are
+ * and "vanilla" to the default, stores, saves the file and then notifies. Host values are
  * kept as raw text and never stored. Every change, whether local, reset or from the host, reaches
  * subscribers through RaiseChanged.
  */
@@ -110,11 +110,11 @@ namespace ActuallyWorkingEmployees.Config
             if (s.Equals("default", StringComparison.OrdinalIgnoreCase)
                 || s.Equals("vanilla", StringComparison.OrdinalIgnoreCase))
                 s = DefaultText;
-            // On a parse failure the subclass's error is returned, and the file is not marked and
+            // On a parse failure the subclass's error is returned, and the file is not saved and
             // no event fires.
             if (!TryStore(s, out error)) return false;
             if (Core.Verbose) Core.Log?.Msg("[Options] " + Key + " = " + ValueText);
-            OptionsFile.MarkDirty();
+            OptionsFile.Save();
             RaiseChanged();
             return true;
         }
@@ -122,14 +122,14 @@ namespace ActuallyWorkingEmployees.Config
         /// <summary>Returns the option to its own default, for the description window.</summary>
         public void ResetToDefault()
         {
-            // If the default itself fails to store, the failure is logged and nothing is marked or
+            // If the default itself fails to store, the failure is logged and nothing is saved or
             // raised.
             if (!TryStore(DefaultText, out string error))
             {
                 Core.Log?.Error("[Options] reset " + Key + " failed: " + error);
                 return;
             }
-            OptionsFile.MarkDirty();
+            OptionsFile.Save();
             RaiseChanged();
         }
 

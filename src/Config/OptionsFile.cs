@@ -19,11 +19,11 @@ namespace ActuallyWorkingEmployees.Config
                 c.SetFilePath(Path);
                 _categories.Add(c);
             }
-            MarkDirty();
+            Save();
         }
 
         /// <summary>Writes the file now, so a changed value is read back on the next start.</summary>
-        internal static void MarkDirty()
+        internal static void Save()
         {
             if (_categories.Count > 0) _categories[0].SaveToFile();
         }
