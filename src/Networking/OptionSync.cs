@@ -66,15 +66,15 @@ namespace ActuallyWorkingEmployees.Networking
 		{
 			// During a reset as a client, the applied values and _wasClient are kept, so Tick can
 			// still clear them once the role stops being client-only.
-			bool back = Net.IsClientOnly;
-			if (_appliedHash.Length > 0 && !back) ClearHostValues("state reset");
+			bool clientOnly = Net.IsClientOnly;
+			if (_appliedHash.Length > 0 && !clientOnly) ClearHostValues("state reset");
 			_lastWritten = "";
 			_lastHash = "";
 			_lastBytes = 0;
 			_poll = 0f;
 			_retryIn = 0f;
 			_guestWas = -1;
-			if (!back) _wasClient = false;
+			if (!clientOnly) _wasClient = false;
 		}
 
 		public string Status
@@ -90,7 +90,7 @@ namespace ActuallyWorkingEmployees.Networking
 		/// The payload is encoded again on each status read, so this shows the current size even
 		/// between writes.
 		/// </summary>
-		static int WireBytes() { if (!Net.IsServer) return 0; string hash; return Utf8(LobbyKey) + Utf8(Encode(out hash)); }
+		static int WireBytes() { if (!Net.IsServer) return 0; return Utf8(LobbyKey) + Utf8(Encode(out _)); }
 
 		public void Tick(float dt)
 		{
@@ -142,7 +142,6 @@ namespace ActuallyWorkingEmployees.Networking
 
 		void Write(Lobby lobby, string wire, string hash)
 		{
-			string readback;
 			bool refused = false;
 			try { lobby.SetLobbyData(LobbyKey, wire); }
 			catch (System.Exception e)
@@ -155,7 +154,7 @@ namespace ActuallyWorkingEmployees.Networking
 			if (refused) return;
 			// Only a read-back equal to the payload counts as published; any other result starts
 			// the 10 s retry delay.
-			readback = ReadKey(lobby);
+			string readback = ReadKey(lobby);
 			if (readback != wire)
 			{
 				_readbackFail++;
