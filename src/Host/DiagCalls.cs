@@ -92,8 +92,7 @@ namespace ActuallyWorkingEmployees.Host {
             // items include badges without a problem, marked "ok". problems counts only the real
             // ones.
             if (host && enabled) {
-                var all = ProblemBadges.Build();
-                foreach (var b in all) {
+                foreach (var b in ProblemBadges.Build()) {
                     if (b.HasProblem) problems++;
                     items.Add(new JObject {
                         ["name"] = b.Name,

@@ -48,9 +48,8 @@ namespace ActuallyWorkingEmployees.Host
                 _app = Sideload.Api.Apps.Register(AppId, Bundle,
                     Loc.Text("Employees"), Loc.Text("Employees"));
                 _app.Orientation("landscape", "portrait");
-                foreach (var h in Calls.Handlers)
+                foreach (var pair in Calls.Handlers)
                 {
-                    var pair = h;
                     // Every call goes through Calls.Run together with its key and handler.
                     _app.OnCall(pair.Key, arg => Calls.Run(pair.Key, arg, pair.Value));
                 }
