@@ -53,7 +53,7 @@ namespace ActuallyWorkingEmployees.Host
         /// Each pattern is built once into the static Patterns array. CultureInvariant keeps
         /// matching the same on every system culture.
         /// </summary>
-        private static KeyValuePair<Regex, string> P(string pattern, string key) =>
+        private static KeyValuePair<Regex, string> Pattern(string pattern, string key) =>
             new KeyValuePair<Regex, string>(new Regex(pattern, RegexOptions.CultureInvariant), key);
 
         /// <summary>
@@ -281,19 +281,19 @@ namespace ActuallyWorkingEmployees.Host
         // Texts with numbers or names filled in; the English template
         // stays the key.
         private static readonly KeyValuePair<Regex, string>[] Patterns = new[] {
-            P(@"^The assigned trash cans are at most (\d+)% full\.$", "The assigned trash cans are at most {0}% full."),
-            P(@"^I can't find a way to walk to (.+)\.$", "I can't find a way to walk to {0}."),
-            P(@"^I'm waiting for a full load \((\d+)/(\d+)\)\.$", "I'm waiting for a full load ({0}/{1})."),
-            P(@"^I'm waiting for a full stack \(got (\d+)\)\.$", "I'm waiting for a full stack (got {0})."),
-            P(@"^(\d+) employees on a property rated for (\d+)\.$", "{0} employees on a property rated for {1}."),
-            P(@"^([\w.]+): expected on or off, got '(.*)'\.$", "{0}: expected on or off, got '{1}'."),
-            P(@"^([\w.]+): expected a whole number, got '(.*)'\.$", "{0}: expected a whole number, got '{1}'."),
-            P(@"^([\w.]+): expected a number like 1\.5, got '(.*)'\.$", "{0}: expected a number like 1.5, got '{1}'."),
-            P(@"^([\w.]+): (\S+) is outside (\S+)-(\S+) \(or -1 for vanilla\)\.$", "{0}: {1} is outside {2}-{3} (or -1 for vanilla)."),
-            P(@"^([\w.]+): (\S+) is outside (\S+)-(\S+)\.$", "{0}: {1} is outside {2}-{3}."),
-            P(@"^([\w.]+): (\S+) is not a usable number\.$", "{0}: {1} is not a usable number."),
-            P(@"^([\w.]+): expected one of (.+), got '(.*)'\.$", "{0}: expected one of {1}, got '{2}'."),
-            P(@"^(\d+) finding\(s\), (\d+) shown, (\d+) propert\(ies\), (\d+) employee\(s\), (\d+) route\(s\), (\d+) path-tested, (\d+) ms$", "{0} finding(s), {1} shown, {2} propert(ies), {3} employee(s), {4} route(s), {5} path-tested, {6} ms"),
+            Pattern(@"^The assigned trash cans are at most (\d+)% full\.$", "The assigned trash cans are at most {0}% full."),
+            Pattern(@"^I can't find a way to walk to (.+)\.$", "I can't find a way to walk to {0}."),
+            Pattern(@"^I'm waiting for a full load \((\d+)/(\d+)\)\.$", "I'm waiting for a full load ({0}/{1})."),
+            Pattern(@"^I'm waiting for a full stack \(got (\d+)\)\.$", "I'm waiting for a full stack (got {0})."),
+            Pattern(@"^(\d+) employees on a property rated for (\d+)\.$", "{0} employees on a property rated for {1}."),
+            Pattern(@"^([\w.]+): expected on or off, got '(.*)'\.$", "{0}: expected on or off, got '{1}'."),
+            Pattern(@"^([\w.]+): expected a whole number, got '(.*)'\.$", "{0}: expected a whole number, got '{1}'."),
+            Pattern(@"^([\w.]+): expected a number like 1\.5, got '(.*)'\.$", "{0}: expected a number like 1.5, got '{1}'."),
+            Pattern(@"^([\w.]+): (\S+) is outside (\S+)-(\S+) \(or -1 for vanilla\)\.$", "{0}: {1} is outside {2}-{3} (or -1 for vanilla)."),
+            Pattern(@"^([\w.]+): (\S+) is outside (\S+)-(\S+)\.$", "{0}: {1} is outside {2}-{3}."),
+            Pattern(@"^([\w.]+): (\S+) is not a usable number\.$", "{0}: {1} is not a usable number."),
+            Pattern(@"^([\w.]+): expected one of (.+), got '(.*)'\.$", "{0}: expected one of {1}, got '{2}'."),
+            Pattern(@"^(\d+) finding\(s\), (\d+) shown, (\d+) propert\(ies\), (\d+) employee\(s\), (\d+) route\(s\), (\d+) path-tested, (\d+) ms$", "{0} finding(s), {1} shown, {2} propert(ies), {3} employee(s), {4} route(s), {5} path-tested, {6} ms"),
         };
 
         /// <summary>
