@@ -9,14 +9,14 @@ namespace ActuallyWorkingEmployees.Tests
 {
     public class SyncTests
     {
-        static MemoryLobbyService Lobby2()
+        static MemoryLobbyService LobbyOfTwo()
         {
             var svc = new MemoryLobbyService();
             Lobby.Instance = new Lobby { _lobbyService = svc, PlayerCount = 2 };
             return svc;
         }
 
-        static void Back()
+        static void RestoreState()
         {
             foreach (var o in Options.All) o.ClearHostValue();
             InstanceFinder.IsServer = false;
@@ -31,7 +31,7 @@ namespace ActuallyWorkingEmployees.Tests
             Host.Start();
             try
             {
-                var svc = Lobby2();
+                var svc = LobbyOfTwo();
                 InstanceFinder.IsServer = true;
                 Assert.True(Options.BotanistMaxPots.TrySet("12", out _));
                 new OptionSync().Tick(2f);
@@ -44,7 +44,7 @@ namespace ActuallyWorkingEmployees.Tests
                 Assert.Equal("12", Options.BotanistMaxPots.HostValueText);
                 Assert.False(Options.BotanistMaxPots.Editable);
             }
-            finally { Back(); }
+            finally { RestoreState(); }
         }
 
         [Theory]
@@ -56,7 +56,7 @@ namespace ActuallyWorkingEmployees.Tests
             Host.Start();
             try
             {
-                var svc = Lobby2();
+                var svc = LobbyOfTwo();
                 svc.SetLobbyData(OptionSync.LobbyKey, wire);
                 InstanceFinder.IsClient = true;
                 new OptionSync().Tick(2f);
@@ -64,7 +64,7 @@ namespace ActuallyWorkingEmployees.Tests
                 lock (MelonLogger.Lines)
                     Assert.Contains(MelonLogger.Lines, l => l.Contains("could not decode") && l.Contains(why));
             }
-            finally { Back(); }
+            finally { RestoreState(); }
         }
     }
 }
