@@ -39,7 +39,7 @@ namespace ActuallyWorkingEmployees.Config
             Id = id;
             // Example: group "Balance" and id "PlantGrowthSpeed" give "balance.plantgrowthspeed";
             // group and id must not be null.
-            Key = (group.ToLowerInvariant() + "." + id.ToLowerInvariant());
+            Key = group.ToLowerInvariant() + "." + id.ToLowerInvariant();
             Label = label;
             Help = help ?? "";
             HostOnly = hostOnly;
