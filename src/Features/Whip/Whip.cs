@@ -393,17 +393,17 @@ internal sealed class Whip : IFeature
         int max = Math.Max(1, Options.WhipMaxStacks.Value);
         // At the stack limit the stack count stays the same, but the end time is still renewed and
         // the multiplier pushed again. The hit counts as refused, not boosted.
-        bool awayEmployee = b.Stacks >= max;
-        if (!awayEmployee) b.Stacks++;
+        bool atMax = b.Stacks >= max;
+        if (!atMax) b.Stacks++;
         // End time is in game minutes. Now() returns 0 when no time manager is present.
         b.Ends = Now() + minutes;
         Push(b);
-        if (awayEmployee) _refused++; else _boosted++;
+        if (atMax) _refused++; else _boosted++;
         // For "boost" and "max", reason carries the percent as text; ShowResult puts it into the
         // {1} slot.
         reason = Percent(b.Stacks).ToString();
         Core.Log?.Msg($"[Whip] boost on {Rel.Name(emp)}: {b.Stacks} of {max} stack(s), +{reason}% until game minute {b.Ends}, work speed {emp.WorkSpeedController.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}, walk {WalkText(emp)}.");
-        return awayEmployee ? "max" : "boost";
+        return atMax ? "max" : "boost";
     }
 
     // The multiplier follows the stack count; the expiry pass pushes it
