@@ -91,8 +91,8 @@ namespace ActuallyWorkingEmployees.Features.Whip
             var root = copy.transform;
 
             // The tool's bounds are read off its meshes before anything is taken away; footprint tiles are skipped.
-            var vertical = new Bounds(Vector3.zero, Vector3.zero);
-            bool anyBounds = false;
+            var toolBounds = new Bounds(Vector3.zero, Vector3.zero);
+            bool anyToolBounds = false;
             var filters = copy.GetComponentsInChildren<MeshFilter>(true);
             for (int i = 0; i < filters.Length; i++)
             {
@@ -104,7 +104,7 @@ namespace ActuallyWorkingEmployees.Features.Whip
 
                 // The matrix maps each mesh's local space into the copy root's space, so the
                 // bounds hold regardless of how the children are nested or rotated.
-                Encapsulate(ref vertical, ref anyBounds, root.worldToLocalMatrix * f.transform.localToWorldMatrix, f.sharedMesh.bounds);
+                Encapsulate(ref toolBounds, ref anyToolBounds, root.worldToLocalMatrix * f.transform.localToWorldMatrix, f.sharedMesh.bounds);
             }
 
             int removed = 0;
@@ -129,12 +129,12 @@ namespace ActuallyWorkingEmployees.Features.Whip
             var pivot = replacement.transform;
             pivot.SetParent(root, false);
 
-            var upright = new Bounds(Vector3.zero, Vector3.zero);
-            bool anyUpright = false;
-            var heads = replacement.GetComponentsInChildren<MeshFilter>(true);
-            for (int i = 0; i < heads.Length; i++)
+            var whipBounds = new Bounds(Vector3.zero, Vector3.zero);
+            bool anyWhipBounds = false;
+            var whipFilters = replacement.GetComponentsInChildren<MeshFilter>(true);
+            for (int i = 0; i < whipFilters.Length; i++)
             {
-                var f = heads[i];
+                var f = whipFilters[i];
                 if (f == null || f.sharedMesh == null)
                 {
                     continue;
@@ -142,7 +142,7 @@ namespace ActuallyWorkingEmployees.Features.Whip
 
                 // Measured in the pivot's own space, so this does not depend on the rotation and
                 // scale set on the pivot below.
-                Encapsulate(ref upright, ref anyUpright, pivot.worldToLocalMatrix * f.transform.localToWorldMatrix, f.sharedMesh.bounds);
+                Encapsulate(ref whipBounds, ref anyWhipBounds, pivot.worldToLocalMatrix * f.transform.localToWorldMatrix, f.sharedMesh.bounds);
             }
 
             // Turned a quarter when that fits better, and scaled down (never up) to fit the tool's bounds.
@@ -150,13 +150,13 @@ namespace ActuallyWorkingEmployees.Features.Whip
             float scale = 1f;
             // The zero-width checks keep the divisions below finite. Without usable bounds the
             // whip keeps yaw 0 and scale 1.
-            if (anyBounds && anyUpright && upright.size.x > 0f && upright.size.z > 0f)
+            if (anyToolBounds && anyWhipBounds && whipBounds.size.x > 0f && whipBounds.size.z > 0f)
             {
                 // Example: tool x=0.2, z=1.0 and whip x=0.8, z=0.1 give along = min(0.25, 10) =
                 // 0.25 and across = min(2, 1.25) = 1.25, so the whip is turned 90 degrees at scale
                 // 1.
-                float along = Mathf.Min(vertical.size.x / upright.size.x, vertical.size.z / upright.size.z);
-                float across = Mathf.Min(vertical.size.x / upright.size.z, vertical.size.z / upright.size.x);
+                float along = Mathf.Min(toolBounds.size.x / whipBounds.size.x, toolBounds.size.z / whipBounds.size.z);
+                float across = Mathf.Min(toolBounds.size.x / whipBounds.size.z, toolBounds.size.z / whipBounds.size.x);
                 if (across > along)
                 {
                     yaw = 90f;
@@ -171,19 +171,19 @@ namespace ActuallyWorkingEmployees.Features.Whip
             pivot.localScale = Vector3.one * scale;
 
             // Centred on the tool's bounds horizontally, with the model's floor on the tool's floor.
-            if (anyUpright)
+            if (anyWhipBounds)
             {
                 // The yaw turns only about y, so the floor offset uses the unrotated min.y times
                 // the scale.
-                var turned = orientation * (upright.center * scale);
+                var turned = orientation * (whipBounds.center * scale);
                 // With no tool bounds, the whip is centred on the root origin and stands on y = 0.
-                var center = anyBounds ? vertical.center : Vector3.zero;
-                var floor = anyBounds ? vertical.min.y : 0f;
-                pivot.localPosition = new Vector3(center.x - turned.x, floor - upright.min.y * scale, center.z - turned.z);
+                var center = anyToolBounds ? toolBounds.center : Vector3.zero;
+                var floor = anyToolBounds ? toolBounds.min.y : 0f;
+                pivot.localPosition = new Vector3(center.x - turned.x, floor - whipBounds.min.y * scale, center.z - turned.z);
             }
 
             replacement.SetActive(true);
-            Core.Log?.Msg("[Whip] stored model built from '" + donorId + "': " + removed + " tool renderer(s) replaced, whip scale " + scale.ToString("F2") + ", turned " + yaw.ToString("F0") + " degrees" + (anyBounds ? string.Empty : ", no tool model to line up with") + ".");
+            Core.Log?.Msg("[Whip] stored model built from '" + donorId + "': " + removed + " tool renderer(s) replaced, whip scale " + scale.ToString("F2") + ", turned " + yaw.ToString("F0") + " degrees" + (anyToolBounds ? string.Empty : ", no tool model to line up with") + ".");
 
             return copy;
         }
