@@ -414,13 +414,12 @@ internal static class WhipEquippable
     {
         try
         {
-            var atClone = _recorded
+            var played = _recorded
                 ? PlayHeld(CrackName, UnityEngine.Random.Range(0.94f, 1.06f), LayeredCrackVolume)
                 : PlayHeld(CrackName, UnityEngine.Random.Range(0.94f, 1.06f), 1f);
             // The returned text is for the caller's log line.
-            string at = (_recorded ? "recorded, layered " : "") +
-                (atClone ? "played" : "missing");
-            return at;
+            return (_recorded ? "recorded, layered " : "") +
+                (played ? "played" : "missing");
         }
         catch (Exception ex)
         {
