@@ -655,7 +655,7 @@ internal static class WhipEquippable
 
         try
         {
-            var definition = Registry.GetItem("awe_whip")?.TryCast<StorableItemDefinition>();
+            var definition = Registry.GetItem(WhipItem.Id)?.TryCast<StorableItemDefinition>();
             if (definition == null)
             {
                 return;
@@ -681,7 +681,7 @@ internal static class WhipEquippable
 
     private static bool PointDefinitionAtTemplate(Equippable_AvatarViewmodel eq)
     {
-        var item = Registry.GetItem("awe_whip");
+        var item = Registry.GetItem(WhipItem.Id);
         if (item == null)
         {
             Core.Log?.Warning("[Whip] the whip is not in the registry yet.");

@@ -665,7 +665,7 @@ internal static class WhipLash
 
         foreach (var transform in avatar.RightHandContainer.GetComponentsInChildren<Transform>(true))
         {
-            if (transform == null || transform.name != "AWEWhipModel")
+            if (transform == null || transform.name != WhipEquippable.ModelName)
             {
                 continue;
             }
