@@ -463,7 +463,7 @@ internal static class WhipEquippable
             }
 
             // The hit stop runs even when the flinch was skipped for a seated body.
-            string poke = StartHitStop(avatar);
+            string hitStopText = StartHitStop(avatar);
 
             string fov;
             if (camera == null)
@@ -490,7 +490,7 @@ internal static class WhipEquippable
 
             Core.Log?.Msg("[Whip] impact on " + who + ": thump " +
                 (thump ? "played" : "missing") + ", heavy flinch " +
-                (flinch ? "played" : "skipped") + ", hit stop " + poke + ", view " + fov +
+                (flinch ? "played" : "skipped") + ", hit stop " + hitStopText + ", view " + fov +
                 ", camera shake.");
         }
         catch (Exception ex)
@@ -503,7 +503,7 @@ internal static class WhipEquippable
     /// Freeze the arm and the employee for <see cref="HitStop"/> seconds, and release both in
     /// <see cref="TickEffects"/>. Each body restores only what we zeroed.
     /// </summary>
-    private static string StartHitStop(AvatarAnimation? emp)
+    private static string StartHitStop(AvatarAnimation? empAvatar)
     {
         if (HitStop <= 0f)
         {
@@ -514,9 +514,9 @@ internal static class WhipEquippable
         // again; otherwise the saved speed would be the frozen 0.
         EndHitStop();
 
-        var armAnim = Singleton<ViewmodelAvatar>.Instance;
-        _stopArm = armAnim != null ? armAnim.Animator : null;
-        _stopEmp = emp != null ? emp._animator : null;
+        var viewmodel = Singleton<ViewmodelAvatar>.Instance;
+        _stopArm = viewmodel != null ? viewmodel.Animator : null;
+        _stopEmp = empAvatar != null ? empAvatar._animator : null;
 
         if (_stopArm != null)
         {
