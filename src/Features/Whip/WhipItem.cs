@@ -71,9 +71,9 @@ namespace ActuallyWorkingEmployees.Features.Whip
                     .WithIcon(Icon())
                     .WithEquippable(equippable);
 
-                GameObject stored_prefab = WhipStoredItem.Ensure();
+                GameObject storedPrefab = WhipStoredItem.Ensure();
                 // The stored prefab is optional; without it the item registers without one.
-                if (stored_prefab != null) stored = stored.WithStoredItem(stored_prefab);
+                if (storedPrefab != null) stored = stored.WithStoredItem(storedPrefab);
 
                 stored.Build();
                 // Set only after Build succeeds, so a failed registration is retried on the next

@@ -182,9 +182,9 @@ internal static class WhipModel
             for (int s = 0; s < sides; s++)
             {
                 float angle = s * (2f * Mathf.PI / sides);
-                var out_ = right * Mathf.Cos(angle) + up * Mathf.Sin(angle);
-                verts[i * sides + s] = pts[i] + out_ * radii[i];
-                normals[i * sides + s] = out_;
+                var outward = right * Mathf.Cos(angle) + up * Mathf.Sin(angle);
+                verts[i * sides + s] = pts[i] + outward * radii[i];
+                normals[i * sides + s] = outward;
             }
         }
 
