@@ -49,7 +49,7 @@ internal sealed class Whip : IFeature
 
     public void Init()
     {
-        WhipNet.Patch();
+        WhipNet.HookMessages();
         GameLifecycle.OnPreLoad += () =>
         {
             try { WhipItem.EnsureRegistered(); }
@@ -77,7 +77,7 @@ internal sealed class Whip : IFeature
 
     public void Tick(float dt)
     {
-        WhipNet.Patch();
+        WhipNet.HookMessages();
         WhipItem.EnsureRegistered();
         if (Time.time >= _nextSlow)
         {

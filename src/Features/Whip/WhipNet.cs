@@ -31,7 +31,7 @@ internal static class WhipNet
     /// Hook both message handlers into the network, once per network. Called at start and each
     /// tick: at start the network may not be up yet.
     /// </summary>
-    internal static void Patch()
+    internal static void HookMessages()
     {
         var server = InstanceFinder.ServerManager;
         var client = InstanceFinder.ClientManager;
