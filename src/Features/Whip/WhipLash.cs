@@ -300,7 +300,7 @@ internal static class WhipLash
         return Mathf.Clamp01((Time.time - _swingEndAt) / RestFadeIn);
     }
 
-    private static void Simulate(float dt, Vector3 anchor, Vector3 handleFwd, float seg, float s)
+    private static void Simulate(float dt, Vector3 anchor, Vector3 handleFwd, float seg, float scale)
     {
         float since = _swingStart >= 0f ? Time.time - _swingStart : -1f;
         if (since > SwingTime)
@@ -312,7 +312,7 @@ internal static class WhipLash
 
         if (since >= 0f && since < SnapDelay)
         {
-            Roll(dt, since, anchor, seg, s);
+            Roll(dt, since, anchor, seg, scale);
             return;
         }
 
@@ -328,7 +328,7 @@ internal static class WhipLash
                 // With 14 points this kicks points 11, 12 and 13 by 1/3, 2/3 and 1. Taking it from
                 // _prev adds SnapKick × scale × f per second along the throw.
                 float f = (i - (n - Substeps - 1)) / (float)Substeps;
-                _prev[i] -= _rollDir * (SnapKick * s * f * h);
+                _prev[i] -= _rollDir * (SnapKick * scale * f * h);
             }
         }
 
@@ -342,7 +342,7 @@ internal static class WhipLash
         {
             // Only the settled case goes to Follow; a swing past its roll, and the fade after it,
             // use the full integration.
-            Free(dt, h, anchor, handleFwd, seg, s, since >= 0f, restWeight);
+            Free(dt, h, anchor, handleFwd, seg, scale, since >= 0f, restWeight);
         }
     }
 
@@ -350,7 +350,7 @@ internal static class WhipLash
     /// The throw: the lash is laid along a loop that rolls out toward the aim
     /// point, eased in from the shape it had when the swing started.
     /// </summary>
-    private static void Roll(float dt, float since, Vector3 anchor, float seg, float s)
+    private static void Roll(float dt, float since, Vector3 anchor, float seg, float scale)
     {
         int n = _p.Length;
         var dir = (AimPoint - anchor).normalized;
@@ -363,7 +363,7 @@ internal static class WhipLash
         // then curls through a loop that shrinks as the throw goes on.
         float phase = Mathf.Pow(Mathf.Clamp01((since - ThrowAt) / Mathf.Max(SnapDelay - ThrowAt, 0.001f)), 1.5f);
         float travel = phase * (n - 1);
-        float loop = Mathf.Lerp(LoopStart, LoopEnd, phase) * s;
+        float loop = Mathf.Lerp(LoopStart, LoopEnd, phase) * scale;
         var top = anchor + dir * (seg * travel);
         // Arc length of a half circle. Past it the points leave from top + 2·loop·right, where the
         // arc ends, so the path has no gap.
@@ -431,7 +431,7 @@ internal static class WhipLash
         _prev[0] = anchor;
     }
 
-    private static void Free(float dt, float h, Vector3 anchor, Vector3 handleFwd, float seg, float s,
+    private static void Free(float dt, float h, Vector3 anchor, Vector3 handleFwd, float seg, float scale,
         bool swinging, float restWeight)
     {
         int n = _p.Length;
@@ -442,7 +442,7 @@ internal static class WhipLash
         float stiffness = Mathf.Lerp(Stiffness, RestStiffness, restWeight);
         // Gravity as a verlet displacement per substep: 9.81 · scale · h². At 60 fps, h = 1/180,
         // so about 0.0003 at scale one.
-        var pull = _frame.InverseTransformDirection(Vector3.down) * (9.81f * s) * (h * h);
+        var pull = _frame.InverseTransformDirection(Vector3.down) * (9.81f * scale) * (h * h);
         for (int step = 0; step < Substeps; step++)
         {
             for (int i = 1; i < n; i++)
