@@ -285,11 +285,11 @@ internal static class WhipEquippable
             _recorded = recorded != null;
             var air = CloneWithClip(melee.WhooshSound.gameObject, AirName,
                 recorded ?? WhipSounds.Air());
-            var snap = CloneWithClip(melee.WhooshSound.gameObject, CrackName, WhipSounds.Crack());
+            var crack = CloneWithClip(melee.WhooshSound.gameObject, CrackName, WhipSounds.Crack());
             var thump = CloneWithClip(melee.WhooshSound.gameObject, ThumpName, WhipSounds.Thump());
 
             Core.Log?.Msg("[Whip] sounds ready: swing " + (air ? "yes" : "no") + ", crack " +
-                (snap ? "yes" : "no") + ", thump " + (thump ? "yes" : "no") + " (" +
+                (crack ? "yes" : "no") + ", thump " + (thump ? "yes" : "no") + " (" +
                 WhipSounds.CrackSource + ").");
         }
         catch (Exception ex)
