@@ -285,11 +285,11 @@ internal static class WhipEquippable
             _recorded = recorded != null;
             var air = CloneWithClip(melee.WhooshSound.gameObject, AirName,
                 recorded ?? WhipSounds.Air());
-            var snap = CloneWithClip(melee.WhooshSound.gameObject, CrackName, WhipSounds.Crack());
+            var crack = CloneWithClip(melee.WhooshSound.gameObject, CrackName, WhipSounds.Crack());
             var thump = CloneWithClip(melee.WhooshSound.gameObject, ThumpName, WhipSounds.Thump());
 
             Core.Log?.Msg("[Whip] sounds ready: swing " + (air ? "yes" : "no") + ", crack " +
-                (snap ? "yes" : "no") + ", thump " + (thump ? "yes" : "no") + " (" +
+                (crack ? "yes" : "no") + ", thump " + (thump ? "yes" : "no") + " (" +
                 WhipSounds.CrackSource + ").");
         }
         catch (Exception ex)
@@ -414,13 +414,12 @@ internal static class WhipEquippable
     {
         try
         {
-            var atClone = _recorded
+            var played = _recorded
                 ? PlayHeld(CrackName, UnityEngine.Random.Range(0.94f, 1.06f), LayeredCrackVolume)
                 : PlayHeld(CrackName, UnityEngine.Random.Range(0.94f, 1.06f), 1f);
             // The returned text is for the caller's log line.
-            string at = (_recorded ? "recorded, layered " : "") +
-                (atClone ? "played" : "missing");
-            return at;
+            return (_recorded ? "recorded, layered " : "") +
+                (played ? "played" : "missing");
         }
         catch (Exception ex)
         {
@@ -464,7 +463,7 @@ internal static class WhipEquippable
             }
 
             // The hit stop runs even when the flinch was skipped for a seated body.
-            string poke = StartHitStop(avatar);
+            string hitStopText = StartHitStop(avatar);
 
             string fov;
             if (camera == null)
@@ -491,7 +490,7 @@ internal static class WhipEquippable
 
             Core.Log?.Msg("[Whip] impact on " + who + ": thump " +
                 (thump ? "played" : "missing") + ", heavy flinch " +
-                (flinch ? "played" : "skipped") + ", hit stop " + poke + ", view " + fov +
+                (flinch ? "played" : "skipped") + ", hit stop " + hitStopText + ", view " + fov +
                 ", camera shake.");
         }
         catch (Exception ex)
@@ -504,7 +503,7 @@ internal static class WhipEquippable
     /// Freeze the arm and the employee for <see cref="HitStop"/> seconds, and release both in
     /// <see cref="TickEffects"/>. Each body restores only what we zeroed.
     /// </summary>
-    private static string StartHitStop(AvatarAnimation? emp)
+    private static string StartHitStop(AvatarAnimation? empAvatar)
     {
         if (HitStop <= 0f)
         {
@@ -515,9 +514,9 @@ internal static class WhipEquippable
         // again; otherwise the saved speed would be the frozen 0.
         EndHitStop();
 
-        var armAnim = Singleton<ViewmodelAvatar>.Instance;
-        _stopArm = armAnim != null ? armAnim.Animator : null;
-        _stopEmp = emp != null ? emp._animator : null;
+        var viewmodel = Singleton<ViewmodelAvatar>.Instance;
+        _stopArm = viewmodel != null ? viewmodel.Animator : null;
+        _stopEmp = empAvatar != null ? empAvatar._animator : null;
 
         if (_stopArm != null)
         {
@@ -656,7 +655,7 @@ internal static class WhipEquippable
 
         try
         {
-            var definition = Registry.GetItem("awe_whip")?.TryCast<StorableItemDefinition>();
+            var definition = Registry.GetItem(WhipItem.Id)?.TryCast<StorableItemDefinition>();
             if (definition == null)
             {
                 return;
@@ -682,7 +681,7 @@ internal static class WhipEquippable
 
     private static bool PointDefinitionAtTemplate(Equippable_AvatarViewmodel eq)
     {
-        var item = Registry.GetItem("awe_whip");
+        var item = Registry.GetItem(WhipItem.Id);
         if (item == null)
         {
             Core.Log?.Warning("[Whip] the whip is not in the registry yet.");
