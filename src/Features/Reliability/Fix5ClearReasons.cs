@@ -349,14 +349,14 @@ internal static class Awe_Fix5_SubmitNoWorkReason_Patch
     private static void Prefix(Employee __instance, object[] __args)
     {
         if (__args == null || __args.Length < 2) return;
-        if (!(__args[0] is string issue)) return;
-        string reason = __args[1] as string;
+        if (!(__args[0] is string reason)) return;
+        string fix = __args[1] as string;
         if (!Rel.Enter(Fix5ClearReasons.FeatureName)) return;
         try
         {
-            Fix5ClearReasons.Rewrite(__instance, ref issue, ref reason);
-            __args[0] = issue;
-            __args[1] = reason;
+            Fix5ClearReasons.Rewrite(__instance, ref reason, ref fix);
+            __args[0] = reason;
+            __args[1] = fix;
         }
         catch (Exception e) { Core.Failed("fix5: SubmitNoWorkReason prefix", e); }
         finally { Rel.Leave(Fix5ClearReasons.FeatureName); }
