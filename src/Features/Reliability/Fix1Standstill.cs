@@ -121,7 +121,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             float dist = Vector3.Distance(pos, dest);
 
             // Only tracked while moving or while a live destination lies more than 1.5 m away.
-            bool pathing = emp.Movement._hasDestination && dest != Vector3.zero && dist > 1.5f;
+            bool pathing = emp.Movement._hasDestination && dest != Vector3.zero && dist > Rel.FarFromTarget;
             if (!moving && !pathing)
             {
                 _still.Remove(key);
@@ -299,7 +299,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             float dist = Vector3.Distance(npc.transform.position, dest);
             // force skips the distance check. Otherwise a partial walk that ended near or without
             // a destination clears the count.
-            if (!force && (dest == Vector3.zero || dist <= 1.5f))
+            if (!force && (dest == Vector3.zero || dist <= Rel.FarFromTarget))
             {
                 _partial.Remove(key);
                 return;
