@@ -75,9 +75,9 @@ internal sealed partial class Fix3LockLeak : IFeature
         Il2CppSystem.Collections.Generic.List<Property> props = Property.Properties;
         if (props != null) for (int i = 0; i < props.Count; i++) From(props[i]?.BuildableItems);
         Il2CppSystem.Collections.Generic.List<Business> biz = Business.Businesses;
-        // Each business is cast to Property to reach BuildableItems. Its items feed the same seen
+        // A business is a Property and lists its BuildableItems too. Its items feed the same seen
         // set as the properties above.
-        if (biz != null) for (int i = 0; i < biz.Count; i++) From(((Property)biz[i])?.BuildableItems);
+        if (biz != null) for (int i = 0; i < biz.Count; i++) From(biz[i]?.BuildableItems);
         return items;
     }
 
@@ -107,10 +107,10 @@ internal sealed partial class Fix3LockLeak : IFeature
         {
             if (!IsStation(b)) continue;
             IUsable usable = b.TryCast<IUsable>();
-            NetworkObject u = usable?.NPCUserObject;
+            NetworkObject user = usable?.NPCUserObject;
             // Holders are compared by native pointer, not by reference. Two wrappers around the
             // same network object still match.
-            if (u != null && u.Pointer == owner.Pointer)
+            if (user != null && user.Pointer == owner.Pointer)
             {
                 stationLocks++;
                 if (!countOnly) usable.SetNPCUser(null);
@@ -223,12 +223,12 @@ internal sealed partial class Fix3LockLeak : IFeature
         // The placed items are gathered again on every call. A station built or removed since the
         // last sweep is still seen.
         List<BuildableItem> items = PlacedItems();
-        int s = ReleaseFor(npc, items, false, out int slot);
+        int stations = ReleaseFor(npc, items, false, out int slots);
         _sweeps++;
         // A sweep that found nothing still counts as a sweep but logs no action.
-        if (s == 0 && slot == 0) return;
-        _stationLocks += s; _slotLocks += slot;
-        Rel.Action("fix3.release", "[Fix3] released " + s + " station lock(s) and " + slot + " slot lock(s) of " + Rel.Name(npc) + " (" + why + ").");
+        if (stations == 0 && slots == 0) return;
+        _stationLocks += stations; _slotLocks += slots;
+        Rel.Action("fix3.release", "[Fix3] released " + stations + " station lock(s) and " + slots + " slot lock(s) of " + Rel.Name(npc) + " (" + why + ").");
     }
 
     // Releases the locks of every employee at once.
@@ -240,8 +240,8 @@ internal sealed partial class Fix3LockLeak : IFeature
         int allStations = 0, allSlots = 0;
         foreach (Employee emp in Rel.Employees())
         {
-            allStations += ReleaseFor(emp, items, false, out int slot);
-            allSlots += slot;
+            allStations += ReleaseFor(emp, items, false, out int slots);
+            allSlots += slots;
         }
         _sweeps++;
         // The sleep counter goes up on every call, whether or not any lock was found.
