@@ -29,7 +29,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
         /// </summary>
         private static readonly List<Behaviour> _stale = new List<Behaviour>();
 
-        private static int _patched, _resets;
+        private static int _cauldronWork, _resets;
 
         private float _next;
 
@@ -37,7 +37,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
         public void Init() { }
         public void Reset() { _idleSince.Clear(); }
 
-        public string Status => "on=" + (Options.FixChemistWorkInProgress.Value ? 1 : 0) + " cauldronWork=" + _patched + " idleResets=" + _resets;
+        public string Status => "on=" + (Options.FixChemistWorkInProgress.Value ? 1 : 0) + " cauldronWork=" + _cauldronWork + " idleResets=" + _resets;
 
         /// <summary>Reports work in progress while the chemist's cauldron behaviour is active. Never clears a true result.</summary>
         internal static void Apply(Chemist chemist, ref bool result)
@@ -57,7 +57,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
                 return;
             }
             result = true;
-            _patched++;
+            _cauldronWork++;
         }
 
         public void Tick(float dt)

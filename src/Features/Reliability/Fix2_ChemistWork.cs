@@ -28,7 +28,7 @@ internal sealed class Fix2ChemistWork : IFeature
     /// </summary>
     private static readonly List<Behaviour> _stale = new();
 
-    private static int _patched, _resets;
+    private static int _cauldronWork, _resets;
 
     private float _next;
 
@@ -41,7 +41,7 @@ internal sealed class Fix2ChemistWork : IFeature
     public void Reset() => _idleSince.Clear();
 
     public string Status => "on=" + (Options.FixChemistWorkInProgress.Value ? 1 : 0) +
-                            " cauldronWork=" + _patched + " idleResets=" + _resets;
+                            " cauldronWork=" + _cauldronWork + " idleResets=" + _resets;
 
     /// <summary>Reports work in progress while the chemist's cauldron behaviour is active. Never clears a true result.</summary>
     internal static void Apply(Chemist chemist, ref bool result)
@@ -54,7 +54,7 @@ internal sealed class Fix2ChemistWork : IFeature
         if (c == null || !c.Active) return;
 
         result = true;
-        _patched++;
+        _cauldronWork++;
     }
 
     public void Tick(float dt)
