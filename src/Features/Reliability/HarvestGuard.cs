@@ -51,7 +51,7 @@ internal sealed class HarvestGuard : IFeature {
     internal const string FeatureName = "harvest-guard";
 
     private static int _harvests;
-    private static int _yieldRaised;
+    private static int _yieldChanged;
     private static int _outputCapped;
     private static int _noDestination;
     /// <summary>
@@ -65,7 +65,7 @@ internal sealed class HarvestGuard : IFeature {
     public void Tick(float dt) { }
 
     public string Status =>
-        $"harvests={_harvests} yieldRaised={_yieldRaised} outputCapped={_outputCapped} noDestination={_noDestination}";
+        $"harvests={_harvests} yieldRaised={_yieldChanged} outputCapped={_outputCapped} noDestination={_noDestination}";
 
     // false sends the harvest to the game's own method: no pot, no botanist the game can
     // see, no ITransitEntity, or no product.
@@ -93,9 +93,9 @@ internal sealed class HarvestGuard : IFeature {
         // and a negative quantity cuts none.
         var cut = Math.Max(0, Math.Min(quantity, active.Count));
         // Any difference counts, lower yields included. Example: 3 buds cut and a product of 6
-        // increments _yieldRaised.
+        // increments _yieldChanged.
         if (product.Quantity != cut) {
-            _yieldRaised++;
+            _yieldChanged++;
             LogOwners(); // once
             Rel.Action("harvest.yield", $"[{FeatureName}] {Rel.Name(botanist)} cut {cut} bud(s) of {plant.name} and the plant gave {product.Quantity}x {product.Name}; another mod changes the harvest yield, AWE keeps it and cuts only the buds.");
         }
