@@ -158,10 +158,10 @@ internal sealed partial class Fix7StuckWork : IFeature {
             ? 0f
             : Time.time - w.Since;
 
-    /// <summary>
+    /// <example>
     /// Example with StuckWorkSeconds at 60: a brick press by a packager at multiplier 0.5 wants 30
     /// s, which gives max(60, 30 × 1.5 + 30) = 75. A work speed of 0.5 then doubles that to 150.
-    /// </summary>
+    /// </example>
     /// <summary>
     /// The standstill allowed before a restart: the configured seconds, longer
     /// for harvesting, and stretched when the employee works slower than normal.
@@ -250,10 +250,10 @@ internal sealed partial class Fix7StuckWork : IFeature {
             var count = _buffer.Count;
             // The loop runs over an array copy and a count taken here, so anything that changes
             // _buffer during the disables does not change which tasks are released.
-            var items = _buffer.ToArray();
+            var tasks = _buffer.ToArray();
             Fix3LockLeak.BeginBatch();
             try {
-                for (var i = 0; i < count; i++) items[i].Disable_Networked(null);
+                for (var i = 0; i < count; i++) tasks[i].Disable_Networked(null);
             } finally {
                 // Sits in finally so the batch is closed even when a disable throws.
                 Fix3LockLeak.EndBatch(emp, $"stuck-work restart of {count} task(s)");
