@@ -262,11 +262,11 @@ internal sealed partial class Fix5ClearReasons : IFeature
                 return true;
             }
         }
-        foreach (var k in cfg.Cauldrons)
+        foreach (var cauldron in cfg.Cauldrons)
         {
-            if (k == null) continue;
+            if (cauldron == null) continue;
             // Cauldron states not listed here fall through to the next cauldron.
-            switch (k.GetState())
+            switch (cauldron.GetState())
             {
                 case Cauldron.EState.AwaitingIngredients:
                     reason = "A cauldron is missing ingredients.";
