@@ -115,10 +115,10 @@ internal sealed class Fix1Standstill : IFeature
         bool walking = emp.Movement.IsMoving;
         Vector3 dest = emp.Movement.CurrentDestination;
         Vector3 at = emp.transform.position;
-        float ToDest = Vector3.Distance(at, dest);
+        float dist = Vector3.Distance(at, dest);
         // The zero vector counts as no destination. Within 1.5 m counts as arrived, so a walk that
         // ends close by is not treated as stuck.
-        bool headingTo = emp.Movement._hasDestination && dest != Vector3.zero && ToDest > 1.5f;
+        bool headingTo = emp.Movement._hasDestination && dest != Vector3.zero && dist > 1.5f;
 
         if (!walking && !headingTo)
         {
@@ -159,7 +159,7 @@ internal sealed class Fix1Standstill : IFeature
             emp.Movement.Stop();
             _stops++;
             Rel.Action("fix1.stop", "[Fix1] stopped the walk of " + Rel.Name(emp) + " (" + Rel.TypeName(b) + "): no progress for " + secs +
-                                    "s, " + ToDest.ToString("F1") + " m from its destination.");
+                                    "s, " + dist.ToString("F1") + " m from its destination.");
             s.Spot = emp.transform.position;
             s.Since = Time.time;
             return;
@@ -171,7 +171,7 @@ internal sealed class Fix1Standstill : IFeature
         {
             s.GaveUp = true;
             _gaveUp++;
-            Core.Log?.Warning("[Fix1] gave up on " + Rel.Name(emp) + " (" + Rel.TypeName(b) + "): still " + ToDest.ToString("F1") + " m from its destination after " +
+            Core.Log?.Warning("[Fix1] gave up on " + Rel.Name(emp) + " (" + Rel.TypeName(b) + "): still " + dist.ToString("F1") + " m from its destination after " +
                               (s.Stopped ? "a stopped walk and " : "") + s.Tries + " warp(s)" +
                               (headingTo ? "; the target is probably off the walkable floor." : "; no live destination far enough away to warp to."));
             return;
@@ -281,23 +281,23 @@ internal sealed class Fix1Standstill : IFeature
             return;
         }
 
-        _partial.TryGetValue(id, out int n_);
-        n_++;
+        _partial.TryGetValue(id, out int count);
+        count++;
         _partialsCounted++;
         int limit = Options.PathFailuresBeforeWarp.Value;
         // With PathFailuresBeforeWarp at 3, partial walks one and two only raise the backoff; the
         // third warps and clears the count.
-        if (n_ >= limit || force)
+        if (count >= limit || force)
         {
             _partial.Remove(id);
-            if (Warp(emp, dest, "partial walk x" + n_, force)) _partialWarps++;
+            if (Warp(emp, dest, "partial walk x" + count, force)) _partialWarps++;
             return;
         }
 
-        _partial[id] = n_;
+        _partial[id] = count;
         // Backoff is capped at 4 and only raised, never lowered below what the behaviour already
         // counted.
-        int backoff = Math.Min(n_, 4);
+        int backoff = Math.Min(count, 4);
         if (b.consecutivePathingFailures < backoff) b.consecutivePathingFailures = backoff;
     }
 }
