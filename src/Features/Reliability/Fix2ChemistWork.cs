@@ -27,7 +27,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
         /// <summary>
         /// EnabledWork returns this shared list, so each call overwrites the previous result.
         /// </summary>
-        private static readonly List<Behaviour> _stale = new List<Behaviour>();
+        private static readonly List<Behaviour> _enabledWork = new List<Behaviour>();
 
         private static int _cauldronWork, _resets;
 
@@ -96,7 +96,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability
         /// <summary>Every behaviour of the chemist that is switched on and that is one of his chores.</summary>
         private static List<Behaviour> EnabledWork(Chemist c)
         {
-            var work = _stale;
+            var work = _enabledWork;
             work.Clear();
             // A null list yields no work, which CheckIdle treats as not idle.
             var enabled = c.Behaviour.enabledBehaviours;

@@ -26,7 +26,7 @@ internal sealed class Fix2ChemistWork : IFeature
     /// Shared result buffer of EnabledWork; it is overwritten on every call, so callers must finish
     /// with it, or copy it, before the next call.
     /// </summary>
-    private static readonly List<Behaviour> _stale = new();
+    private static readonly List<Behaviour> _enabledWork = new();
 
     private static int _cauldronWork, _resets;
 
@@ -82,17 +82,17 @@ internal sealed class Fix2ChemistWork : IFeature
     /// <summary>Every behaviour of the chemist that is switched on and that is one of his chores.</summary>
     private static List<Behaviour> EnabledWork(Chemist c)
     {
-        _stale.Clear();
+        _enabledWork.Clear();
         Il2CppSystem.Collections.Generic.List<Behaviour> enabled = c.Behaviour.enabledBehaviours;
-        if (enabled == null) return _stale;
+        if (enabled == null) return _enabledWork;
 
         for (int i = 0; i < enabled.Count; i++)
         {
             Behaviour b = enabled[i];
-            if (b != null && Rel.IsWork(b)) _stale.Add(b);
+            if (b != null && Rel.IsWork(b)) _enabledWork.Add(b);
         }
 
-        return _stale;
+        return _enabledWork;
     }
 
     /// <summary>A chemist with work enabled and no behaviour running for longer than <c>ChemistIdleTimeout</c>,
