@@ -50,10 +50,10 @@ internal static class CommonEmployee
         var curW = e.DailyWage;
         // With a prefab, the vanilla wage is taken from the prefab's slot rather than from the
         // employee.
-        var wantW = prefab != null ? Vanilla.OfPrefab(prefab, VSlot.Wage, prefab.DailyWage) : Vanilla.Of(e, VSlot.Wage, curW);
+        var vanillaW = prefab != null ? Vanilla.OfPrefab(prefab, VSlot.Wage, prefab.DailyWage) : Vanilla.Of(e, VSlot.Wage, curW);
         // Only a negative option means off. Zero is a valid wage, so 0 pays nothing while -1
         // restores the vanilla wage.
-        var w = wage.Value >= 0 ? wage.Value : wantW;
+        var w = wage.Value >= 0 ? wage.Value : vanillaW;
         if (Math.Abs(curW - w) > 0.01f)
         {
             e.DailyWage = w;
@@ -66,8 +66,8 @@ internal static class CommonEmployee
         }
 
         var curF = e.SigningFee;
-        var wantF = prefab != null ? Vanilla.OfPrefab(prefab, VSlot.Fee, prefab.SigningFee) : Vanilla.Of(e, VSlot.Fee, curF);
-        var f = fee.Value >= 0 ? fee.Value : wantF;
+        var vanillaF = prefab != null ? Vanilla.OfPrefab(prefab, VSlot.Fee, prefab.SigningFee) : Vanilla.Of(e, VSlot.Fee, curF);
+        var f = fee.Value >= 0 ? fee.Value : vanillaF;
         if (Math.Abs(curF - f) > 0.01f)
         {
             e.SigningFee = f;
@@ -102,9 +102,9 @@ internal static class CommonEmployee
     /// <summary>The live value of one staff value, read by the settings panel.</summary>
     internal static string LiveMoney(Employee? e, Employee? prefab, bool fee)
     {
-        var right = e != null ? Eff.F(fee ? e.SigningFee : e.DailyWage) : "none";
-        var left = prefab != null ? Eff.F(fee ? prefab.SigningFee : prefab.DailyWage) : "none";
-        return "employee " + right + " prefab " + left;
+        var ofEmployee = e != null ? Eff.F(fee ? e.SigningFee : e.DailyWage) : "none";
+        var ofPrefab = prefab != null ? Eff.F(fee ? prefab.SigningFee : prefab.DailyWage) : "none";
+        return "employee " + ofEmployee + " prefab " + ofPrefab;
     }
 
     /// <summary>The walking speed the employee's controller currently runs at.</summary>
