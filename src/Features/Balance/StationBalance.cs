@@ -331,10 +331,10 @@ namespace ActuallyWorkingEmployees.Features.Balance
         /// </summary>
         private static void ApplyPot(Pot p)
         {
-            float want = Speed(Options.PlantGrowthSpeed);
+            float speed = Speed(Options.PlantGrowthSpeed);
             float cur = p.GrowSpeedMultiplier;
-            float next = Vanilla.Want(p, VSlot.Grow, cur, Math.Abs(want - 1f) > 0.0001f,
-                Vanilla.Of(p, VSlot.Grow, cur) * want);
+            float next = Vanilla.Want(p, VSlot.Grow, cur, Math.Abs(speed - 1f) > 0.0001f,
+                Vanilla.Of(p, VSlot.Grow, cur) * speed);
             // Written only when it moves by more than 0.0001, so repeated sweeps with the same
             // settings write nothing.
             if (Math.Abs(cur - next) > 0.0001f) p.GrowSpeedMultiplier = next;
@@ -346,34 +346,34 @@ namespace ActuallyWorkingEmployees.Features.Balance
         /// </summary>
         private static void ApplyColony(ShroomColony c)
         {
-            float want = Speed(Options.MushroomGrowthSpeed);
+            float speed = Speed(Options.MushroomGrowthSpeed);
             int cur = c._growTime;
             int vanilla = Vanilla.Of(c, VSlot.Grow, cur);
             // Math.Round uses banker's rounding (2.5 gives 2), and the Max keeps very high factors
             // from reaching 0: 120 / 1000 = 0.12, which rounds to 0 and then becomes 1.
-            int next = Math.Abs(want - 1f) > 0.0001f ? Math.Max(1, (int)Math.Round(vanilla / want)) : vanilla;
+            int next = Math.Abs(speed - 1f) > 0.0001f ? Math.Max(1, (int)Math.Round(vanilla / speed)) : vanilla;
             if (cur != next) c._growTime = next;
         }
 
         private static void ApplyCauldron(Cauldron c)
         {
-            float want = Speed(Options.CauldronSpeed);
+            float speed = Speed(Options.CauldronSpeed);
             int cur = c.CookTime;
             int vanilla = Vanilla.Of(c, VSlot.Cook, cur);
             // Same division as for colonies: a cook time of 90 at a factor of 0.5 gives 180, so a
             // factor below 1 slows the cauldron.
-            int next = Math.Abs(want - 1f) > 0.0001f ? Math.Max(1, (int)Math.Round(vanilla / want)) : vanilla;
+            int next = Math.Abs(speed - 1f) > 0.0001f ? Math.Max(1, (int)Math.Round(vanilla / speed)) : vanilla;
             if (cur != next) c.CookTime = next;
         }
 
         private static void ApplyMixer(MixingStation m)
         {
-            float want = Speed(Options.MixingStationSpeed);
+            float speed = Speed(Options.MixingStationSpeed);
             int curT = m.MixTimePerItem;
-            int vT = Vanilla.Of(m, VSlot.Time, curT);
+            int vanillaT = Vanilla.Of(m, VSlot.Time, curT);
             // The time per item is divided like the other durations: 10 at a factor of 4 gives
             // 2.5, which rounds to 2.
-            int nextT = Math.Abs(want - 1f) > 0.0001f ? Math.Max(1, (int)Math.Round(vT / want)) : vT;
+            int nextT = Math.Abs(speed - 1f) > 0.0001f ? Math.Max(1, (int)Math.Round(vanillaT / speed)) : vanillaT;
             if (curT != nextT) m.MixTimePerItem = nextT;
 
             int cur = m.MaxMixQuantity;
