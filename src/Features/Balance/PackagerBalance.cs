@@ -146,7 +146,7 @@ internal sealed class PackagerBalance : BalanceFeature
         // Behaviour may be null, in which case null is passed as the active behaviour; the
         // duration branches below apply only when the resulting act is Packaging or BrickPress.
         var act = ActionKinds.Of(e.Behaviour != null ? e.Behaviour.activeBehaviour : null);
-        var mine = Options.PackagerPackagingSpeed.Value;
+        var packagingSpeed = Options.PackagerPackagingSpeed.Value;
 
         /*
          * A duration setting divides out the action's vanilla wait and multiplies in its own.
@@ -159,13 +159,13 @@ internal sealed class PackagerBalance : BalanceFeature
             // Records the configured seconds and the combined factor workSpeed × packaging speed
             // under this option's key, the same key the LiveSeconds readout for this option uses.
             WorkSpeed.Note(Options.PackagerPackagingStationTime.Key,
-                Options.PackagerPackagingStationTime.Value, workSpeed * mine);
+                Options.PackagerPackagingStationTime.Value, workSpeed * packagingSpeed);
         }
         else if (act == Act.BrickPress && Vanilla.Active(Options.PackagerBrickPressTime))
         {
             desired *= BrickPressVanillaSeconds / Options.PackagerBrickPressTime.Value;
             WorkSpeed.Note(Options.PackagerBrickPressTime.Key,
-                Options.PackagerBrickPressTime.Value, workSpeed * mine);
+                Options.PackagerBrickPressTime.Value, workSpeed * packagingSpeed);
         }
 
         // The tolerance keeps float rounding from causing a write every frame; only a real change
