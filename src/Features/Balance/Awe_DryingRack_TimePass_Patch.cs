@@ -15,7 +15,7 @@ internal static class Awe_DryingRack_TimePass_Patch
     /// <summary>
     /// NaN never compares as near to any speed, so the first call always logs.
     /// </summary>
-    private static float _logged = float.NaN;
+    private static float _loggedSpeed = float.NaN;
 
     /// <summary>
     /// Harmony calls Prepare once with a null original for the class as a whole, which lets the
@@ -40,17 +40,17 @@ internal static class Awe_DryingRack_TimePass_Patch
 
         try
         {
-            var s = StationBalance.Speed(Config.Options.DryingRackSpeed);
+            var speed = StationBalance.Speed(Config.Options.DryingRackSpeed);
             // Written as a negated less-than so that the NaN start value counts as a change.
-            if (!(Math.Abs(s - _logged) < 0.0001f))
+            if (!(Math.Abs(speed - _loggedSpeed) < 0.0001f))
             {
-                _logged = s;
-                Core.Log?.Msg(FormattableString.Invariant($"[bal-stations] drying racks now dry at speed {Eff.F(s)} (option {Eff.F(Config.Options.DryingRackSpeed.Value)}, station speed {(Config.Options.EnableStationSpeed.Value ? "on" : "off")})."));
+                _loggedSpeed = speed;
+                Core.Log?.Msg(FormattableString.Invariant($"[bal-stations] drying racks now dry at speed {Eff.F(speed)} (option {Eff.F(Config.Options.DryingRackSpeed.Value)}, station speed {(Config.Options.EnableStationSpeed.Value ? "on" : "off")})."));
             }
 
             // Speed 1 adds nothing, and zero or negative minutes would add nothing or subtract, so
             // both leave the rack untouched.
-            if (Math.Abs(s - 1f) < 0.0001f || minutes <= 0)
+            if (Math.Abs(speed - 1f) < 0.0001f || minutes <= 0)
             {
                 return;
             }
@@ -62,10 +62,10 @@ internal static class Awe_DryingRack_TimePass_Patch
             }
 
             // The rack's own multiplier times the minutes, and the part the speed adds on top.
-            var m = __instance.GetDryMultiplier();
+            var rackMultiplier = __instance.GetDryMultiplier();
             // Worked example: 10 minutes, multiplier 1.5 and speed 2 give an extra of 15, on top
             // of the 15 the pass itself brings.
-            var extra = minutes * m * (s - 1f);
+            var extra = minutes * rackMultiplier * (speed - 1f);
             for (var i = 0; i < ops.Count; i++)
             {
                 if (ops[i] != null)
@@ -74,7 +74,7 @@ internal static class Awe_DryingRack_TimePass_Patch
                 }
             }
 
-            StationPatches.Note("rack", FormattableString.Invariant($"dry multiplier {Eff.F(m * s)} (speed {Eff.F(s)})"));
+            StationPatches.Note("rack", FormattableString.Invariant($"dry multiplier {Eff.F(rackMultiplier * speed)} (speed {Eff.F(speed)})"));
         }
         catch (Exception ex)
         {

@@ -32,19 +32,19 @@ internal static class Awe_LabOven_Speed_Patch
 
         try
         {
-            var m = __instance.Cookable;
-            if (m == null)
+            var cookable = __instance.Cookable;
+            if (cookable == null)
             {
                 Rel.MsgOnce("oven:nocookable", "[bal-stations] a lab oven operation has no CookableModule, its cook time is left unchanged.");
                 return;
             }
 
             // The CookableModule's own time (CookTime), plain vanilla.
-            var ct = m.CookTime;
-            var s = StationBalance.Speed(Config.Options.LabOvenSpeed);
+            var cookTime = cookable.CookTime;
+            var speed = StationBalance.Speed(Config.Options.LabOvenSpeed);
             // Worked example: 60 min at speed 1.5 gives 40; 30 min at speed 100 rounds 0.3 to 0
             // and is raised to 1, so a cook never drops below one minute.
-            var result = Math.Abs(s - 1f) < 0.0001f ? ct : Math.Max(1, (int)Math.Round(ct / s));
+            var result = Math.Abs(speed - 1f) < 0.0001f ? cookTime : Math.Max(1, (int)Math.Round(cookTime / speed));
             if (__instance.cookDuration != result)
             {
                 // The instance's own field keeps the same duration as the returned value.
