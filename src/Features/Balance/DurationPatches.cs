@@ -209,7 +209,7 @@ internal static class Awe_GrowAction_Duration_Patch
     private static System.Reflection.PropertyInfo? _state;
 
     /// <summary>The owner field of the generated coroutine class.</summary>
-    private static System.Reflection.PropertyInfo? _this;
+    private static System.Reflection.PropertyInfo? _owner;
 
     /// <summary>The waiting-time local in the generated coroutine class.</summary>
     private static System.Reflection.PropertyInfo? _wait;
@@ -261,11 +261,11 @@ internal static class Awe_GrowAction_Duration_Patch
 
             _wait = wait;
             _state = nested.GetProperty(StateFieldName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-            _this = nested.GetProperty(SelfFieldName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            _owner = nested.GetProperty(SelfFieldName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             _target = nested.GetMethod("MoveNext", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance, null, Type.EmptyTypes, null);
             // All three members are required. If any is missing, the patch is left off rather than
             // half applied.
-            if (_state == null || _this == null || _target == null)
+            if (_state == null || _owner == null || _target == null)
             {
                 Core.Log?.Warning("[bal-botanist] the PerformAction coroutine " + nested.Name + " lacks state, owner or MoveNext; botanist action times keep their vanilla values.");
                 // Cleared so that Prepare sees no target.
@@ -324,7 +324,7 @@ internal static class Awe_GrowAction_Duration_Patch
     /// <summary>Writes the option's seconds into the wait local.</summary>
     private static void Scale(object routine)
     {
-        var owner = _this!.GetValue(routine) as GrowContainerBehaviour;
+        var owner = _owner!.GetValue(routine) as GrowContainerBehaviour;
         if (owner == null)
         {
             Reliability.Rel.MsgOnce("duration:null", "[bal-botanist] a PerformAction coroutine has no behaviour, its action time is left unchanged.");
@@ -332,8 +332,8 @@ internal static class Awe_GrowAction_Duration_Patch
         }
 
         var runtime = Reliability.Rel.TypeName(owner);
-        var grow = owner.GetActionDuration();
-        if (!TryWanted(owner, grow, out var want))
+        var gameSeconds = owner.GetActionDuration();
+        if (!TryWanted(owner, gameSeconds, out var want))
         {
             Reliability.Rel.MsgOnce("duration:other:" + runtime, "[bal-botanist] " + runtime + " has no action time option, its value is left unchanged.");
             return;
@@ -341,20 +341,20 @@ internal static class Awe_GrowAction_Duration_Patch
 
         // An unchanged time means a client, an option that is off, or an option at the vanilla
         // value. The wait stays as it is.
-        if (Math.Abs(want - grow) < 0.0001f)
+        if (Math.Abs(want - gameSeconds) < 0.0001f)
         {
             return; // No change at default or while off.
         }
 
         // A vanilla time of zero or less cannot serve as the divisor.
-        if (grow <= 0f)
+        if (gameSeconds <= 0f)
         {
-            Reliability.Rel.MsgOnce("duration:zero:" + runtime, "[bal-botanist] " + runtime + " has a vanilla action time of " + Eff.F(grow) + " s, its option is left out.");
+            Reliability.Rel.MsgOnce("duration:zero:" + runtime, "[bal-botanist] " + runtime + " has a vanilla action time of " + Eff.F(gameSeconds) + " s, its option is left out.");
             return;
         }
 
         // Scales the wait by the ratio of the tuned to the vanilla action time.
-        var wait = (float)_wait!.GetValue(routine)! * Math.Max(0f, want) / grow;
+        var wait = (float)_wait!.GetValue(routine)! * Math.Max(0f, want) / gameSeconds;
         // Example: wait 5 s, vanilla action 5 s, tuned 2 s gives a wait of 2 s. A negative
         // tuned time gives zero.
         _wait.SetValue(routine, wait);
@@ -368,12 +368,12 @@ internal static class Awe_GrowAction_Duration_Patch
     }
 
     /// <summary>
-    /// The game's action time grow with the option of the behaviour's target applied; false, with grow unchanged,
+    /// The game's action time gameSeconds with the option of the behaviour's target applied; false, with gameSeconds unchanged,
     /// when no target has an option for its type.
     /// </summary>
-    private static bool TryWanted(GrowContainerBehaviour b, float grow, out float want)
+    private static bool TryWanted(GrowContainerBehaviour b, float gameSeconds, out float want)
     {
-        want = grow;
+        want = gameSeconds;
         // Compared by type name, since the owner is typed as the base behaviour.
         var runtime = Reliability.Rel.TypeName(b);
         foreach (var t in _targets)
