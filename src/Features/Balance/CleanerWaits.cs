@@ -49,46 +49,46 @@ internal static class CleanerWaits
         var kind = Kind.Any;
         Il2CppSystem.Object current = null;
         // Each action's coroutine class is tried in turn; both Dispose classes count as Dispose.
-        PickUpTrashBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObPiObObUnique p = iterator.TryCast<PickUpTrashBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObPiObObUnique>();
-        if (p != null)
+        PickUpTrashBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObPiObObUnique pickup = iterator.TryCast<PickUpTrashBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObPiObObUnique>();
+        if (pickup != null)
         {
             kind = Kind.Pickup;
-            current = p.__2__current;
+            current = pickup.__2__current;
         }
         else
         {
-            BagTrashCanBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObBaObObUnique b = iterator.TryCast<BagTrashCanBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObBaObObUnique>();
-            if (b != null)
+            BagTrashCanBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObBaObObUnique bag = iterator.TryCast<BagTrashCanBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObBaObObUnique>();
+            if (bag != null)
             {
                 kind = Kind.Bag;
-                current = b.__2__current;
+                current = bag.__2__current;
             }
             else
             {
-                DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb0 d0 = iterator.TryCast<DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb0>();
-                if (d0 != null)
+                DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb0 disposeFirst = iterator.TryCast<DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb0>();
+                if (disposeFirst != null)
                 {
                     kind = Kind.Dispose;
-                    current = d0.__2__current;
+                    current = disposeFirst.__2__current;
                 }
                 else
                 {
-                    DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb1 d1 = iterator.TryCast<DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb1>();
-                    if (d1 != null)
+                    DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb1 disposeSecond = iterator.TryCast<DisposeTrashBagBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObDiVoObMoInVoBoOb1>();
+                    if (disposeSecond != null)
                     {
                         kind = Kind.Dispose;
-                        current = d1.__2__current;
+                        current = disposeSecond.__2__current;
                     }
                     else
                     {
-                        EmptyTrashGrabberBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObEmObObUnique e = iterator.TryCast<EmptyTrashGrabberBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObEmObObUnique>();
-                        if (e == null)
+                        EmptyTrashGrabberBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObEmObObUnique grabber = iterator.TryCast<EmptyTrashGrabberBehaviour.ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObEmObObUnique>();
+                        if (grabber == null)
                         {
                             Throttle.Warn("cleaner waits: type", "A cleaner coroutine patch ran for a class it does not know; its waits are left unchanged.", 300);
                             return;
                         }
                         kind = Kind.Grabber;
-                        current = e.__2__current;
+                        current = grabber.__2__current;
                     }
                 }
             }
