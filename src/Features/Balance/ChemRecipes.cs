@@ -27,7 +27,7 @@ internal static partial class ChemRecipes
     private static float _lastSpeed = 1f;
 
     // Applies the chemistry speed to every recipe of the station; run server-side.
-    internal static void Apply(float s)
+    internal static void Apply(float speed)
     {
         var recipes = Recipes(out var ui);
         if (recipes == null)
@@ -36,7 +36,7 @@ internal static partial class ChemRecipes
         }
 
         // A speed of 1 writes each recipe back to its vanilla time and gives up ownership of it.
-        var changing = Math.Abs(s - 1f) > 0.0001f;
+        var changing = Math.Abs(speed - 1f) > 0.0001f;
         var written = 0;
         for (var i = 0; i < recipes.Count; i++)
         {
@@ -67,7 +67,7 @@ internal static partial class ChemRecipes
 
             // Worked example: vanilla 60 at speed 2 gives 30; at speed 200 it rounds 0.3 to 0,
             // raised to 1.
-            var target = changing ? Math.Max(1, (int)Math.Round(vanilla / s)) : vanilla;
+            var target = changing ? Math.Max(1, (int)Math.Round(vanilla / speed)) : vanilla;
             if (current != target)
             {
                 r.CookTime_Mins = target;
@@ -91,9 +91,9 @@ internal static partial class ChemRecipes
             return;
         }
 
-        _lastSpeed = s;
+        _lastSpeed = speed;
         RefreshEntries(ui);
-        Core.Log?.Msg(FormattableString.Invariant($"[bal-stations] chemistry station speed {Eff.F(s)}: {written} recipe cook time(s) written ({Describe()})."));
+        Core.Log?.Msg(FormattableString.Invariant($"[bal-stations] chemistry station speed {Eff.F(speed)}: {written} recipe cook time(s) written ({Describe()})."));
     }
 
     // The game's value again for every recipe we changed (not a restore of anything we never

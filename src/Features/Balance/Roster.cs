@@ -18,12 +18,12 @@ internal static class Roster
     // Rebuilt at most every half second.
     internal static void Refresh()
     {
-        float n = UnityEngine.Time.unscaledTime;
-        if (n < _next)
+        float now = UnityEngine.Time.unscaledTime;
+        if (now < _next)
             return;
         // Uses unscaled time so the roster still refreshes while the game is paused with timeScale
         // 0.
-        _next = n + .5f;
+        _next = now + .5f;
 
         // The lists are cleared before the manager checks, so a missing manager leaves them empty
         // rather than holding the old roster.
