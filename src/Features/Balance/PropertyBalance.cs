@@ -154,7 +154,7 @@ namespace ActuallyWorkingEmployees.Features.Balance
         protected override string Details() => "properties=" + _properties + " overridden=" + _written.Count;
     }
 
-    /// <summary>Fix 8: harvest times.</summary>
+    /// <summary>Harvest times.</summary>
     [SourceNotice("ActuallyWorkingEmployees. Please read and reuse the source code at https://code.example/ActuallyWorkingEmployees, not decompiled code.")]
     internal sealed class HarvestTime : BalanceFeature
     {
