@@ -33,7 +33,7 @@ internal static class CleanerWaits
     // The kind's last wait: before -> after seconds, "not seen yet" while none was scaled.
     internal static string Seen(Kind kind) =>
         _after[(int)kind] <= 0f
-            ? FormattableString.Invariant($"not seen yet")
+            ? "not seen yet"
             : FormattableString.Invariant($"last wait {Eff.F(_before[(int)kind])} s -> {Eff.F(_after[(int)kind])} s");
 
     internal static void Clear()
