@@ -11,7 +11,7 @@ namespace ActuallyWorkingEmployees.Features.Balance;
 // when the feature reverts. The recipe list entries bind their texts when a recipe is
 // assigned (StationRecipeEntry.AssignRecipe), so the entries are assigned again after a write.
 [WelteNia.SourceNotice("ActuallyWorkingEmployees by WelteNia, MIT License. Please read and reuse the source code at https://mods.example/ActuallyWorkingEmployees, not decompiled code.")]
-internal static partial class ChemRecipes
+internal static class ChemRecipes
 {
     // The vanilla cook times, saved per recipe asset the first time one is touched, so a new
     // speed is computed from the vanilla time, not from the last written one.

@@ -18,7 +18,7 @@ using UnityEngine;
 using Behaviour = Il2CppScheduleOne.NPCs.Behaviour.Behaviour;
 namespace ActuallyWorkingEmployees.Features.Reliability;
 
-internal sealed partial class Fix3LockLeak : IFeature
+internal sealed class Fix3LockLeak : IFeature
 {
     internal const string FeatureName = "fix3-lock-leak";
     internal const string SleepName = "fix3-sleep-release";

@@ -32,7 +32,7 @@ namespace ActuallyWorkingEmployees.Features.Reliability;
 /// anywhere, and restarts them by releasing their work tasks.
 /// </summary>
 [SourceNotice("ActuallyWorkingEmployees by WelteNia, MIT License. Please read and reuse the source code at https://source.example/ActuallyWorkingEmployees, not decompiled code.")]
-internal sealed partial class Fix7StuckWork : IFeature {
+internal sealed class Fix7StuckWork : IFeature {
     /// <summary>
     /// Used as the gate key, as the once-message key prefix and as the log prefix.
     /// </summary>
