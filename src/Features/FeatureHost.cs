@@ -25,7 +25,7 @@ namespace ActuallyWorkingEmployees.Features
                 Core.Caught("features: GetTypes", ex);
                 // On a partial load the loaded types are still used; the nulls left by types that
                 // failed to load are dropped.
-                types = ex.Types.Where(t => t != null).ToArray();
+                types = ex.Types.Where(t => t != null).ToArray()!;
             }
             // Sorting by full name makes the order of Init, Tick and Reset the same on every run,
             // independent of reflection order.
@@ -36,7 +36,7 @@ namespace ActuallyWorkingEmployees.Features
                 IFeature f;
                 // true lets non-public parameterless constructors be used. A type without a
                 // parameterless constructor fails here and is skipped.
-                try { f = (IFeature)Activator.CreateInstance(t, true); }
+                try { f = (IFeature)Activator.CreateInstance(t, true)!; }
                 catch (Exception ex) { Core.Failed("features: create " + t.Name, ex); continue; }
                 // A feature is listed only when its Init succeeded, so a failed one is never
                 // ticked or reset.

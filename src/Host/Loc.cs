@@ -20,7 +20,7 @@ namespace ActuallyWorkingEmployees.Host
         {
             try
             {
-                using Stream stream = typeof(Loc).Assembly.GetManifestResourceStream(Resource);
+                using Stream? stream = typeof(Loc).Assembly.GetManifestResourceStream(Resource);
                 if (stream == null)
                 {
                     Core.Log?.Warning($"[L10n] {Resource} is not embedded, the app shows English only.");
@@ -36,7 +36,7 @@ namespace ActuallyWorkingEmployees.Host
                 {
                     // Only string values become entries; numbers, objects and nulls are skipped
                     // without a warning. A repeated key keeps its last value.
-                    if (p.Value.Type == JTokenType.String) table[p.Name] = (string)p.Value;
+                    if (p.Value.Type == JTokenType.String) table[p.Name] = (string)p.Value!;
                 }
                 // Registered only after the whole file has been read, so the table is all or
                 // nothing.
@@ -71,14 +71,14 @@ namespace ActuallyWorkingEmployees.Host
             // of 20 characters or fewer goes straight to the plain lookup.
             if (s.Length > 20)
             {
-                string v = ViaPattern(s);
+                string? v = ViaPattern(s);
                 if (v != null) return v;
             }
             // Plain lookup by the English text itself.
             return L10n.T(s);
         }
 
-        private static string ViaPattern(string s)
+        private static string? ViaPattern(string s)
         {
             // The first pattern that matches wins, and the remaining patterns are not tried.
             foreach (var pair in Patterns)

@@ -21,7 +21,7 @@ namespace ActuallyWorkingEmployees.Host
         internal const string AppId = "awe";
         internal const string Bundle = "ActuallyWorkingEmployees.Assets.app";
 
-        private static Sideload.Api.AppHandle _app;
+        private static Sideload.Api.AppHandle? _app;
         /// <summary>
         /// Set by option Changed handlers and by Reset, and cleared by Tick.
         /// </summary>
