@@ -328,10 +328,10 @@ namespace ActuallyWorkingEmployees.Features.Reliability
             _partial[key] = n;
             // This only raises the behaviour's failure count, and never above 4. A higher existing
             // value is left alone.
-            int push = Math.Min(n, 4);
-            if (b.consecutivePathingFailures < push)
+            int backoff = Math.Min(n, 4);
+            if (b.consecutivePathingFailures < backoff)
             {
-                b.consecutivePathingFailures = push;
+                b.consecutivePathingFailures = backoff;
             }
         }
 
