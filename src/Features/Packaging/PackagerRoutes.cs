@@ -237,9 +237,9 @@ namespace ActuallyWorkingEmployees.Features.Packaging
 
                 // Stamped before the reachability check, so a wait survives while its route is
                 // briefly unwalkable.
-                if (st.Waits.Count > 0 && st.Waits.TryGetValue(r.Pointer.ToInt64(), out Wait stale))
+                if (st.Waits.Count > 0 && st.Waits.TryGetValue(r.Pointer.ToInt64(), out Wait wait))
                 {
-                    stale.Pass = st.Pass;
+                    wait.Pass = st.Pass;
                 }
 
                 // Ready in the chain but not actually walkable or no room to carry; leave it to the game and to Diag.
