@@ -332,8 +332,8 @@ internal sealed class SetupDoctor : IFeature
             // The ids match because Ids stores GetInstanceID of the same objects the employee
             // configurations reference.
             var isAssigned = assigned.Contains(build.GetInstanceID());
-            var plant = c.TryCast<Pot>();
-            var hasPlant = plant != null && plant.Plant != null;
+            var pot = c.TryCast<Pot>();
+            var hasPlant = pot != null && pot.Plant != null;
 
             // An unassigned pot holding a plant is a Warning because the plant is left unattended;
             // other idle stations are only Info.
@@ -353,7 +353,7 @@ internal sealed class SetupDoctor : IFeature
 
             if (hasPlant)
             {
-                var cfg = plant.Configuration?.TryCast<PotConfiguration>();
+                var cfg = pot.Configuration?.TryCast<PotConfiguration>();
                 // This is reported only when a destination field exists but nothing is selected in
                 // it.
                 if (cfg != null && cfg.Destination != null && cfg.Destination.SelectedObject == null)
