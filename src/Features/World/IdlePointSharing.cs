@@ -175,19 +175,19 @@ namespace ActuallyWorkingEmployees.Features.World
                 return ex;
             }
 
-            var array = prop.EmployeeIdlePoints;
-            var list = prop.Employees;
+            var points = prop.EmployeeIdlePoints;
+            var employees = prop.Employees;
             // The position in the property's list picks the point. EmployeeIndex only appears in
             // the log text.
-            var index = list != null ? list.IndexOf(emp) : -1;
+            var index = employees != null ? employees.IndexOf(emp) : -1;
             var label = prop.name + " (index " + emp.EmployeeIndex + ", in the list at " + index
-                        + ", " + (array?.Length ?? 0) + " idle point(s), "
-                        + (list != null ? list.Count : 0) + " employee(s), capacity "
+                        + ", " + (points?.Length ?? 0) + " idle point(s), "
+                        + (employees != null ? employees.Count : 0) + " employee(s), capacity "
                         + prop.EmployeeCapacity + ")";
 
             // Not in the game's list, no idle behaviour or no idle points: nothing to finish
             // with, and the original exception goes on.
-            if (array == null || array.Length == 0 || index < 0 || emp.WaitOutside == null)
+            if (points == null || points.Length == 0 || index < 0 || emp.WaitOutside == null)
             {
                 Core.Log?.Error("[idle] " + emp.FullName + ": assignment to " + label
                                 + " threw an IndexOutOfRange and cannot be finished: "
@@ -200,7 +200,7 @@ namespace ActuallyWorkingEmployees.Features.World
 
             // This is the same cycle as Extend. Example: list position 4 with 3 points gives point
             // 1.
-            emp.WaitOutside.IdlePoint = array[index % array.Length];
+            emp.WaitOutside.IdlePoint = points[index % points.Length];
             emp.cachedNPCSpawnPoint = prop.NPCSpawnPoint;
             _recovered++;
             Core.WarnOnce("idle:throw:" + prop.GetInstanceID(),
