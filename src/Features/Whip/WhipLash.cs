@@ -11,7 +11,7 @@ using UnityEngine;
 namespace ActuallyWorkingEmployees.Features.Whip;
 
 /// <summary>
-/// The lash of the held whip; swung by the ability script.
+/// The lash of the held whip; a swing is started through StartSwing.
 /// </summary>
 internal static class WhipLash
 {
@@ -171,7 +171,7 @@ internal static class WhipLash
     }
 
     /// <summary>
-    /// The lash's last point, for the swing ability to hit with.
+    /// The lash's last point, where the dust puff of a crack starts.
     /// </summary>
     /// <param name="frame">The space the point is in (the camera, or the hand's parent).</param>
     /// <param name="tip">The last point, in that space.</param>
