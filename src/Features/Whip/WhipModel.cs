@@ -112,8 +112,8 @@ internal static class WhipModel
         var points = new Vector3[LashPoints];
         float segment = LashLength / (LashPoints - 1);
         // Normalised, (0, -0.8, 0.6) keeps its length of one, so the line drops about 53° below
-        // forward. Changing LashLength changes this slope too.
-        var dir = new Vector3(0f, -0.8f, LashLength).normalized;
+        // forward.
+        var dir = new Vector3(0f, -0.8f, 0.6f).normalized;
         for (int i = 0; i < LashPoints; i++)
         {
             points[i] = new Vector3(0f, 0f, HandleTipZ) + dir * (segment * i);
