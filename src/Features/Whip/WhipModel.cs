@@ -157,10 +157,10 @@ internal static class WhipModel
     internal static void WriteTube(Mesh mesh, Vector3[] pts, float[] radii, int sides, bool caps, bool setTriangles)
     {
         int n = pts.Length;
-        int rings = n * sides;
+        int ringVerts = n * sides;
         // Caps add a copy of the end ring plus a centre point at each end. The lash has 14 × 6 =
         // 84 vertices and the handle 4 × 10 + 22 = 62.
-        int total = rings + (caps ? 2 * (sides + 1) : 0);
+        int total = ringVerts + (caps ? 2 * (sides + 1) : 0);
         var verts = new Vector3[total];
         var normals = new Vector3[total];
 
@@ -194,7 +194,7 @@ internal static class WhipModel
             {
                 int i = c == 0 ? 0 : n - 1;
                 var dir = c == 0 ? -(pts[1] - pts[0]).normalized : (pts[n - 1] - pts[n - 2]).normalized;
-                int at = rings + c * (sides + 1);
+                int at = ringVerts + c * (sides + 1);
                 for (int s = 0; s < sides; s++)
                 {
                     // The cap rings copy the end vertices so they can take the flat cap normal
@@ -236,7 +236,7 @@ internal static class WhipModel
             {
                 for (int c = 0; c < 2; c++)
                 {
-                    int at = rings + c * (sides + 1);
+                    int at = ringVerts + c * (sides + 1);
                     int centre = at + sides;
                     for (int s = 0; s < sides; s++)
                     {
