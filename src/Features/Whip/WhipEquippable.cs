@@ -198,8 +198,8 @@ internal static class WhipEquippable
                 return;
             }
 
-            var eq = FindDonor();
-            if (eq == null)
+            var donor = FindDonor();
+            if (donor == null)
             {
                 _failed = true;
                 return;
@@ -220,18 +220,18 @@ internal static class WhipEquippable
             _template.SetActive(true);
 
             var created = _template.AddComponent<Equippable_AvatarViewmodel>();
-            created.AnimatorController = eq.AnimatorController;
-            _donorArmOffset = eq.ViewmodelAvatarOffset;
-            _donorArmRotation = eq.ViewmodelAvatarRotationOffset;
+            created.AnimatorController = donor.AnimatorController;
+            _donorArmOffset = donor.ViewmodelAvatarOffset;
+            _donorArmRotation = donor.ViewmodelAvatarRotationOffset;
             // The donor's values plus the whip's own arm offsets.
             created.ViewmodelAvatarOffset = _donorArmOffset + WhipItem.ArmOffset;
             created.ViewmodelAvatarRotationOffset = _donorArmRotation + WhipItem.ArmRotation;
             // A donor with no trigger gets an empty string rather than null.
-            created.EquipTrigger = eq.EquipTrigger ?? string.Empty;
-            created.EquipTime = eq.EquipTime;
-            created.localPosition = eq.localPosition;
-            created.localEulerAngles = eq.localEulerAngles;
-            created.localScale = eq.localScale;
+            created.EquipTrigger = donor.EquipTrigger ?? string.Empty;
+            created.EquipTime = donor.EquipTime;
+            created.localPosition = donor.localPosition;
+            created.localEulerAngles = donor.localEulerAngles;
+            created.localScale = donor.localScale;
             created.AvatarEquippable = null;
             created.CanInteractWhenEquipped = true;
             created.CanPickUpWhenEquipped = true;
@@ -244,7 +244,7 @@ internal static class WhipEquippable
             // Sounds are built before _eq is set, and their failures are caught inside, so a
             // silent whip still installs. CloneWithClip needs _template set, which it is by this
             // point.
-            BuildSounds(eq);
+            BuildSounds(donor);
 
             if (!PointDefinitionAtTemplate(created))
             {
