@@ -235,14 +235,14 @@ internal sealed class Whip : IFeature
         var entry = container.GetChild(container.childCount - 1);
         var box = entry.Find("Container")?.GetComponent<RectTransform>();
         var label = box?.transform.Find("Subtitle")?.GetComponent<Il2CppTMPro.TextMeshProUGUI>();
-        var size = entry.GetComponent<RectTransform>();
-        if (box == null || label == null || size == null)
+        var entryRect = entry.GetComponent<RectTransform>();
+        if (box == null || label == null || entryRect == null)
         {
             Core.Log?.Warning("[Whip] notification not fitted: no Container/Subtitle, the game's layout changed.");
             return;
         }
         // Example: a 400 px subtitle in a 420 px entry needs 400 + 52.5 + 12 - 420 = 44.5 px more.
-        float needed = label.GetPreferredValues(subtitle).x + NoticeTextInset + NoticePadding - size.rect.width;
+        float needed = label.GetPreferredValues(subtitle).x + NoticeTextInset + NoticePadding - entryRect.rect.width;
         if (needed <= 0f) return;
         // A left pivot keeps the left edge in place, so the added width extends to the right.
         box.pivot = new Vector2(0f, box.pivot.y);
