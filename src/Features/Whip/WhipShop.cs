@@ -26,7 +26,7 @@ internal static class WhipShop
             var def = Registry.GetItem(WhipItem.Id)?.TryCast<StorableItemDefinition>();
             if (def == null) return;
             // The price follows the option, also when it changes after listing; on a guest the host's value.
-            int price = int.TryParse(Options.WhipPrice.HostValueText, out var host) ? host : Options.WhipPrice.Value;
+            int price = int.TryParse(Options.WhipPrice.HostValueText, out var hostPrice) ? hostPrice : Options.WhipPrice.Value;
             def.BasePurchasePrice = price;
             if (_shop != null && _shop.Listings.Exists(l => l.Item != null && l.Item.ID == WhipItem.Id)) return;
 
