@@ -198,17 +198,17 @@ namespace ActuallyWorkingEmployees.Features.Whip
                 // Bits 0, 1 and 2 of i pick min or max per axis, e.g. i = 5 (binary 101) is
                 // (max.x, min.y, max.z).
                 var corner = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
-                var w = toLocal.MultiplyPoint3x4(corner);
+                var point = toLocal.MultiplyPoint3x4(corner);
                 if (!any)
                 {
                     // The first corner seeds the bounds, so the zero-sized starting box at the
                     // origin is never included.
-                    into = new Bounds(w, Vector3.zero);
+                    into = new Bounds(point, Vector3.zero);
                     any = true;
                 }
                 else
                 {
-                    into.Encapsulate(w);
+                    into.Encapsulate(point);
                 }
             }
         }
