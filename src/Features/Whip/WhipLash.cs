@@ -598,8 +598,8 @@ internal static class WhipLash
             {
                 // Each point's world spot under last frame's rotation, taken about the current
                 // position, so only turning, not moving, makes the lash trail.
-                var w = _frame.InverseTransformPoint(framePos + _frameRot * _p[i]);
-                _p[i] = Vector3.Lerp(_p[i], w, inertia);
+                var trailed = _frame.InverseTransformPoint(framePos + _frameRot * _p[i]);
+                _p[i] = Vector3.Lerp(_p[i], trailed, inertia);
             }
         }
 
