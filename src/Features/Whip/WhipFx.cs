@@ -45,7 +45,7 @@ namespace ActuallyWorkingEmployees.Features.Whip
             if (_failed) return;
             try
             {
-                if (!WhipLash.Tip(out Transform frame, out Vector3 local, out Vector3 dir,
+                if (!WhipLash.Tip(out Transform frame, out Vector3 tip, out Vector3 dir,
                     out int layer, out float scale))
                 {
                     Core.Log?.Msg("[Whip] puff: no lash in hand.");
@@ -53,7 +53,7 @@ namespace ActuallyWorkingEmployees.Features.Whip
                 }
                 if (!Ensure(frame, layer)) return;
 
-                _origin = local;
+                _origin = tip;
                 _scale = scale;
                 _start = Time.time;
 
