@@ -46,8 +46,8 @@ internal static class Awe_DryingRack_TimeLeft_Patch
 
         try
         {
-            var mult = StationBalance.Speed(Options.DryingRackSpeed);
-            if (Math.Abs(mult - 1f) < 0.0001f) // Default or disabled, the display stays vanilla.
+            var speed = StationBalance.Speed(Options.DryingRackSpeed);
+            if (Math.Abs(speed - 1f) < 0.0001f) // Default or disabled, the display stays vanilla.
             {
                 return;
             }
@@ -61,11 +61,11 @@ internal static class Awe_DryingRack_TimeLeft_Patch
             }
 
             // The displayed rate is the rack's multiplier times the option's speed.
-            var eff = rack.GetDryMultiplier() * mult;
+            var rate = rack.GetDryMultiplier() * speed;
             // Example: a rack multiplier of 1.5 with the option's speed at 2 shows time left at
             // rate 3.
-            __instance._dryMultiplier = eff;
-            StationPatches.Note("rack-ui", "time left at rate " + Eff.F(eff));
+            __instance._dryMultiplier = rate;
+            StationPatches.Note("rack-ui", "time left at rate " + Eff.F(rate));
         }
         catch (Exception ex)
         {
