@@ -368,7 +368,7 @@ internal static class Awe_GrowAction_Duration_Patch
     }
 
     /// <summary>
-    /// The game's action time gameSeconds with the option of the behaviour's target applied; false, with gameSeconds unchanged,
+    /// In <paramref name="want"/>, the game's action time <paramref name="gameSeconds"/> with the option of the behaviour's target applied; false, with the game's time unchanged,
     /// when no target has an option for its type.
     /// </summary>
     private static bool TryWanted(GrowContainerBehaviour b, float gameSeconds, out float want)
