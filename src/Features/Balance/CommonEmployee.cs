@@ -90,10 +90,10 @@ internal static class CommonEmployee
     /// <summary>Writes one list option's maximum item count to the field.</summary>
     internal static void SetMax(ObjectListField field, UnityEngine.Object owner, VSlot slot, IntOption opt)
     {
-        var m = field.MaxItems;
+        var cur = field.MaxItems;
         // For list sizes, Vanilla.Active decides whether the option is on, not a sign test.
-        var want = Vanilla.Want(owner, slot, m, Vanilla.Active(opt), opt.Value);
-        if (m != want)
+        var want = Vanilla.Want(owner, slot, cur, Vanilla.Active(opt), opt.Value);
+        if (cur != want)
         {
             field.MaxItems = want;
         }
