@@ -115,8 +115,8 @@ internal sealed class PackagerBalance : BalanceFeature
     {
         // Read once so that DriveAll and every DrivePackaging call this frame use the same
         // work-speed value.
-        var driveFactor = Options.PackagerWorkSpeed.Value;
-        DriveAll(Roster.Packagers, driveFactor, Specs);
+        var workSpeed = Options.PackagerWorkSpeed.Value;
+        DriveAll(Roster.Packagers, workSpeed, Specs);
 
         var list = Roster.Packagers;
         for (var i = 0; i < list.Count; i++)
@@ -124,7 +124,7 @@ internal sealed class PackagerBalance : BalanceFeature
             var e = list[i];
             // Each packager's multiplier is set in its own try, so one failure does not stop the
             // others.
-            try { DrivePackaging(e, driveFactor); }
+            try { DrivePackaging(e, workSpeed); }
             catch (Exception ex) { Core.Failed("bal-packager: packaging speed " + e.name, ex); }
         }
     }
