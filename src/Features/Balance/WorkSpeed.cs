@@ -58,7 +58,7 @@ internal static class WorkSpeed
         _live.Clear();
     }
 
-    /// <summary>The seconds the last pass wrote, over the manager's speed.</summary>
+    /// <summary>The seconds the last pass wrote, over the work speed it ran at.</summary>
     internal static string LiveSeconds(string optionKey) => _live.TryGetValue(optionKey, out var r)
         ? (r.Want / Math.Max(r.Base, 0.0001f)).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " s at work speed " + r.Base.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
         : "not seen yet";
