@@ -81,7 +81,7 @@ namespace ActuallyWorkingEmployees.Config
         public abstract OptionKind Kind { get; }
 
         /// <summary>
-        /// Sets the value from text like "on", "off". Validates. On success: marks the options dirty and fires <see cref="Changed"/>.
+        /// Sets the value from text like "on", "off". Validates. On success: saves the options file and fires <see cref="Changed"/>.
         /// </summary>
         public bool TrySet(string raw, out string error)
         {
@@ -95,7 +95,7 @@ namespace ActuallyWorkingEmployees.Config
             // Reset aliases: "default" and "vanilla" both mean the default value.
             if (r.Equals("default", StringComparison.OrdinalIgnoreCase) || r.Equals("vanilla", StringComparison.OrdinalIgnoreCase))
                 r = DefaultText;
-            // A rejected value stores nothing, marks nothing dirty and fires no event.
+            // A rejected value stores nothing, saves nothing and fires no event.
             if (!TryStore(r, out error)) return false;
             if (Core.Verbose)
                 Core.Log?.Msg("[Options] " + Key + " = " + ValueText);
@@ -104,7 +104,7 @@ namespace ActuallyWorkingEmployees.Config
             return true;
         }
 
-        /// <summary>Restores the vanilla value, marks the options dirty and fires <see cref="Changed"/>.</summary>
+        /// <summary>Restores the vanilla value, saves the options file and fires <see cref="Changed"/>.</summary>
         public void ResetToDefault()
         {
             string err;
