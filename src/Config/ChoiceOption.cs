@@ -24,7 +24,7 @@ namespace ActuallyWorkingEmployees.Config
 
         public override OptionKind Kind => OptionKind.Choice;
 
-        /// <summary>The name the engine actually works from: the file name, unless this is a balance option
+        /// <summary>The name the engine actually works from: the name in the file, unless this is a balance option
         /// and the file is set to vanilla, where it falls back to the default. Either way the file is
         /// left alone.</summary>
         public string Value => Balance && Options.VanillaForced ? Default : Stored;
